@@ -1,0 +1,381 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Buffers.Binary;
+using System.Linq;
+using System.Numerics;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Iced.Intel;
+
+namespace Garlavik;
+
+/// <summary>Ассемблер x86-64: разбор числовых выражений, секции, исправления и запись объектных файлов;
+/// декодирование инструкций выполняет Iced.Intel.</summary>
+internal sealed partial class Assembler
+{
+    /// <summary>Исполняет одну инструкцию для состояния: применяет события жизни значений
+    /// с индексом от eventFloor и выше, передаёт управление и ставит преемников в очередь.</summary>
+    private void ExploreInstruction(int offset, int eventFloor, State state, ref FunctionAnalysis a)
+    {
+        // Only events whose index is at least eventFloor run. A branch to a label passes that
+        // label's event index, so events listed at this offset before the label are skipped.
+        // Fall-through and call returns pass 0 and apply every event.
+        foreach (var (lifetime, _) in a.events[offset].Where(item => item.Item2 >= eventFloor))
+        {
+            var register = Physical(lifetime.Value.Register);
+            if (lifetime.Kind == Lifetime.Bind) Bind(state, lifetime.Value);
+            else
+            {
+                state.Active &= ~lifetime.Value.Tag;
+                state.Registers[register] = state.Get(register) with { Tags = state.Get(register).Tags & ~lifetime.Value.Tag };
+            }
+        }
+
+        if (offset == a.item.End) Unknown("управление доходит до конца функции без возврата", a.item.Closing);
+        if (a.data.TryGetValue(offset, out var datum)) Unknown("управление попадает в данные секции кода", datum.Where);
+        if (!a.machine.TryGetValue(offset, out var decoded)) Unknown("переход ведёт за пределы инструкции текущей функции", a.item.Opening);
+
+        where = decoded.Source.Where;
+        var instruction = decoded.Instruction;
+        if (instruction.IsInvalid) Unknown("неполную или некорректную машинную инструкцию x86-64 нельзя декодировать", where);
+        var info = a.factory.GetInfo(instruction);
+        ReadNames(state, a.item, decoded, info);
+        switch (instruction.FlowControl)
+        {
+            case FlowControl.Call or FlowControl.IndirectCall:
+                // A call can yield several resume states; each continues at the following
+                // instruction with no label events skipped. TargetAbi, when set, overrides the
+                // function's own ABI.
+                foreach (var resume in TransferCall(state, decoded, TargetAbi ?? a.CallingAbi, a.calls, a.widths, a.arguments is not null))
+                    a.work.Enqueue((decoded.End, 0, resume, false));
+                return;
+            case FlowControl.Return:
+                // Only the plain near ret without an immediate is modelled; any other return form
+                // stops the analysis.
+                if (instruction.Code != Code.Retnq) Unknown("форма возврата требует отдельной модели стека", where);
+                CheckReturn(state, a.preserved);
+                a.returned.Add(CallValue.Read(state.Get(Register.RAX)));
+                return;
+            case FlowControl.UnconditionalBranch or FlowControl.ConditionalBranch:
+            {
+                var condition = instruction.IsJccShortOrNear ? instruction.ConditionCode : ConditionCode.None;
+                // CompareBranch may return null when the recorded comparison cannot decide the
+                // jump; then both the taken and the fall-through path are explored.
+                bool? decision = instruction.FlowControl == FlowControl.UnconditionalBranch ? true : CompareBranch(state.Compare, condition);
+                // The branch's own effects are applied before copying, so both successors start
+                // from the same post-instruction state.
+                Transfer(state, decoded, info, a.widths);
+                if (decision is not false)
+                {
+                    var branch = state.Copy();
+                    // A false result means the taken path contradicts the known comparison, so it
+                    // is not queued.
+                    if (RefineComparison(branch, condition, true))
+                    {
+                        var destination = BranchTarget(a.item, decoded);
+                        if (!a.machine.ContainsKey(destination) && !a.data.ContainsKey(destination))
+                            Unknown("переход ведёт внутрь машинной инструкции", where);
+                        var labelEvent = decoded.Fixup is null ? 0 : a.item.LabelEvents.GetValueOrDefault(decoded.Fixup.Name);
+                        // The last flag marks a backward edge: the target is at or before this
+                        // instruction.
+                        a.work.Enqueue((destination, labelEvent, branch, destination <= offset));
+                    }
+                    if (decision == true) return;
+                }
+                // A fall-through that contradicts the comparison ends this path.
+                if (!RefineComparison(state, condition, false)) return;
+                break;
+            }
+            case FlowControl.Exception:
+                // hlt ends the path with no successor.
+                if (instruction.Mnemonic == Mnemonic.Hlt) return;
+                Unknown("инструкция может передать управление вне функции", where);
+                break;
+            case FlowControl.Next:
+                // When arguments are tracked, a non-RIP-relative operand that the linker fills in
+                // has no value known here.
+                if (a.arguments is not null && decoded.Fixup is { } fix && NeedsLinker(fix) && !instruction.IsIPRelativeMemoryOperand)
+                    Unknown("операнд инструкции будет вычислен при компоновке", where);
+                Transfer(state, decoded, info, a.widths);
+                break;
+            default:
+                Unknown("непрямое или системное изменение потока управления", where);
+                break;
+        }
+
+        var expression = Assignment().Match(decoded.Source.Statement);
+        // The name is bound only after the last instruction a source statement produced, so the
+        // value becomes known once the whole statement has run.
+        if (decoded.End == decoded.Source.At.Offset + decoded.Source.Length
+            && expression.Success && a.item.Values.TryGetValue(expression.Groups[1].Value.Trim(), out var nextValue))
+            Bind(state, nextValue);
+        a.work.Enqueue((decoded.End, 0, state, false));
+    }
+
+    /// <summary>Возвращает индекс символа .text, добавляя его при отсутствии.</summary>
+    private int GetOrAddTextSection(ref CoffBuildState a)
+    {
+        return a.named.TryGetValue(".text", out int index) ? index : AddSymbol2(".text", 1, 0, 0, 3, ref a);
+    }
+
+    /// <summary>Находит символ для исправления или добавляет локальный символ объявленной метки.</summary>
+    private int ResolveFixupSymbol(Fixup fix, bool found, Address label, ref CoffBuildState a)
+    {
+        string name = found && exports.Count == 0 && fix.Name == "garlavik" ? ".Ldata" : fix.Name;
+        if (a.named.TryGetValue(name, out int index)) return index;
+        if (!found) throw MissingLabel(fix.Name);
+        // COFF section numbers are 1-based, hence the + 1.
+        return AddSymbol2(name, label.Section + 1, label.Offset, 0, 3, ref a);
+    }
+
+    /// <summary>Пишет заголовок и содержимое секции инициализированных данных только для чтения.</summary>
+    private void WriteDataSection(int at, ReadOnlySpan<byte> name, int raw, byte[] bytes, ref CoffBuildState a)
+    {
+        name.CopyTo(a.result.AsSpan(at));
+        Put32(a.result, at + 16, bytes.Length);
+        Put32(a.result, at + 20, raw);
+        Put32(a.result, at + 36, 0x40300040);
+        bytes.CopyTo(a.result.AsSpan(raw));
+    }
+
+    /// <summary>Пишет COFF-релокацию: смещение, индекс символа и тип.</summary>
+    private void WriteRelocation2(int at, int offset, int symbol, int type, ref CoffBuildState a)
+    {
+        Put32(a.result, at, offset);
+        Put32(a.result, at + 4, symbol);
+        Put16(a.result, at + 8, type);
+    }
+
+    private int AddSymbol2(string name, int section, int value, int type, byte storageClass, ref CoffBuildState a)
+    {
+        // Each symbol record is 18 bytes, so the index is taken before the record is appended.
+        int index = a.symbolTable.Count / 18;
+        if (!a.named.TryAdd(name, index)) Reject("Повторный символ «" + name + "»");
+        int at = a.symbolTable.Count;
+        a.symbolTable.AddRange(new byte[18]);
+        var symbol = CollectionsMarshal.AsSpan(a.symbolTable).Slice(at);
+        byte[] bytes = Encoding.UTF8.GetBytes(name);
+        // Names of up to 8 bytes sit inline. Longer ones go to the string table, and the record
+        // holds their offset at bytes 4–7 with bytes 0–3 left zero.
+        if (bytes.Length <= 8) bytes.CopyTo(symbol);
+        else { Put32(symbol, 4, a.stringTable.Count); a.stringTable.AddRange(bytes); a.stringTable.Add(0); }
+        Put32(symbol, 8, value); Put16(symbol, 12, section); Put16(symbol, 14, type); symbol[16] = storageClass;
+        return index;
+    }
+
+    /// <summary>Пишет заголовок COFF-секции с выравниванием в флагах и её содержимое.</summary>
+    private void WriteSectionHeader(int header, ReadOnlySpan<byte> name, int index, int rawOffset, uint flags, ref CoffBuildState a)
+    {
+        var data = CollectionsMarshal.AsSpan(sections[index]);
+        name.CopyTo(a.result.AsSpan(header));
+        // A section without file data reports its zero-filled size; the raw-data pointer stays
+        // zero when there are no bytes.
+        Put32(a.result, header + 16, IsNoBits(index) ? namedSections[index].ZeroSize : data.Length);
+        if (!data.IsEmpty) Put32(a.result, header + 20, rawOffset);
+        // The first two sections are aligned to at least 16 bytes.
+        int alignedTo = index < 2 ? Math.Max(16, alignment[index]) : alignment[index];
+        // Addition binds tighter than the shift, so the field is (log2 + 1) << 20; alignment 16
+        // gives (4 + 1) << 20 = 0x00500000.
+        flags |= (uint)(BitOperations.Log2((uint)alignedTo) + 1 << 20);
+        if (a.overflow && index == 0) flags |= 0x01000000u;
+        Put32(a.result, header + 36, (int)flags);
+        data.CopyTo(a.result.AsSpan(rawOffset));
+    }
+
+    /// <summary>
+    /// Offset 0x1000 maps to 0x401000.
+    /// </summary>
+    internal static long ToVirtualAddress(int offset) => 0x400000L + offset;
+
+    internal static void AppendRelocation(List<byte> destination, int at, int symbol, int type, long addend)
+    {
+        int start = destination.Count;
+        destination.AddRange(new byte[24]);
+        var span = CollectionsMarshal.AsSpan(destination);
+        Put64(span, start, at);
+        // The symbol goes in the high 32 bits and the type in the low 32. The uint cast keeps a
+        // negative type from filling the high half. Symbol 2 with type 1 gives 0x0000000200000001.
+        Put64(span, start + 8, ((long)symbol << 32) | (uint)type);
+        Put64(span, start + 16, addend);
+    }
+
+    /// <summary>Записывает строку таблицы секций PE и сдвигает позицию таблицы.</summary>
+    private static void WriteSectionTableEntry(ReadOnlySpan<byte> name, int length, int rva, int size, int offset, uint flags, ref PeOutput a)
+    {
+        name.CopyTo(a.result.AsSpan(a.sectionTable));
+        Put32(a.result, a.sectionTable + 8, length);
+        Put32(a.result, a.sectionTable + 12, rva);
+        Put32(a.result, a.sectionTable + 16, size);
+        Put32(a.result, a.sectionTable + 20, offset);
+        Put32(a.result, a.sectionTable + 36, unchecked((int)flags));
+        // Each section table entry takes 40 bytes.
+        a.sectionTable += 40;
+    }
+
+    /// <summary>Записывает описание секции Mach-O: имена, адрес, размер, смещение, выравнивание и релокации __text.</summary>
+    private static void WriteSegmentEntry(int at, ReadOnlySpan<byte> name, ReadOnlySpan<byte> segment, int offset, int length, int align, uint flags, ref ImageLayout a)
+    {
+        name.CopyTo(a.image.AsSpan(at));
+        segment.CopyTo(a.image.AsSpan(at + 16));
+        Put64(a.image, at + 32, offset); Put64(a.image, at + 40, length);
+        // The alignment is stored as its base-2 logarithm, so align must be a power of two.
+        Put32(a.image, at + 48, a.textStart + offset); Put32(a.image, at + 52, BitOperations.Log2((uint)align));
+        // Relocations are attached only to the __text entry that starts at offset 0.
+        if (offset == 0 && name.SequenceEqual("__text"u8) && a.relocations.Count != 0)
+        {
+            Put32(a.image, at + 56, a.relocationStart); Put32(a.image, at + 60, a.relocations.Count);
+        }
+        Put32(a.image, at + 64, unchecked((int)flags));
+    }
+
+    /// <summary>Истинно, если нет открытого условия или верхнее условие активно.</summary>
+    private static bool IsConditionActive(ref ConditionStack a)
+    {
+        if (!a.conditions.TryPeek(out var condition) || condition.Active) return true;
+        return false;
+    }
+
+    /// <summary>Обнуляет место под операнд и запоминает исправление для метки.</summary>
+    private void AddFixup(FixupKind kind, string label, int offset, int size, ref InstructionWriter a)
+    {
+        a.writer.Buffer.AsSpan(offset, size).Clear();
+        // The last argument counts the instruction bytes after the operand. A 4-byte operand at
+        // offset 2 of a 7-byte instruction gives 1.
+        fixups.Add(new(kind, ScopedLabel(label), Position with { Offset = Position.Offset + offset }, TokenLocation(label), a.writer.Count - offset - size));
+    }
+
+    private char PeekNonSpace(ref PendingExpression a)
+    {
+        while (a.position < a.expression.Length && char.IsWhiteSpace(a.expression[a.position])) a.position++;
+        // '\0' signals the end of the text. The position is left on the next non-space character.
+        return a.position < a.expression.Length ? a.expression[a.position] : '\0';
+    }
+
+    private string ReadIdentifier(ref PendingExpression a)
+    {
+        PeekNonSpace(ref a);
+        int at = a.position;
+        while (a.position < a.expression.Length &&
+               (char.IsLetterOrDigit(a.expression[a.position]) || a.expression[a.position] is '.' or '_')) a.position++;
+        if (a.position == at) Reject("Ожидается число, константа или имя метки");
+        return a.expression[at..a.position];
+    }
+
+    private void ExpectChar(char expected, ref PendingExpression a)
+    {
+        if (PeekNonSpace(ref a) != expected) Reject($"Ожидается «{expected}» в числовом выражении");
+        a.position++;
+    }
+
+    /// <summary>Сложение и вычитание.</summary>
+    private ulong ParseAdditive(int depth, ref PendingExpression a)
+    {
+        ulong value = ParseMultiplicative(depth, ref a);
+        while (PeekNonSpace(ref a) is '+' or '-')
+        {
+            char op = a.expression[a.position++];
+            ulong operand = ParseMultiplicative(depth, ref a);
+            // Arithmetic wraps modulo 2^64: 1 - 2 yields 0xFFFFFFFFFFFFFFFF, which reads as -1
+            // when signed.
+            value = op == '+' ? value + operand : value - operand;
+        }
+        return value;
+    }
+
+    private ulong ParseMultiplicative(int depth, ref PendingExpression a)
+    {
+        ulong value = ParseUnary(depth, ref a);
+        while (PeekNonSpace(ref a) is '*' or '/' or '%')
+        {
+            char op = a.expression[a.position++];
+            ulong divisor = ParseUnary(depth, ref a);
+            if (op == '*') { value *= divisor; continue; }
+            // Division and remainder treat both operands as signed: -7 / 2 is -3 and -7 % 2 is -1.
+            long left = (long)value, right = (long)divisor;
+            if (right == 0) Reject("Деление на ноль в числовом выражении");
+            // long.MinValue / -1 has no long result.
+            if (left == long.MinValue && right == -1) Reject("Переполнение при делении в числовом выражении");
+            // Как в C, усечение проходит к нулю, а остаток соответствует делимому.
+            value = (ulong)(op == '/' ? left / right : left % right);
+        }
+        return value;
+    }
+
+    /// <summary>C-подобное выражение с проверкой глубины; разности вычисляются уже после объявления обеих меток.</summary>
+    private ulong ParseUnary(int depth, ref PendingExpression a)
+    {
+        char sign = PeekNonSpace(ref a);
+        bool signed = sign is '-' or '+';
+        // Only one leading sign is consumed, and '+' has no effect.
+        if (signed) a.position++;
+        if (PeekNonSpace(ref a) == '(')
+        {
+            // This limits nesting to 32 levels of parentheses.
+            if (depth >= 32) Reject("Слишком глубокое числовое выражение");
+            a.position++;
+            var operand = ParseAdditive(depth + 1, ref a);
+            ExpectChar(')', ref a);
+            return sign == '-' ? unchecked(0UL - operand) : operand;
+        }
+
+        string word = ReadIdentifier(ref a);
+        if (word == "разность" && PeekNonSpace(ref a) == '(')
+        {
+            a.position++;
+            string start = ScopedLabel(ReadIdentifier(ref a)); ExpectChar(',', ref a); string end = ScopedLabel(ReadIdentifier(ref a)); ExpectChar(')', ref a);
+            if (!symbols.TryGetValue(start, out var first)) Reject("Не найдена метка «" + start + "»");
+            if (!symbols.TryGetValue(end, out var second) || first.Section != second.Section)
+                Reject("Разность требует две уже объявленные метки в одной секции");
+            // The result is start minus end. A start at 0x10 and an end at 0x30 give -0x20. Both
+            // labels must already be declared, so forward references are rejected.
+            int difference = first.Offset - second.Offset;
+            return sign == '-' ? unchecked((ulong)-difference) : unchecked((ulong)difference);
+        }
+
+        // The sign is folded into the text so Value parses the negated literal itself.
+        return Value(sign == '-' ? "-" + word : word);
+    }
+
+    /// <summary>Абстрактное значение регистра или ячейки стека.</summary>
+    private readonly record struct Cell(ulong Tags, long? Address = null, bool Unknown = false,
+        Number Number = default, long? CodeOffset = null, CodeTargets? Targets = null);
+
+    /// <summary>Ячейка стека: ширина, значение и признак записи через push.</summary>
+    private sealed record StackCell(int Width, Cell Value, bool Pushed);
+
+    private sealed record Change(Location Where, string Reason);
+
+    private sealed partial class State
+    {
+        public ulong Active { get; set; }
+        public int RedZone { get; init; }
+        public FlagTest? Compare { get; set; }
+
+        /// <summary>
+        /// Registers are keyed by their canonical form, so a partial register shares its full
+        /// register's cell. An absent register reads as a default cell with no tags.
+        /// </summary>
+        public Cell Get(Register register) => Registers.GetValueOrDefault(Canonical(register));
+        public long? Stack => Get(Register.RSP).Address;
+
+        public void ForgetStackValues(bool all)
+        {
+            // Taking a snapshot of the keys lets the loop write back into Slots.
+            foreach (long key in Slots.Keys.ToArray())
+            {
+                var cell = Slots[key];
+                // Without all, only code offsets and targets are dropped, and numbers and
+                // addresses survive.
+                if (!all && cell.Value.CodeOffset is null && cell.Value.Targets is null) continue;
+                var value = cell.Value with { CodeOffset = null, Targets = null };
+                if (all) value = value with { Number = default, Address = null };
+                Slots[key] = cell with { Value = value };
+            }
+        }
+    }
+}
