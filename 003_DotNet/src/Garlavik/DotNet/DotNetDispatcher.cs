@@ -201,15 +201,15 @@ internal sealed class DotNetDispatcher : IDisposable {
 			throw new InvalidOperationException("Вызов расходится с сохранённой привязкой метода .NET.");
 		if (!boundMethods.TryGetValue(id, out var method)) {
 			method = context!.LoadFromAssemblyName(new AssemblyName(binding.Assembly)).ManifestModule.ResolveMethod(binding.Token);
-			// The token is trusted only after re-checking visibility, name and kind. A constructor
-			// must belong to the requested type exactly; a static method may come from a base of
-			// the receiver.
-			if (method?.IsPublic != true || method.Name != name || (operation == "new"
-				? method is not ConstructorInfo || method.DeclaringType != receiver
-				: method is not MethodInfo || !method.IsStatic || !method.DeclaringType!.IsAssignableFrom(receiver)))
-				throw new InvalidOperationException("Сохранённая сигнатура метода .NET не найдена.");
 			boundMethods.Add(id, method);
 		}
+		// The token is trusted only after re-checking visibility, name and kind on every use. A
+		// constructor must belong to the requested type exactly; a static method may come from a
+		// base of the receiver.
+		if (method?.IsPublic != true || method.Name != name || (operation == "new"
+			? method is not ConstructorInfo || method.DeclaringType != receiver
+			: method is not MethodInfo || !method.IsStatic || !method.DeclaringType!.IsAssignableFrom(receiver)))
+			throw new InvalidOperationException("Сохранённая сигнатура метода .NET не найдена.");
 		// Once a stored binding applies there is no fallback to ranking; mismatched arguments are
 		// an error.
 		return Prepare(method, arguments) ?? throw new InvalidOperationException($"Аргументы расходятся с выбранной при сборке сигнатурой «{method}».");
@@ -340,7 +340,7 @@ internal sealed class DotNetDispatcher : IDisposable {
 
 	/// <summary>Сначала сохраняет точный целый тип сценариев; дробные числа образуют decimal.</summary>
 	private static object ReadNumber(JsonElement value) => value.TryGetInt32(out var integer)
-		? integer : value.TryGetInt64(out var wide) ? wide : value.GetDecimal();
+		? integer : value.TryGetInt64(out var wide) ? wide : (object)value.GetDecimal();
 
 	/// <summary>Восстанавливает явно типизированное значение аргумента без угадывания ширины числа.</summary>
 	private static object? ReadExplicitValue(JsonElement argument) {
