@@ -34,7 +34,6 @@ namespace GARLAVIK
             // 
             // prikazPodatkov
             // 
-            this.prikazPodatkov.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.AllCells;
             this.prikazPodatkov.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.prikazPodatkov.Location = new System.Drawing.Point(12, 100);
             this.prikazPodatkov.Name = "prikazPodatkov";

@@ -1,0 +1,5 @@
+CREATE TABLE Filmi (
+    leto INTEGER,
+    naslov TEXT,
+    reziser TEXT
+);
