@@ -34,7 +34,7 @@ internal sealed partial class Assembler
 				case "маска" when parsed.Length == 2:
 					var mask = ExactRegister(parsed[1]);
 					// k0 is excluded because in EVEX it stands for no masking.
-					if (mask is < Register.K1 or > Register.K7) Reject("Маска должна быть регистром k1…k7");
+					if (mask is < Iced.Intel.Register.K1 or > Iced.Intel.Register.K7) Reject("Маска должна быть регистром k1…k7");
 					instruction.OpMask = mask;
 					break;
 				case "округление" when parsed.Length == 2:
@@ -186,7 +186,7 @@ internal sealed partial class Assembler
 			// For 8- and 16-bit accumulators the short AL/AX form is always taken, with a
 			// full-width immediate. For EAX and RAX it is taken only when no sign-extended imm8
 			// form applies.
-			if (left.Register is Register.AL or Register.AX or Register.EAX or Register.RAX && (bits <= 16 || immediateBits != 8))
+			if (left.Register is Iced.Intel.Register.AL or Iced.Intel.Register.AX or Iced.Intel.Register.EAX or Iced.Intel.Register.RAX && (bits <= 16 || immediateBits != 8))
 			{
 				immediateBits = Math.Min(bits, 32);
 				form = left.Register.ToString();

@@ -59,7 +59,7 @@ internal sealed partial class Assembler
                 // stops the analysis.
                 if (instruction.Code != Code.Retnq) Unknown("форма возврата требует отдельной модели стека", where);
                 CheckReturn(state, a.preserved);
-                a.returned.Add(CallValue.Read(state.Get(Register.RAX)));
+                a.returned.Add(CallValue.Read(state.Get(Iced.Intel.Register.RAX)));
                 return;
             case FlowControl.UnconditionalBranch or FlowControl.ConditionalBranch:
             {
@@ -204,19 +204,6 @@ internal sealed partial class Assembler
         Put64(span, start + 16, addend);
     }
 
-    /// <summary>Записывает строку таблицы секций PE и сдвигает позицию таблицы.</summary>
-    private static void WriteSectionTableEntry(ReadOnlySpan<byte> name, int length, int rva, int size, int offset, uint flags, ref PeOutput a)
-    {
-        name.CopyTo(a.result.AsSpan(a.sectionTable));
-        Put32(a.result, a.sectionTable + 8, length);
-        Put32(a.result, a.sectionTable + 12, rva);
-        Put32(a.result, a.sectionTable + 16, size);
-        Put32(a.result, a.sectionTable + 20, offset);
-        Put32(a.result, a.sectionTable + 36, unchecked((int)flags));
-        // Each section table entry takes 40 bytes.
-        a.sectionTable += 40;
-    }
-
     /// <summary>Записывает описание секции Mach-O: имена, адрес, размер, смещение, выравнивание и релокации __text.</summary>
     private static void WriteSegmentEntry(int at, ReadOnlySpan<byte> name, ReadOnlySpan<byte> segment, int offset, int length, int align, uint flags, ref ImageLayout a)
     {
@@ -234,111 +221,10 @@ internal sealed partial class Assembler
     }
 
     /// <summary>Истинно, если нет открытого условия или верхнее условие активно.</summary>
-    private static bool IsConditionActive(ref ConditionStack a)
+    private bool IsConditionActive()
     {
-        if (!a.conditions.TryPeek(out var condition) || condition.Active) return true;
+        if (!conditions.TryPeek(out var condition) || condition.Active) return true;
         return false;
-    }
-
-    /// <summary>Обнуляет место под операнд и запоминает исправление для метки.</summary>
-    private void AddFixup(FixupKind kind, string label, int offset, int size, ref InstructionWriter a)
-    {
-        a.writer.Buffer.AsSpan(offset, size).Clear();
-        // The last argument counts the instruction bytes after the operand. A 4-byte operand at
-        // offset 2 of a 7-byte instruction gives 1.
-        fixups.Add(new(kind, ScopedLabel(label), Position with { Offset = Position.Offset + offset }, TokenLocation(label), a.writer.Count - offset - size));
-    }
-
-    private char PeekNonSpace(ref PendingExpression a)
-    {
-        while (a.position < a.expression.Length && char.IsWhiteSpace(a.expression[a.position])) a.position++;
-        // '\0' signals the end of the text. The position is left on the next non-space character.
-        return a.position < a.expression.Length ? a.expression[a.position] : '\0';
-    }
-
-    private string ReadIdentifier(ref PendingExpression a)
-    {
-        PeekNonSpace(ref a);
-        int at = a.position;
-        while (a.position < a.expression.Length &&
-               (char.IsLetterOrDigit(a.expression[a.position]) || a.expression[a.position] is '.' or '_')) a.position++;
-        if (a.position == at) Reject("Ожидается число, константа или имя метки");
-        return a.expression[at..a.position];
-    }
-
-    private void ExpectChar(char expected, ref PendingExpression a)
-    {
-        if (PeekNonSpace(ref a) != expected) Reject($"Ожидается «{expected}» в числовом выражении");
-        a.position++;
-    }
-
-    /// <summary>Сложение и вычитание.</summary>
-    private ulong ParseAdditive(int depth, ref PendingExpression a)
-    {
-        ulong value = ParseMultiplicative(depth, ref a);
-        while (PeekNonSpace(ref a) is '+' or '-')
-        {
-            char op = a.expression[a.position++];
-            ulong operand = ParseMultiplicative(depth, ref a);
-            // Arithmetic wraps modulo 2^64: 1 - 2 yields 0xFFFFFFFFFFFFFFFF, which reads as -1
-            // when signed.
-            value = op == '+' ? value + operand : value - operand;
-        }
-        return value;
-    }
-
-    private ulong ParseMultiplicative(int depth, ref PendingExpression a)
-    {
-        ulong value = ParseUnary(depth, ref a);
-        while (PeekNonSpace(ref a) is '*' or '/' or '%')
-        {
-            char op = a.expression[a.position++];
-            ulong divisor = ParseUnary(depth, ref a);
-            if (op == '*') { value *= divisor; continue; }
-            // Division and remainder treat both operands as signed: -7 / 2 is -3 and -7 % 2 is -1.
-            long left = (long)value, right = (long)divisor;
-            if (right == 0) Reject("Деление на ноль в числовом выражении");
-            // long.MinValue / -1 has no long result.
-            if (left == long.MinValue && right == -1) Reject("Переполнение при делении в числовом выражении");
-            // Как в C, усечение проходит к нулю, а остаток соответствует делимому.
-            value = (ulong)(op == '/' ? left / right : left % right);
-        }
-        return value;
-    }
-
-    /// <summary>C-подобное выражение с проверкой глубины; разности вычисляются уже после объявления обеих меток.</summary>
-    private ulong ParseUnary(int depth, ref PendingExpression a)
-    {
-        char sign = PeekNonSpace(ref a);
-        bool signed = sign is '-' or '+';
-        // Only one leading sign is consumed, and '+' has no effect.
-        if (signed) a.position++;
-        if (PeekNonSpace(ref a) == '(')
-        {
-            // This limits nesting to 32 levels of parentheses.
-            if (depth >= 32) Reject("Слишком глубокое числовое выражение");
-            a.position++;
-            var operand = ParseAdditive(depth + 1, ref a);
-            ExpectChar(')', ref a);
-            return sign == '-' ? unchecked(0UL - operand) : operand;
-        }
-
-        string word = ReadIdentifier(ref a);
-        if (word == "разность" && PeekNonSpace(ref a) == '(')
-        {
-            a.position++;
-            string start = ScopedLabel(ReadIdentifier(ref a)); ExpectChar(',', ref a); string end = ScopedLabel(ReadIdentifier(ref a)); ExpectChar(')', ref a);
-            if (!symbols.TryGetValue(start, out var first)) Reject("Не найдена метка «" + start + "»");
-            if (!symbols.TryGetValue(end, out var second) || first.Section != second.Section)
-                Reject("Разность требует две уже объявленные метки в одной секции");
-            // The result is start minus end. A start at 0x10 and an end at 0x30 give -0x20. Both
-            // labels must already be declared, so forward references are rejected.
-            int difference = first.Offset - second.Offset;
-            return sign == '-' ? unchecked((ulong)-difference) : unchecked((ulong)difference);
-        }
-
-        // The sign is folded into the text so Value parses the negated literal itself.
-        return Value(sign == '-' ? "-" + word : word);
     }
 
     /// <summary>Абстрактное значение регистра или ячейки стека.</summary>
@@ -360,8 +246,8 @@ internal sealed partial class Assembler
         /// Registers are keyed by their canonical form, so a partial register shares its full
         /// register's cell. An absent register reads as a default cell with no tags.
         /// </summary>
-        public Cell Get(Register register) => Registers.GetValueOrDefault(Canonical(register));
-        public long? Stack => Get(Register.RSP).Address;
+        public Cell Get(Iced.Intel.Register register) => Registers.GetValueOrDefault(Canonical(register));
+        public long? Stack => Get(Iced.Intel.Register.RSP).Address;
 
         public void ForgetStackValues(bool all)
         {

@@ -8,9 +8,9 @@ internal sealed partial class Assembler
 {
     private sealed partial class State
     {
-        public Dictionary<Register, Cell> Registers { get; } = [];
+        public Dictionary<Iced.Intel.Register, Cell> Registers { get; } = [];
         public Dictionary<long, StackCell> Slots { get; } = [];
-        public Dictionary<Register, Change> Changes { get; } = [];
+        public Dictionary<Iced.Intel.Register, Change> Changes { get; } = [];
         public Dictionary<ulong, Change> Losses { get; } = [];
 
         public State Copy()
@@ -60,7 +60,7 @@ internal sealed partial class Assembler
         /// <summary>
         /// Retains exactly the facts common to two joining states, widening
         /// each value by discarding what differs between them.
-        /// Register identity and stack slot selection are preserved; differing
+        /// Iced.Intel.Register identity and stack slot selection are preserved; differing
         /// numbers, code values, and flag facts are not.
         /// </summary>
         public State WidenValues(State earlier)
@@ -132,12 +132,12 @@ internal sealed partial class Assembler
             var stack = ReadStackArguments(state, abi);
 
             return new(
-                CallValue.Read(state.Get(Register.RCX)),
-                CallValue.Read(state.Get(Register.RDX)),
-                CallValue.Read(state.Get(Register.R8)),
-                CallValue.Read(state.Get(Register.R9)),
-                abi == CallingConvention.SystemV ? CallValue.Read(state.Get(Register.RDI)) : default,
-                abi == CallingConvention.SystemV ? CallValue.Read(state.Get(Register.RSI)) : default,
+                CallValue.Read(state.Get(Iced.Intel.Register.RCX)),
+                CallValue.Read(state.Get(Iced.Intel.Register.RDX)),
+                CallValue.Read(state.Get(Iced.Intel.Register.R8)),
+                CallValue.Read(state.Get(Iced.Intel.Register.R9)),
+                abi == CallingConvention.SystemV ? CallValue.Read(state.Get(Iced.Intel.Register.RDI)) : default,
+                abi == CallingConvention.SystemV ? CallValue.Read(state.Get(Iced.Intel.Register.RSI)) : default,
                 stack);
         }
 
@@ -161,19 +161,19 @@ internal sealed partial class Assembler
 
         public void Apply(State state)
         {
-            void Set(Register register, CallValue value)
+            void Set(Iced.Intel.Register register, CallValue value)
             {
                 // A default value means nothing is known, so the callee's current cell is kept.
                 if (value != default)
                     state.Registers[register] = value.Apply(state.Get(register));
             }
 
-            Set(Register.RCX, Rcx);
-            Set(Register.RDX, Rdx);
-            Set(Register.R8, R8);
-            Set(Register.R9, R9);
-            Set(Register.RDI, Rdi);
-            Set(Register.RSI, Rsi);
+            Set(Iced.Intel.Register.RCX, Rcx);
+            Set(Iced.Intel.Register.RDX, Rdx);
+            Set(Iced.Intel.Register.R8, R8);
+            Set(Iced.Intel.Register.R9, R9);
+            Set(Iced.Intel.Register.RDI, Rdi);
+            Set(Iced.Intel.Register.RSI, Rsi);
             if (Stack is not null)
                 foreach (var slot in Stack.Entries)
                     state.Slots.Add(slot.Offset, new(slot.Width, slot.Value.Apply(default), false));

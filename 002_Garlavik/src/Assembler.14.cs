@@ -60,7 +60,7 @@ internal sealed partial class Assembler
 
     private sealed record class Fixup(FixupKind Kind, string Name, Address At, Location Where, int TrailingBytes = 0, long Addend = 0);
 
-    private sealed record class Loop(string Start, string End, int Defined)
+    private sealed partial record class Loop(string Start, string End, int Defined)
     {
         public string Start { get; init; } = Start;
 

@@ -28,7 +28,7 @@ sealed partial class Assembler
         }
     }
 
-    sealed record UnwindSections(byte[] Table, byte[] Info, IReadOnlyList<(int Offset, string Name)> HandlerReferences);
+    sealed partial record UnwindSections(byte[] Table, byte[] Info, IReadOnlyList<(int Offset, string Name)> HandlerReferences);
 
     sealed class InstructionBytes : CodeWriter
     {
@@ -40,8 +40,8 @@ sealed partial class Assembler
         public byte[] Buffer { get; } = new byte[32];
     }
 
-    readonly record struct ShortOperand(string Text, bool Memory, int Bits, Register Register)
+    readonly record struct ShortOperand(string Text, bool Memory, int Bits, Iced.Intel.Register Register)
     {
-        public bool Immediate => !Memory && Register == Register.None;
+        public bool Immediate => !Memory && Register == Iced.Intel.Register.None;
     }
 }

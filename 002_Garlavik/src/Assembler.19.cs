@@ -22,7 +22,7 @@ internal sealed partial class Assembler
 		// relied on after the call.
 		bool trackIndex = indirect && site.indexRegister.IsGPR64();
 		if (trackIndex)
-			trackIndex = !(site.indexRegister is Register.RAX or Register.R10 or Register.R11);
+			trackIndex = !(site.indexRegister is Iced.Intel.Register.RAX or Iced.Intel.Register.R10 or Iced.Intel.Register.R11);
 		Dictionary<long, Number>? indexNumbers = trackIndex ? new Dictionary<long, Number>() : null;
 		Function?[] functions = indirect
 			? IndirectCallTargets(state, site.step, widths, indexNumbers)
@@ -70,8 +70,8 @@ internal sealed partial class Assembler
 				site.SetIndexNumber(result, number);
 			// Comparison results do not survive a call.
 			result.Compare = null;
-			foreach (Register register in CallClobbers(returnState.Abi2))
-				Write(result, register, register == Register.RAX ? value.Apply(default) : default, new Change(where, "вызов может изменить регистр по ABI"), false);
+			foreach (Iced.Intel.Register register in CallClobbers(returnState.Abi2))
+				Write(result, register, register == Iced.Intel.Register.RAX ? value.Apply(default) : default, new Change(where, "вызов может изменить регистр по ABI"), false);
 			if (result.Stack is long stack)
 			{
 				returnState.stack = stack;

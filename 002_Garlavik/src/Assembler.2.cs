@@ -11,7 +11,7 @@ internal sealed partial class Assembler
         result = default;
         if (instruction.OpCount == 0 || instruction.Op0Kind != OpKind.Register || !instruction.Op0Register.IsGPR()) { return false; }
 
-        Register destination = instruction.Op0Register;
+        Iced.Intel.Register destination = instruction.Op0Register;
         int width = destination.GetSize();
         switch (instruction.Mnemonic)
         {
@@ -148,8 +148,8 @@ internal sealed partial class Assembler
     private static Number EffectiveAddressNumber(State state, in Instruction instruction)
     {
         ulong baseValue = 0, indexValue = 0;
-        Register baseRegister = instruction.MemoryBase;
-        if (baseRegister != Register.None)
+        Iced.Intel.Register baseRegister = instruction.MemoryBase;
+        if (baseRegister != Iced.Intel.Register.None)
         {
             // A base that is not a general register, such as RIP, makes the address unknown.
             if (!baseRegister.IsGPR() || !state.Get(baseRegister).Number.TryGet(baseRegister.GetSize(), out baseValue))
@@ -158,7 +158,7 @@ internal sealed partial class Assembler
             }
         }
 
-        if (instruction.MemoryIndex != Register.None)
+        if (instruction.MemoryIndex != Iced.Intel.Register.None)
         {
             if (!instruction.MemoryIndex.IsGPR()
                 || !state.Get(instruction.MemoryIndex).Number.TryGet(instruction.MemoryIndex.GetSize(), out indexValue))
@@ -169,7 +169,7 @@ internal sealed partial class Assembler
 
         // With neither a base nor an index register, the address is computed at 8 bytes. Base
         // 0x1000, index 3, scale 8 and displacement 0x10 give 0x1028.
-        int addressWidth = baseRegister == Register.None
+        int addressWidth = baseRegister == Iced.Intel.Register.None
             ? instruction.MemoryIndex.GetSize()
             : baseRegister.GetSize();
         return Number.Known(baseValue + indexValue * (uint)instruction.MemoryIndexScale + instruction.MemoryDisplacement64
@@ -196,8 +196,8 @@ internal sealed partial class Assembler
             NumberOperand(state, instruction, 1, width, widths).Slice(width),
             width,
             instruction.Mnemonic == Mnemonic.Test,
-            instruction.Op0Kind == OpKind.Register ? instruction.Op0Register : Register.None,
-            instruction.Op1Kind == OpKind.Register ? instruction.Op1Register : Register.None);
+            instruction.Op0Kind == OpKind.Register ? instruction.Op0Register : Iced.Intel.Register.None,
+            instruction.Op1Kind == OpKind.Register ? instruction.Op1Register : Iced.Intel.Register.None);
     }
 
     private static bool? CompareBranch(FlagTest? test, ConditionCode condition)
@@ -256,12 +256,12 @@ internal sealed partial class Assembler
         // unnarrowed.
         if (condition == ConditionCode.None) { return true; }
 
-        if (test.LeftRegister != Register.None
+        if (test.LeftRegister != Iced.Intel.Register.None
             && test.Right.TryGet(test.Width, out ulong right))
         {
             return RefineRegister(state, test.LeftRegister, test.Width, right, condition);
         }
-        if (test.RightRegister != Register.None
+        if (test.RightRegister != Iced.Intel.Register.None
             && test.Left.TryGet(test.Width, out ulong left))
         {
             // The constant is on the left, so the register is the right operand and the condition
@@ -273,7 +273,7 @@ internal sealed partial class Assembler
 
     private static bool RefineRegister(
         State state,
-        Register register,
+        Iced.Intel.Register register,
         int width,
         ulong constant,
         ConditionCode condition)
@@ -447,9 +447,9 @@ internal sealed partial class Assembler
         Dictionary<long, Number>? indices = null)
     {
         Instruction instruction = step.Instruction;
-        Register segment = instruction.MemorySegment;
+        Iced.Intel.Register segment = instruction.MemorySegment;
         // FS and GS reads go through segment bases, which are not tracked.
-        if (segment is Register.FS or Register.GS) { return new Cell(0, null, true); }
+        if (segment is Iced.Intel.Register.FS or Iced.Intel.Register.GS) { return new Cell(0, null, true); }
 
         // Operands that need the linker have no final address yet, so they are not loaded
         // directly.

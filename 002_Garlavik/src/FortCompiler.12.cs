@@ -10,21 +10,6 @@ namespace Garlavik;
 
 public static partial class FortCompiler
 {
-    private sealed partial record GenericRoutine(bool Map, CollectionOperation Operation)
-    {
-        public bool Map
-        {
-            get => map;
-            init => map = value;
-        }
-
-        public CollectionOperation Operation
-        {
-            get => operation;
-            init => operation = value;
-        }
-    }
-
     private readonly record struct CollectionType(CollectionShape Shape, Kind KeyOrElement, Kind Value);
 
     private readonly record struct Constructor(Token Name, GenericRoutine Routine);

@@ -4,8 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Garlavik.Diagnostics;
-using Garlavik.Frontend;
 using Iced.Intel;
 
 namespace Garlavik;
@@ -29,7 +27,7 @@ internal sealed partial class Assembler
             if (initialStack is not { } oldStack || OffsetBy(oldStack, delta) is not { } newStack ||
                 Math.Abs(delta) is not (2 or 8) || instruction.OpCount != 0 && instruction.Op0Kind == OpKind.Memory)
             {
-                Write(state, Register.RSP, new Cell(0, Unknown: true), change);
+                Write(state, Iced.Intel.Register.RSP, new Cell(0, Unknown: true), change);
                 state.Slots.Clear();
                 return;
             }
@@ -57,7 +55,7 @@ internal sealed partial class Assembler
                 var loaded = Load(state, oldStack, delta, widths);
                 // "pop rsp" sets RSP to the loaded value, so the usual increment must not be
                 // applied after it.
-                if (Canonical(register) == Register.RSP)
+                if (Canonical(register) == Iced.Intel.Register.RSP)
                 {
                     Adjust(state, loaded.Address, change);
                     return;
@@ -70,13 +68,13 @@ internal sealed partial class Assembler
 
         if (instruction.Mnemonic is Mnemonic.Leave)
         {
-            var framePointer = state.Get(Register.RBP);
+            var framePointer = state.Get(Iced.Intel.Register.RBP);
             var frame = framePointer.Address;
             // The saved RBP has to be read before Adjust moves RSP to frame + 8, because Adjust
             // may drop the slot at the frame address. An unknown RBP leaves both RBP and RSP
             // unknown.
             var loaded = frame is { } f ? Load(state, f, 8, widths) : new Cell(0, Unknown: true);
-            Write(state, Register.RBP, loaded, change);
+            Write(state, Iced.Intel.Register.RBP, loaded, change);
             Adjust(state, OffsetBy(frame, 8), change);
             return;
         }
@@ -92,7 +90,7 @@ internal sealed partial class Assembler
                 Reason = destination.ToString().ToLowerInvariant() + " изменён инструкцией " +
                     instruction.Mnemonic.ToString().ToLowerInvariant()
             };
-            if (destination == Register.RSP)
+            if (destination == Iced.Intel.Register.RSP)
             {
                 // For "sub rsp, reg" and similar, the known register value is added to the reason
                 // text that diagnostics show.
@@ -113,7 +111,7 @@ internal sealed partial class Assembler
                 ? null
                 : AddressOf(state, instruction.MemoryBase, instruction.MemoryIndex,
                     instruction.MemoryDisplacement64, instruction.MemoryIndexScale);
-            if (instruction.Op0Register == Register.RSP)
+            if (instruction.Op0Register == Iced.Intel.Register.RSP)
             {
                 Adjust(state, address, change);
                 return;
@@ -137,7 +135,7 @@ internal sealed partial class Assembler
                     ? ReadRegisterCell(state, instruction.Op1Register, widths)
                     : ReadMemoryCell(state, step, size, widths, null);
                 value = Narrow(value, destination.GetSize(), widths);
-                if (destination == Register.RSP)
+                if (destination == Iced.Intel.Register.RSP)
                 {
                     Adjust(state, value.Address, change);
                     return;
@@ -168,7 +166,7 @@ internal sealed partial class Assembler
         foreach (var memory in info.GetUsedMemory())
         {
             if (!Writes(memory.Access)) continue;
-            bool segmented = memory.Segment is Register.FS or Register.GS;
+            bool segmented = memory.Segment is Iced.Intel.Register.FS or Iced.Intel.Register.GS;
             long? address = segmented
                 ? null
                 : AddressOf(state, memory.Base, memory.Index, memory.Displacement, memory.Scale);
@@ -180,8 +178,8 @@ internal sealed partial class Assembler
             }
             // A store with an unknown address through an index, FS/GS or a base other than RIP
             // could hit any slot, so every slot value becomes unknown. The slot widths are kept.
-            if (memory.Index != Register.None || segmented ||
-                memory.Base is not (Register.None or Register.EIP or Register.RIP))
+            if (memory.Index != Iced.Intel.Register.None || segmented ||
+                memory.Base is not (Iced.Intel.Register.None or Iced.Intel.Register.EIP or Iced.Intel.Register.RIP))
             {
                 foreach (var slot in state.Slots.Keys.ToArray())
                     state.Slots[slot] = state.Slots[slot] with { Value = new Cell(0, Unknown: true) };
@@ -195,7 +193,7 @@ internal sealed partial class Assembler
             if (instruction.Mnemonic == Mnemonic.Vzeroupper && Canonical(register.Register).IsXMM())
                 continue;
             bool full = register.Access is OpAccess.CondWrite or OpAccess.ReadCondWrite ||
-                Canonical(register.Register) == Register.RSP;
+                Canonical(register.Register) == Iced.Intel.Register.RSP;
             var target = instruction.OpCount != 0 && instruction.Op0Kind == OpKind.Register &&
                 Canonical(instruction.Op0Register) == Canonical(register.Register)
                     ? instruction.Op0Register : register.Register;
@@ -216,17 +214,17 @@ internal sealed partial class Assembler
         Mnemonic.Vmovdqu or Mnemonic.Vmovdqu16 or Mnemonic.Vmovdqu32 or Mnemonic.Vmovdqu64 or Mnemonic.Vmovdqu8 or
         Mnemonic.Vmovupd or Mnemonic.Vmovups;
 
-    private static long? AddressOf(State state, Register @base, Register index, ulong displacement, int scale)
+    private static long? AddressOf(State state, Iced.Intel.Register @base, Iced.Intel.Register index, ulong displacement, int scale)
     {
         if (@base.GetSize() != 8) return null;
         return IndexedOffset(state, state.Get(@base).Address, index, displacement, scale);
     }
 
-    private static long? IndexedOffset(State state, long? basis, Register index, ulong displacement, int scale)
+    private static long? IndexedOffset(State state, long? basis, Iced.Intel.Register index, ulong displacement, int scale)
     {
         if (basis is null) return null;
         ulong indexValue = 0;
-        if (index != Register.None &&
+        if (index != Iced.Intel.Register.None &&
             (index.GetSize() != 8 || !state.Get(index).Number.TryGet(8, out indexValue)))
             return null;
         // Int128 keeps base + index * scale + displacement from wrapping. Example: base -16, index
@@ -237,7 +235,7 @@ internal sealed partial class Assembler
     private static long? MemoryAddress(State state, in Instruction instruction)
     {
         // FS/GS-based operands do not address the tracked stack.
-        if (instruction.MemorySegment is not (Register.FS or Register.GS))
+        if (instruction.MemorySegment is not (Iced.Intel.Register.FS or Iced.Intel.Register.GS))
             return AddressOf(state, instruction.MemoryBase, instruction.MemoryIndex,
                 instruction.MemoryDisplacement64, instruction.MemoryIndexScale);
         return null;
@@ -308,10 +306,10 @@ internal sealed partial class Assembler
         if (value is { } rsp)
             foreach (var offset in state.Slots.Keys.ToArray())
                 if (offset < rsp - state.RedZone) state.Slots.Remove(offset);
-        Write(state, Register.RSP, new Cell(0, value, value is null), change);
+        Write(state, Iced.Intel.Register.RSP, new Cell(0, value, value is null), change);
     }
 
-    private static void Write(State state, Register operand, Cell value, Change change, bool conditional = false)
+    private static void Write(State state, Iced.Intel.Register operand, Cell value, Change change, bool conditional = false)
     {
         var register = Canonical(operand);
         // A recorded comparison no longer describes a register once it is overwritten, so that
@@ -320,8 +318,8 @@ internal sealed partial class Assembler
         {
             state.Compare = comparison with
             {
-                LeftRegister = Canonical(comparison.LeftRegister) == register ? Register.None : comparison.LeftRegister,
-                RightRegister = Canonical(comparison.RightRegister) == register ? Register.None : comparison.RightRegister
+                LeftRegister = Canonical(comparison.LeftRegister) == register ? Iced.Intel.Register.None : comparison.LeftRegister,
+                RightRegister = Canonical(comparison.RightRegister) == register ? Iced.Intel.Register.None : comparison.RightRegister
             };
         }
         var previous = state.Get(register);
@@ -406,7 +404,7 @@ internal sealed partial class Assembler
     private long? EffectiveCodeOffset(State state, Decoded step)
     {
         var instruction = step.Instruction;
-        if (instruction.MemoryBase == Register.RIP)
+        if (instruction.MemoryBase == Iced.Intel.Register.RIP)
         {
             ulong absolute = instruction.IPRelativeMemoryAddress;
             // A fixup is accepted only if it resolves to the same section-0 offset that the
@@ -431,9 +429,9 @@ internal sealed partial class Assembler
     /// <summary>
     /// AH, BH, CH and DH are bits 8 to 15.
     /// </summary>
-    private static int RegisterShift(Register register) => register is Register.AH or Register.BH or Register.CH or Register.DH ? 8 : 0;
+    private static int RegisterShift(Iced.Intel.Register register) => register is Iced.Intel.Register.AH or Iced.Intel.Register.BH or Iced.Intel.Register.CH or Iced.Intel.Register.DH ? 8 : 0;
 
-    private static Cell ReadRegisterCell(State state, Register register, int[] widths)
+    private static Cell ReadRegisterCell(State state, Iced.Intel.Register register, int[] widths)
     {
         var value = state.Get(register);
         var shift = RegisterShift(register);
@@ -441,7 +439,7 @@ internal sealed partial class Assembler
             new Cell(0, Number: value.Number.Slice(1, shift));
     }
 
-    private static Number ResultNumber(Number previous, Number input, Register register, bool conditional)
+    private static Number ResultNumber(Number previous, Number input, Iced.Intel.Register register, bool conditional)
     {
         if (!register.IsGPR()) return default;
         int width = register.GetSize(), shift = RegisterShift(register);

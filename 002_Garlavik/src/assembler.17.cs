@@ -134,9 +134,6 @@ namespace Garlavik
         /// <summary>
         /// All the chunks that build up a complete PE/COFF exception table.
         /// </summary>
-        private sealed partial record UnwindSections(
-            byte[] Table,
-            byte[] Info,
-            IReadOnlyList<(int table, string handler)> HandlerReferences);
+        private sealed partial record UnwindSections;
     }
 }
