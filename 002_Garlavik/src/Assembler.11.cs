@@ -68,15 +68,16 @@ internal sealed partial class Assembler
 		{
 			var width = ShortMemoryWidth().Match(text);
 			return width.Success
-				? new(text[width.Length..], true, int.Parse(width.Groups[1].Value, CultureInfo.InvariantCulture), 0)
+				? new(text[width.Length..], true, int.Parse(width.Groups[1].Value, CultureInfo.InvariantCulture), default)
 				: new(text, true, 0, default);
 		}
 		if (text.EndsWith('b') || text.EndsWith('B'))
 		{
 			// "r8b"…"r15b" are rewritten to the "rNl" spelling before lookup. Other names ending
 			// in b pass unchanged.
+			var separateRegister = 0;
 			var separateBits = text.Length is >= 3 and <= 4 && (text[0] is 'R' or 'r') &&
-				int.TryParse(text.AsSpan(1, text.Length - 2), out var separateRegister) &&
+				int.TryParse(text.AsSpan(1, text.Length - 2), out separateRegister) &&
 				separateRegister is >= 8 and <= 15;
 			if (separateBits) text = $"r{separateRegister}l";
 		}

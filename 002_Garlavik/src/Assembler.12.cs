@@ -228,7 +228,7 @@ internal sealed partial class Assembler
     }
 
     /// <summary>Абстрактное значение регистра или ячейки стека.</summary>
-    private readonly record struct Cell(ulong Tags, long? Address = null, bool Unknown = false,
+    private record struct Cell(ulong Tags, long? Address = null, bool Unknown = false,
         Number Number = default, long? CodeOffset = null, CodeTargets? Targets = null);
 
     /// <summary>Ячейка стека: ширина, значение и признак записи через push.</summary>

@@ -6,7 +6,7 @@ namespace Garlavik;
 
 internal sealed partial class Assembler
 {
-    private readonly partial record struct Number
+    private partial record struct Number
     {
         public bool TryGet(int bytes, out ulong result)
         {
@@ -58,7 +58,13 @@ internal sealed partial class Assembler
 
     private readonly record struct Register(int Id, int Bits);
 
-    private sealed record class Fixup(FixupKind Kind, string Name, Address At, Location Where, int TrailingBytes = 0, long Addend = 0);
+    private sealed record class Fixup(FixupKind Kind, string Name, Address At, Location Where, int TrailingBytes = 0, long Addend = 0)
+    {
+        /// <summary>The code offset of the field, the key a call analysis looks fixups up by; -1 outside code.</summary>
+        public int Target => At.Section == 0 ? At.Offset : -1;
+        public int Section => At.Section;
+        public int Offset => At.Offset;
+    }
 
     private sealed partial record class Loop(string Start, string End, int Defined)
     {

@@ -23,7 +23,7 @@ internal sealed partial class Assembler {
     /// </summary>
     private sealed record DwarfSections(byte[] Abbrev, byte[] Info, byte[] Lines, byte[] InfoRelocations, byte[] LineRelocations);
 
-    private sealed record ElfSection(string Name, byte[] Body, int Type, int Flags, int Link, int Info, int Alignment, int EntrySize, int? Size = null);
+    private sealed record ElfSection(string Name, byte[] Body, int Type, int Flags, int Link, int Info, int Alignment, int EntrySize = 0, int? Size = null);
 
     private sealed record ImportRequest(string? Alias, string Library, string Function);
     private sealed record ImportTable(byte[] Bytes, Dictionary<string, int> Addresses, int DescriptorSize, int IatStart, int IatSize);

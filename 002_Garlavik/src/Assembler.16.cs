@@ -5,6 +5,8 @@ sealed partial class Assembler
     /// <summary>A named value, with the location where it was defined</summary>
     private sealed partial record ValueName
     {
+        private Location defined2 = Defined;
+
         /// <summary>
         /// Stored in defined2. The init accessor allows it only at creation or in a
         /// with-expression.
@@ -45,6 +47,8 @@ sealed partial class Assembler
     {
         /// <summary>The offset just past the instruction</summary>
         public int End => Offset + Instruction.Length;
+
+        public ListingSpan Span => Source;
     }
 
     /// <summary>A symbol for Mach-O output</summary>

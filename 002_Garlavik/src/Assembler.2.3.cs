@@ -19,14 +19,14 @@ internal sealed partial class Assembler
 
     /// <summary>A state value's known facts: the bits proven constant,
     /// optionally bounded.</summary>
-    private readonly partial record struct Number(ulong Value, ulong Mask, Bounds? Range = default) : IEquatable<Number>
+    private partial record struct Number(ulong Value, ulong Mask, Bounds? Range = default) : IEquatable<Number>
     {
         /// <summary>
         /// Value is masked too, so no bit is set outside Mask.
         /// </summary>
         public static Number Known(ulong value, int bytes) => new(value & WidthMask(bytes), WidthMask(bytes));
-        public ulong Value { get; init; } = Value;
-        public ulong Mask { get; init; } = Mask;
+        public ulong Value { get; set; } = Value;
+        public ulong Mask { get; set; } = Mask;
         public Bounds? Range { get; init; } = Range;
 
         public Number Slice(int bytes, int shift = 0)

@@ -6,6 +6,11 @@ namespace Garlavik;
 // reference to their helpers.
 internal sealed partial class Assembler
 {
+    private static class ElfSectionType
+    {
+        public const int Null = 0, ProgBits = 1, NoBits = 8, InitArray = 14;
+    }
+
     private struct CoffBuildState
     {
         public Assembler Owner;

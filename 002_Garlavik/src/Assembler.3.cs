@@ -37,6 +37,14 @@ internal sealed partial class Assembler {
 			tableBase = table.Item1;
 		}
 		var targets = new HashSet<long?>();
+		// Each reachable target remembers the index values that lead to it, so a call through
+		// the table can narrow the index register per target.
+		void RecordTarget(long? target, ulong index) {
+			targets.Add(target);
+			if (target is not { } offset || indices is null) return;
+			var known = Number.Known(index, 8);
+			indices[offset] = indices.TryGetValue(offset, out var seen) ? seen.Common(known) : known;
+		}
 		for (ulong value = bounds.Min; value <= bounds.Max; value++) {
 			// Skips index values whose known bits disagree with the tracked value. For example,
 			// with mask 1 and value 0, only even indices are tried.

@@ -33,7 +33,7 @@ internal sealed partial class Assembler
 
     #region Арифмо-логика (Arithmetic)
 
-    private void Arithmetic(Register dst, string op, Register src, bool immediate, ulong value)
+    private void Arithmetic(Register dst, string op, Register src, bool immediate, ulong value = 0)
     {
         if (!immediate) SameWidth(dst, src);
         if (RiscV)

@@ -349,10 +349,10 @@ sealed partial class Assembler {
 	}
 
 	static bool IsMachineInsertion(string statement) =>
-		SplitCommand(statement).Directive is "байты" or "полуслова" or "слова" or "двойные" or "смещение";
+		SplitCommand(statement).Name is "байты" or "полуслова" or "слова" or "двойные" or "смещение";
 
 	static bool IsCodeData(string statement) =>
-		SplitCommand(statement).Directive is "текст" or "резерв" or "таблица_адресов";
+		SplitCommand(statement).Name is "текст" or "резерв" or "таблица_адресов";
 
 	static bool Reads(OpAccess access) => access is OpAccess.Read or OpAccess.CondRead or OpAccess.ReadWrite or OpAccess.ReadCondWrite;
 

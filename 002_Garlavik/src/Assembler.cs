@@ -24,7 +24,7 @@ internal sealed partial class Assembler
     private int branchOrdinal;
     private readonly List<(int Offset, Fixup Fixup)> shortBranches = [];
     private readonly List<(int Offset, Fixup Fixup, int Opcode)> wideBranches = [];
-    private BuildOptions buildOptions = new();
+    private BuildOptions buildOptions = new("");
     private bool isDirty;
     private HashSet<int>? longBranches;
     private Dictionary<string, Source>? includedSources;
@@ -140,7 +140,7 @@ internal sealed partial class Assembler
             // An exactly equal state was already explored here, so skipping it stops the worklist
             // from cycling forever.
             if (states.Any(candidate => candidate.Equivalent(current.State,
-                    exact: true))) continue;
+                    computed: true))) continue;
             try
             {
                 // Past 256 distinct states the result is reported as undetermined rather than
@@ -197,6 +197,9 @@ internal sealed partial class Assembler
     private static void CheckCall(State state, CallingConvention abi, Location location,
         bool resolvedIndirect)
     {
+        void Fail(string message) =>
+            throw new CompilationException(message, location.Name, location.Line, location.Column)
+            { ResolvedIndirectCallViolation = resolvedIndirect };
         if (state.Stack is null)
             Unknown("перед вызовом нельзя вычислить RSP" + Cause(state.Changes
                 .GetValueOrDefault(Iced.Intel.Register.RSP)), location);

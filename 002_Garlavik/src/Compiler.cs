@@ -41,11 +41,11 @@ public sealed record BuildResult(byte[] Image, IReadOnlyList<ListingLine> Listin
 /// keeps the bare text.
 /// </summary>
 public sealed class CompilationException(
-    string sourceName,
-    int line,
-    int column,
-    string message)
-    : Exception($"{sourceName}({line},{column}): {message}")
+    string message,
+    string sourceName = "",
+    int line = 0,
+    int column = 0)
+    : Exception(sourceName.Length == 0 ? message : $"{sourceName}({line},{column}): {message}")
 {
     public string SourceName { get; } = sourceName;
     public string DiagnosticMessage { get; } = message;
@@ -83,12 +83,12 @@ public static class Compiler
     /// starts.
     /// </summary>
     public static byte[] Compile(IEnumerable<Source> sources, BuildOptions options)
-        => Assembler.Compile(LowerSources(sources, options).ToArray(), options, listing: false).Image;
+        => Assembler.Compile(LowerSources(sources, options).ToArray(), options, withListing: false).Image;
 
     /// <summary>The assembly listing — which statements bound which bytes — for trimozg and
     /// for tracing how a macro expansion became bytes.</summary>
     public static BuildResult CompileWithListing(IEnumerable<Source> sources, BuildOptions options)
-        => Assembler.Compile(LowerSources(sources, options).ToArray(), options, listing: true);
+        => Assembler.Compile(LowerSources(sources, options).ToArray(), options, withListing: true);
 
     /// <summary>Lowers each <c>.ф</c> source to Garlavik text (as one unit) and passes every other —
     /// i.e. Garlavik — source through unchanged, in order.</summary>

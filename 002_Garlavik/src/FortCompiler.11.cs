@@ -15,7 +15,7 @@ public static partial class FortCompiler {
 	/// </summary>
 	sealed record Procedure(Token Name, string Symbol, Parameter[] Parameters, Kind Result, Unit Unit, int Open, bool Script = false, bool Export = false, bool External = false, string? Library = null, LibraryPrimitive? Intrinsic = null, HostedFunction? Hosted = null, GenericRoutine? Generic = null, Access Access = Access.Project, NativeAdapter? Adapter = null) { }
 
-	readonly record struct Local(int Slot, Kind Type, bool CanAssign, string? Global = null, string? DefaultString = null, bool DefaultIsDigit = false, bool WideNumber = false);
+	record struct Local(int Slot, Kind Type, bool CanAssign, string? Global = null, string? DefaultString = null, bool DefaultIsDigit = false, bool WideNumber = false);
 	readonly record struct Argument(string Register, int Offset);
 	/// <summary>
 	/// Record equality compares Arguments by reference, so separately built layouts differ even

@@ -257,12 +257,12 @@ public static partial class FortCompiler
         {
             if (cursor == start + 1 && tokens[start].Form == Form.Number)
             {
-                return (long)IntegerLiteral(tokens[start]).Value;
+                return (long)IntegerLiteral(tokens[start]).Magnitude;
             }
 
             if (cursor == start + 2 && tokens[start].Text == "-" && tokens[start + 1].Form == Form.Number)
             {
-                return -(long)IntegerLiteral(tokens[start + 1]).Value;
+                return -(long)IntegerLiteral(tokens[start + 1]).Magnitude;
             }
 
             return null;

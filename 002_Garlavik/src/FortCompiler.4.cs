@@ -383,7 +383,7 @@ public static partial class FortCompiler
             }
         }
 
-        private Local Declare(Token name, Kind type, bool canAssign)
+        private Local Declare(Token name, Kind type, bool canAssign = false)
         {
             var local = Allocate(type, canAssign);
             // Duplicates are rejected only within the innermost scope; shadowing an outer name is
@@ -435,7 +435,7 @@ public static partial class FortCompiler
         /// Every slot takes 8 bytes whatever the type. peakSlot keeps the largest offset reached,
         /// for sizing the frame.
         /// </summary>
-        private Local Allocate(Kind type, bool canAssign)
+        private Local Allocate(Kind type, bool canAssign = false)
         {
             var local = new Local(nextSlot, type, canAssign, null, null, false, false);
             nextSlot += 8;

@@ -20,11 +20,11 @@ public static partial class FortCompiler
             RequireGenericTarget(name);
             var location = Current;
             var containerType = Unwrap(Expression());
-            if (containerType < FirstCollectionType ||
-                collectionTypes[containerType - FirstCollectionType].Shape !=
+            if ((int)containerType < FirstCollectionType ||
+                collectionTypes[(int)containerType - FirstCollectionType].Shape !=
                     (routine.Map ? CollectionShape.Map : CollectionShape.List)) Fail(location,
                     $"Ожидается {(routine.Map ? "обобщённый словарь" : "растущий массив")}, получен «{TypeName(containerType)}»");
-            var type = collectionTypes[containerType - FirstCollectionType];
+            var type = collectionTypes[(int)containerType - FirstCollectionType];
             // The container is saved before the remaining arguments are parsed, so evaluating them
             // cannot overwrite it.
             return ReadCollectionCall(routine.Operation, type, Save(containerType), true);
@@ -123,8 +123,8 @@ public static partial class FortCompiler
             if (receiver is Kind.ValueTable or Kind.ValueRow) return CallValueTableMember(name, receiver);
             if (receiver is Kind.Symbol or Kind.Float32 or Kind.Float64 || IsNumber(receiver))
                 return CallScalarMember(name, receiver);
-            if (receiver < FirstCollectionType) Fail(name, $"У типа «{TypeName(receiver)}» нет метода «{name.Text}»");
-            var type = collectionTypes[receiver - FirstCollectionType];
+            if ((int)receiver < FirstCollectionType) Fail(name, $"У типа «{TypeName(receiver)}» нет метода «{name.Text}»");
+            var type = collectionTypes[(int)receiver - FirstCollectionType];
             // A filter argument sends Отобрать, and Количество on non-map collections, to
             // FilterCollection. Map Количество falls through to the plain count.
             if (HasFilterArgument && (name.Text == "Отобрать" ||
@@ -171,6 +171,9 @@ public static partial class FortCompiler
             Coerce(Expression(), parameter, location);
             return Save(parameter);
         }
+
+        private void CallCollectionRuntime(string operation, params Local[] values) =>
+            CallCollectionRuntime(operation, (IReadOnlyList<Local>)values);
 
         private void CallCollectionRuntime(string operation, IReadOnlyList<Local> values,
             string prefix = "_форт_rt_")
@@ -238,9 +241,9 @@ public static partial class FortCompiler
         private Kind SequenceElement(Kind type, Token location)
         {
             if (type == Kind.ValueTable) return Kind.ValueRow;
-            if (type >= FirstCollectionType && type < ResultOffset &&
-                collectionTypes[type - FirstCollectionType].Shape is CollectionShape.List or CollectionShape.Array)
-                return collectionTypes[type - FirstCollectionType].Value;
+            if ((int)type >= FirstCollectionType && (int)type < ResultOffset &&
+                collectionTypes[(int)type - FirstCollectionType].Shape is CollectionShape.List or CollectionShape.Array)
+                return collectionTypes[(int)type - FirstCollectionType].Value;
             Fail(location, "Для «для каждого» требуется список, фиксированный массив или таблица значений, получен «" +
                            TypeName(type) + "»");
             return Kind.Int32;

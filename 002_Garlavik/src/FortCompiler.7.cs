@@ -37,7 +37,7 @@ public static partial class FortCompiler
             Kind inferred;
             if (literal.Form is Form.Integer or Form.Decimal) {
                 inferred = literal.Form == Form.Decimal ? Kind.Decimal : Kind.Int64;
-                var magnitude = inferred == Kind.Decimal ? (ulong)DecimalLiteral(literal) : IntegerLiteral(literal).Value;
+                var magnitude = inferred == Kind.Decimal ? (ulong)DecimalLiteral(literal) : IntegerLiteral(literal).Magnitude;
                 // Negation wraps on ulong in two's complement. A magnitude of 5 becomes
                 // 0xFFFFFFFFFFFFFFFB, which reads back as -5 when cast to long.
                 value = isMinus ? 0 - magnitude : magnitude;
@@ -48,7 +48,7 @@ public static partial class FortCompiler
                 // Take has already consumed the token, so the check reads the saved literal.
                 if (Take("истина") || Take("ложь")) { inferred = Kind.Bool; value = literal.Text == "истина" ? 1UL : 0UL; }
                 else if (Take("пусто")) inferred = Kind.Empty;
-                else if (literal.Form is Form.String or Form.Symbol) {
+                else if (literal.Form is Form.String or Form.Char) {
                     cursor++; var text = ReadString(literal);
                     inferred = literal.Form == Form.String ? Kind.String : Kind.Symbol;
                     if (inferred == Kind.Symbol) {
@@ -368,7 +368,7 @@ public static partial class FortCompiler
                 else if (procedure.External) EmitExternal(program, procedure.Symbol, procedure.Name.Text, procedure.Library);
         }
 
-        void EmitExternal(StringBuilder program, string alias, string symbol, string? library)
+        void EmitExternal(StringBuilder program, string alias, string symbol, string? library = null)
         {
             // Repeated imports of one alias emit once. A different library, compared
             // case-insensitively and with null counted as distinct, is an error.

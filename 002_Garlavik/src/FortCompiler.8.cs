@@ -152,7 +152,7 @@ public static partial class FortCompiler
             // Unnamed parameters become "путь¦" plus a 1-based position. For example, the Int64
             // argument of fort_db_bind_integer is "путь¦3". With no kinds, the procedure has no
             // parameters.
-            Parameter[] parameters = kinds.Select((kind, index) => new Parameter(index < names.Length ? names[index] : "путь¦" + (index + 1), kind)).ToArray();
+            Parameter[] parameters = kinds.Select((kind, index) => new Parameter(new Token(index < names.Length ? names[index] : "путь¦" + (index + 1), "", 0, 0, Form.Identifier), kind)).ToArray();
             // The emitted symbol is "_форт_os_" plus the native function name, so each native
             // function maps to exactly one symbol. EmitNativeAdapterCall and EmitNativeAdapters
             // both rely on this mapping.

@@ -29,12 +29,12 @@ public static partial class FortCompiler {
     /// take a name chosen by owner. The result is sorted by Section, then by Name.
     /// </summary>
     public static IReadOnlyList<FortSyntaxCard> SyntaxSections() => [.. syntax.Select(static card => card with {
-        Name = card.Category switch {
+        Name = card.Section switch {
             "постоянный начинка" => "заметка памяти писать",
             _ => card.Name
         }}).Concat(methods.Select(static method => method.Item2 with {
             Name = method.Item1 switch {
-                MemberOwner.Instance => "заметка колания видения",
+                not 0 => "заметка колания видения",
                 _ => "заметка типа подкидыша"
             }
         })).OrderBy(static card => card.Section).ThenBy(static card => card.Name, StringComparer.OrdinalIgnoreCase)];

@@ -329,7 +329,7 @@ public static partial class FortCompiler
             hostedGroups.Add(group);
             return procedure;
         }
-        private void CloseResources(int depth, Local? failures = null)
+        private void CloseResources(int depth = 0, Local? failures = null)
         {
             // Resources close in reverse order of opening, down to depth. The entries themselves
             // stay in the list.
@@ -527,9 +527,9 @@ public static partial class FortCompiler
             if (type == Kind.Number)
             {
                 Local left = Save(type);
-                Kind right = Expression();
-                if (path) right = PathNumericOperand(right, operation);
-                EmitNumberOperation(left, right,
+                Kind operand = Expression();
+                if (path) operand = PathNumericOperand(operand, operation);
+                EmitNumberOperation(left, operand,
                     operation with { Text = operation.Text[..1] });
                 return;
             }

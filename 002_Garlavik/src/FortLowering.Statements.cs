@@ -749,7 +749,7 @@ public static partial class FortCompiler
             var opening = Current;
             bool memberAccess = Current.Text == ".";
             if (memberAccess
-                && this.completion is { } target
+                && completion is { } target
                 && Current.Source == target.Source
                 && Current.Line == target.Line
                 && Current.Column == target.Column)

@@ -17,7 +17,7 @@ internal sealed partial class Assembler
         var initialStack = state.Stack;
         TrackComparison(state, step, widths);
 
-        if (instruction.Mnemonic is Mnemonic.Pop or Mnemonic.Push or Mnemonic.Pop2 or Mnemonic.Push2)
+        if (instruction.Mnemonic is Mnemonic.Pop or Mnemonic.Push)
         {
             int delta = instruction.StackPointerIncrement;
 
