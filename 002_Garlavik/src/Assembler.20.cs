@@ -46,3 +46,41 @@ internal sealed partial class Assembler
         public List<CallValue> returned;
     }
 }
+
+internal sealed partial class Assembler
+{
+    /// <summary>One call instruction under analysis: its step, the ABI a target without its own
+    /// takes, and the index register of a call through a table.</summary>
+    private sealed class CallSite
+    {
+        public Decoded step = null!;
+        public CallingConvention fallback;
+        public Iced.Intel.Register indexRegister;
+
+        public (Function?, CallingConvention) ResolveTarget(Function? function) => (function, function?.Abi ?? fallback);
+
+        /// <summary>Narrows the index register to the values that lead to one target.</summary>
+        public void SetIndexNumber(State state, Number number) =>
+            state.Registers[Canonical(indexRegister)] = state.Get(indexRegister) with { Number = number };
+    }
+
+    /// <summary>The state after a call returns under Abi2, with the stack pointer of the call.</summary>
+    private sealed class ReturnState
+    {
+        public CallingConvention Abi2;
+        public long stack;
+
+        public bool IsAboveStack(long slot) => slot >= stack;
+    }
+
+    /// <summary>The selectors TransferCall groups call targets by.</summary>
+    private sealed class CachedDelegates
+    {
+        public static readonly CachedDelegates Instance = new();
+
+        public CallingConvention GetAbi((Function?, CallingConvention) target) => target.Item2;
+
+        /// <summary>A target that the table resolved to a known function.</summary>
+        public bool IsVariant((Function?, CallingConvention) target) => target.Item1 is not null;
+    }
+}

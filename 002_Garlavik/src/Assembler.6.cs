@@ -63,7 +63,7 @@ internal sealed partial class Assembler
 		var dynamicSymbols = hash + neededImports.Length * 24;
 		var dynamicSize = (libraries.Length + 9) * 16;
 		result = new byte[dynamicSymbols + dynamicSize];
-		"\x7fELF\x02\x01\x01"u8.CopyTo(result);
+		"\u007fELF\u0002\u0001\u0001"u8.CopyTo(result);
 		Put16(result, 16, 2); Put16(result, 18, 0x3e); Put32(result, 20, 1); Put64(result, 24, ToVirtualAddress(PageSize + codeSize));
 		Put64(result, 32, 64); Put16(result, 52, 64); Put16(result, 54, 56); Put16(result, 56, 6);
 		Header(0, 6, 4, 64, 336, 8);
@@ -296,7 +296,7 @@ internal sealed partial class Assembler
 		var sectionOffset = Align((int)stream.Position, 8);
 		stream.Position = sectionOffset; stream.Write(headers);
 		var result = stream.ToArray();
-		"\x7fELF\x02\x01\x01"u8.CopyTo(result);
+		"\u007fELF\u0002\u0001\u0001"u8.CopyTo(result);
 		Put16(result, 16, 1); Put16(result, 18, AndroidObject ? 0xb7 : 0x3e); Put32(result, 20, 1);
 		Put64(result, 40, sectionOffset); Put16(result, 52, 64); Put16(result, 58, 64); Put16(result, 60, entries.Count); Put16(result, 62, 6);
 		return result;

@@ -10,7 +10,7 @@ sealed partial class Assembler {
 		int dataPage = PageSize + dataStart;
 		int length = data.IsEmpty ? PageSize + code.Length : dataPage + data.Length;
 		byte[] image = new byte[length];
-		"\u007fELF"u8.CopyTo(image);
+		"\u007fELF\u0002\u0001\u0001"u8.CopyTo(image);
 		BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(16), 2);
 		BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(18), 62);
 		BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(20), 1);
@@ -304,6 +304,25 @@ sealed partial class Assembler {
 		var text = new StringOutput();
 		var decoded = RiscV || Arm64 ? Enumerable.Empty<Decoded>().ToLookup(item => item.Span) :
 			DecodeSpans(listing, fixupsByOffset).ToLookup(decoded => decoded.Span);
+		static string Hex(ReadOnlySpan<byte> bytes) => string.Join(" ", bytes.ToArray().Select(value => value.ToString("X2")));
+		static string Names(IEnumerable<Iced.Intel.Register> registers) => RegisterList(registers.Select(register => register.ToString().ToLowerInvariant()));
+		ListingLine Line(ListingSpan span) {
+			var bytes = IsNoBits(span.At.Section) ? [] : CollectionsMarshal.AsSpan(sections[span.At.Section]).Slice(span.At.Offset, span.Length);
+			var instructions = decoded[span].Select(step => {
+				formatter.Format(step.Instruction, text);
+				var info = factory.GetInfo(step.Instruction);
+				var call = step.Instruction.FlowControl is FlowControl.Call or FlowControl.IndirectCall;
+				return new InstructionView(step.Offset, step.Instruction.Length,
+					Hex(CollectionsMarshal.AsSpan(sections[0]).Slice(step.Offset, step.Instruction.Length)), text.ToStringAndReset(),
+					Names(info.GetUsedRegisters().Where(used => Reads(used.Access)).Select(used => used.Register)),
+					Names(info.GetUsedRegisters().Where(used => Writes(used.Access)).Select(used => used.Register)),
+					Flags(step.Instruction.RflagsRead), Flags(step.Instruction.RflagsModified),
+					call ? Names(CallClobbers(InstructionAbi(step, LocalCallTarget(step), TargetAbi ?? CallingConvention.SystemV))) : "");
+			}).ToArray();
+			var sectionName = span.At.Section switch { 0 => "код", 1 => "данные", var index => namedSections[index].Name };
+			return new ListingLine(span.Where.Name, span.Where.Line, sectionName, span.At.Offset, span.Length,
+				Hex(bytes[..Math.Min(16, bytes.Length)]), span.Statement, span.Expansion, instructions, span.Note!) { Column = span.Where.Column };
+		}
 		return listing.Select(Line).ToArray();
 	}
 

@@ -69,6 +69,8 @@ public sealed class ProtectedProject : IDisposable {
         // Trailing bytes, or a package without the manifest, are rejected.
         if (position != data.Length || !files.ContainsKey(ManifestName)) throw InvalidContents();
     }
+    /// <summary>The package of a plaintext payload, as the native compiler's channel build receives it.</summary>
+    internal static ProtectedProject FromPayload(byte[] payload) => new(payload);
     public IReadOnlyCollection<string> FileNames => files.Keys;
     public static void GenerateKey(string path) {
         var key = RandomNumberGenerator.GetBytes(KeySize);
@@ -163,6 +165,36 @@ public sealed class ProtectedProject : IDisposable {
             // Защита проекта держит здесь открытый текст всех файлов до завершения AES-GCM.
             CryptographicOperations.ZeroMemory(payload.GetBuffer());
         }
+    }
+    /// <summary>
+    /// The opening counterpart of Seal: checks the header, derives the key the same way and
+    /// decrypts; a wrong key or an altered package fails as a CompilationException.
+    /// </summary>
+    public static ProtectedProject Open(string path, ReadOnlySpan<byte> secret) {
+        var sealed_ = File.ReadAllBytes(path);
+        var header = sealed_.AsSpan(0, Math.Min(HeaderSize, sealed_.Length));
+        if (header.Length < HeaderSize || !header[..8].SequenceEqual(Magic) || header[8] != 1 || header[10] != 0 || header[11] != 0
+            || header[9] is not ((byte)KeyKind.Passphrase or (byte)KeyKind.RandomKey))
+            throw new CompilationException("Файл не является защищённым проектом этой версии");
+        var length = BinaryPrimitives.ReadInt64LittleEndian(header[12..20]);
+        if (length < 0 || length > MaximumPayload || sealed_.Length != HeaderSize + length + TagSize)
+            throw new CompilationException("Повреждён защищённый проект");
+        var payload = new byte[length];
+        var key = DeriveKey(secret, (KeyKind)header[9], header[SaltOffset..(SaltOffset + SaltSize)]);
+        try {
+            using var gcm = new AesGcm(key, TagSize);
+            gcm.Decrypt(header[NonceOffset..(NonceOffset + NonceSize)], sealed_.AsSpan(HeaderSize, (int)length),
+                sealed_.AsSpan(HeaderSize + (int)length, TagSize), payload, header);
+            return new ProtectedProject(payload);
+        }
+        catch (AuthenticationTagMismatchException) {
+            throw new CompilationException("Неверный ключ или изменённый защищённый проект");
+        }
+        catch {
+            CryptographicOperations.ZeroMemory(payload);
+            throw;
+        }
+        finally { CryptographicOperations.ZeroMemory(key); }
     }
     public void Resave(string path, ReadOnlySpan<byte> secret, KeyKind kind) {
         ObjectDisposedException.ThrowIf(disposed, this);
