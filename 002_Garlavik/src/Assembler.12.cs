@@ -92,8 +92,9 @@ internal sealed partial class Assembler
                 break;
             }
             case FlowControl.Exception:
-                // hlt ends the path with no successor.
-                if (instruction.Mnemonic == Mnemonic.Hlt) return;
+                // hlt and ud2, the trap of the lowering's range checks, end the path with no
+                // successor.
+                if (instruction.Mnemonic is Mnemonic.Hlt or Mnemonic.Ud2) return;
                 Unknown("инструкция может передать управление вне функции", where);
                 break;
             case FlowControl.Next:

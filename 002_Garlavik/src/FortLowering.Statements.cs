@@ -390,7 +390,8 @@ public static partial class FortCompiler
             // Literal values are boxed as long, bool or string. A repeated value in any arm is an
             // error.
             var seen = new HashSet<object>();
-            var guaranteesReturn = Flow.Returns;
+            // The selection can continue along any path one of its arms, or the default, takes.
+            Flow guaranteesReturn = 0;
             var beforeSelection = InitializationState();
             HashSet<int>? fallthroughState = null;
             BeginBlock();
@@ -453,7 +454,7 @@ public static partial class FortCompiler
 
                 // Each arm starts from the state before the selection.
                 RestoreInitialization(beforeSelection);
-                guaranteesReturn &= body;
+                guaranteesReturn |= body;
                 Emit(bodyLabel + ":");
             }
 
@@ -465,7 +466,7 @@ public static partial class FortCompiler
                 defaultFlow = BranchBody(owner, false);
             }
 
-            guaranteesReturn &= defaultFlow;
+            guaranteesReturn |= defaultFlow;
             // If the default does not fall through, only the falling-through arms decide the state
             // after the selection.
             if (fallthroughState is not null)
