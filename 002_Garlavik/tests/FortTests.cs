@@ -1,0 +1,116 @@
+using Xunit;
+
+namespace Garlavik.Tests;
+
+// ФОРТ programs lowered to Garlavik text and assembled, as garlavik-native builds them.
+public sealed class FortTests
+{
+    private readonly Workspace work = new();
+
+    private void WriteProgram()
+    {
+        work.Write("библиотека.ф", """
+            функция Удвоить(значение: число<32>): число<32>
+                вернуть значение * 2
+            ;
+            """);
+        work.Write("программа.ф", """
+            подключить "библиотека.ф"
+            тип Код = число<32>
+            в_модуле пер вызовов: число<32> = 0
+            функция Сумма(а: число<32>, б: число<32>): Код
+                вызовов += 1
+                вернуть а + б
+            ;
+            функция начало(): число<32>
+                кон большое: число<64> = 5000000000
+                пер итог: число<32> = 0
+                для пер н = 1 по 4
+                    итог += н
+                ;
+                пер счёт: число<32> = 0
+                пока истина, счёт+
+                    если счёт == 3
+                        прервать
+                    ;
+                ;
+                выбор итог
+                когда 10
+                    сообщить("десять")
+                иначе
+                    сообщить("не десять")
+                ;
+                если большое < 0
+                    сообщить("отрицательное")
+                иначеЕсли большое > 4000000000
+                    сообщить("большое")
+                ;
+                если Сумма(б: 2, а: 40) == 42 и Удвоить(счёт) == 6 и вызовов == 1
+                    сообщить("вызовы верны")
+                ;
+                вернуть итог
+            ;
+            """);
+    }
+
+    [Fact]
+    public void ProgramWithProceduresLoopsAndChoicesRunsOnLinux()
+    {
+        WriteProgram();
+        Assert.Equal((10, "десять\nбольшое\nвызовы верны\n"), work.BuildAndRun("программа.ф"));
+    }
+
+    [Fact]
+    public void ScriptModeRunsTopLevelCommands()
+    {
+        work.Write("скрипт.ф", "сообщить(\"скрипт\")\nкон а: число<32> = 2\nесли а == 2\n    сообщить(\"два\")\n;\n");
+        Assert.Equal((0, "скрипт\nдва\n"), work.BuildAndRun("скрипт.ф"));
+    }
+
+    [Fact]
+    public void RaisedExceptionIsCaughtWithItsCode()
+    {
+        work.Write("исключение.ф", """
+            функция Проверить(к: число<32>): число<32>
+                если к > 2
+                    кон код: число<32> = 7
+                    вызватьИсключение(код, "слишком много")
+                ;
+                вернуть к
+            ;
+            функция начало(): число<32>
+                попытка
+                    Проверить(5)
+                    сообщить("не сюда")
+                исключение ошибка
+                    сообщить("поймано")
+                    вернуть ошибка.Код()
+                ;
+                вернуть 0
+            ;
+            """);
+        Assert.Equal((7, "поймано\n"), work.BuildAndRun("исключение.ф"));
+    }
+
+    [Theory]
+    [InlineData("win64"), InlineData("win64-obj"), InlineData("linux64-obj")]
+    public void TheSameProgramBuildsForWindowsAndObjects(string target)
+    {
+        WriteProgram();
+        var image = work.Write("образ", "");
+        File.WriteAllBytes(image, work.Build(target, "программа.ф"));
+        var check = Workspace.Run("objdump", "-d", image);
+        Assert.True(check.Code == 0 && check.Error.Length == 0, check.Error);
+    }
+
+    [Theory]
+    [InlineData("функция начало(): число<32>\n    вернуть неизвестное\n;\n", "(2,13): Переменная не объявлена в текущей области: «неизвестное»")]
+    [InlineData("функция начало(): число<32>\n    кон а: число<32> = \"строка\"\n    вернуть а\n;\n", "(2,9): Ожидается тип «число<32>», получен «строка»")]
+    [InlineData("функция помощь(): число<32>\n    вернуть 1\n;\n", "(1,1): Объявите «функция начало(): число<32>» или напишите команды прямо в главном файле")]
+    public void MistakeFailsWithFileLineAndColumn(string text, string message)
+    {
+        work.Write("ошибка.ф", text);
+        var error = Assert.Throws<CompilationException>(() => work.Build("linux64", "ошибка.ф"));
+        Assert.EndsWith("ошибка.ф" + message, error.Message);
+    }
+}
