@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using Feed.Format;
 using Microsoft.Web.WebView2.Core;
 using System.Windows.Interop;
 using WebLauncher.Bridge;

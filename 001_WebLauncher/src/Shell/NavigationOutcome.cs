@@ -10,6 +10,8 @@ namespace WebLauncher.Shell
         /// </summary>
         Succeeded,
         Failed,
-        TimedOut
+        TimedOut,
+        /// <summary>The host's name for a page that loaded and is shown.</summary>
+        Shown = Succeeded
     }
 }

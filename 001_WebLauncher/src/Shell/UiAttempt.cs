@@ -10,6 +10,8 @@ namespace WebLauncher.Shell
         /// </summary>
         Remote,
         Local,
-        Fallback
+        Fallback,
+        /// <summary>The plan's name for the splash: nothing has been tried yet.</summary>
+        None = Splash
     }
 }

@@ -1,12 +1,5 @@
 namespace WebLauncher.Updating
 {
-    public enum LauncherUpdateStep
-    {
-        StartNormally,
-        DiscardAndStart,
-        Apply
-    }
-
     /// <summary>
     /// Where the launcher's own update is staged inside the install folder.
     /// </summary>

@@ -209,6 +209,8 @@ namespace WebLauncher.Updating
 
             if (!_hasError && _downloadClock.Elapsed.TotalSeconds > 0)
             {
+                // The mirror that carried the downloads through is the one to try first next time.
+                _router.RecordSuccess();
                 if (StayedOnOneMirror())
                 {
                     // Only a run that stayed on one mirror has its speed recorded against that mirror.

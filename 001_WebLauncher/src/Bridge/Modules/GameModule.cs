@@ -145,7 +145,7 @@ namespace WebLauncher.Bridge.Modules
                 if (!gate.AllowsLaunch)
                 {
                     // The message names the cause: an unknown status is not the same as an outdated client.
-                    if (gate.Status == VersionStatus.Unknown)
+                    if (gate.Status == PatchVersionStatus.Unknown)
                     {
                         throw new BridgeException("version_unknown", "the update server could not be reached to check the client version");
                     }
