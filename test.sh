@@ -15,6 +15,8 @@ run dotnet test 003_DotNet/tests/Garlavik.DotNet.Tests.csproj -nologo -v q
 run dotnet test 002_Garlavik/tests/Garlavik.Tests.csproj -nologo -v q
 run dotnet build 001_WebLauncher/tests/GlOkno.Tests/GlOkno.Tests.csproj -nologo -v q
 run display mono "$(xunit_console)" 001_WebLauncher/tests/GlOkno.Tests/bin/Debug/net48/GlOkno.Tests.dll -noshadow
+run dotnet build 001_WebLauncher/tests/Launcher.Tests/Launcher.Tests.csproj -nologo -v q
+run mono "$(xunit_console)" 001_WebLauncher/tests/Launcher.Tests/bin/Debug/net48/Launcher.Tests.dll -noshadow
 
 passed=$(grep -oP 'Passed:\s+\K\d+' "$log" | paste -sd+ | bc)
 failed=$(grep -oP 'Failed:\s+\K\d+' "$log" | paste -sd+ | bc)
