@@ -51,14 +51,18 @@ public static partial class FortCompiler {
       // native line is a declaration and opens nothing.
       bool survey = true;
       bool native = false;
-      foreach (Token token in Scan(source)) {
+      Token[] tokens = Scan(source).ToArray();
+      for (int index = 0; index < tokens.Length; index++) {
+        Token token = tokens[index];
         if (line != token.Line) {
           survey = true;
           native = false;
         }
 
         if (survey && token.Text is "внешняя" or "внешний") native = true;
-        if (survey && (OpensBlock(token.Text) || (!native && token.Text == "функция"))) depth++;
+        // A «попытка» block opens as the skipping of blocks sees it: the word alone at the end of its line.
+        if (survey && (OpensBlock(token.Text) || index + 1 < tokens.Length && IsTryHeader(token, tokens[index + 1])
+            || (!native && token.Text == "функция"))) depth++;
         if (token.Text == "}") depth--;
         survey = IsAccessibility(token.Text) || IsNativeModifier(token.Text) || token.Text == ";";
         line = token.Line;

@@ -7,7 +7,7 @@ public static partial class FortCompiler {
     /// Runs a full lowering with a symbol collector and imports read through
     /// SourceFiles.ReadFortImport, then describes whatever sits at the point.
     /// </summary>
-    public static FortSymbolInfo FindSymbol(IReadOnlyList<Source> sources, string target, FortSourcePoint point) {
+    public static FortSymbolInfo? FindSymbol(IReadOnlyList<Source> sources, string target, FortSourcePoint point) {
         if (sources.Count == 0) {
             throw new ArgumentException("Укажите исходники «Форта»", nameof(sources));
         }
@@ -28,16 +28,21 @@ public static partial class FortCompiler {
     /// Syntax cards keep their names unless their Category matches the one case below. Method cards
     /// take a name chosen by owner. The result is sorted by Section, then by Name.
     /// </summary>
-    public static IReadOnlyList<FortSyntaxCard> SyntaxSections() => [.. syntax.Select(static card => card with {
+    public static IReadOnlyList<FortSyntaxCard> SyntaxSections() => [.. syntax.Select(static card => WithSection(card)).Select(static card => card with {
         Name = card.Section switch {
             "постоянный начинка" => "заметка памяти писать",
             _ => card.Name
-        }}).Concat(methods.Select(static method => method.Item2 with {
+        }}).Concat(methods.Select(static method => WithSection(method.Item2) with {
             Name = method.Item1 switch {
                 not 0 => "заметка колания видения",
                 _ => "заметка типа подкидыша"
             }
-        })).OrderBy(static card => card.Section).ThenBy(static card => card.Name, StringComparer.OrdinalIgnoreCase)];
+        })).OrderBy(static card => Array.IndexOf(syntaxSectionOrder, card.Section)).ThenBy(static card => card.Name, StringComparer.OrdinalIgnoreCase)];
+
+    /// <summary>The card with the section the reference catalog gives the same card.</summary>
+    private static FortSyntaxCard WithSection(FortSyntaxCard card) => card with {
+        Section = FortReferenceCatalog.Cards.FirstOrDefault(entry => entry.Name == card.Name && entry.Description == card.Description)?.Section ?? card.Section
+    };
 
     /// <summary>
     /// Line and column are 1-based. The column may sit on a dot or just after it. Any other
