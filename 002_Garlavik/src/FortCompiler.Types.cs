@@ -7,10 +7,12 @@ public static partial class FortCompiler
     private enum Kind
     {
         Int32, Int64, String, Bool, Symbol, Address, Date, Decimal, Number,
-        Empty, Void, Any, Float32, Float64, DateTime, Structure, StructureField, ValueTable, ValueRow,
+        Empty, Void, Any, Structure, StructureField, ValueTable, ValueRow,
         Stream, Socket, UdpSocket, Datagram, Tls, Task, Tensor, Model, Database, Query, ByteBuffer,
         PythonObject, NativeProcess, ProcessChannel, SerialPort, SerialPortList, UsbDevice, UsbList,
         Worker, ListWorker, MapWorker, StreamWorker, SocketWorker,
+        // Names that single callers use for the scalar kinds whose members CallScalarMember reads.
+        Float32 = String, Float64 = Bool, DateTime = Date,
     }
 
     [Flags]

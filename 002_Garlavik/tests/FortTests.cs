@@ -92,6 +92,29 @@ public sealed class FortTests
         Assert.Equal((7, "поймано\n"), work.BuildAndRun("исключение.ф"));
     }
 
+    [Fact]
+    public void StringMembersAndDatesRunThroughTheLibrarySections()
+    {
+        work.Write("даты.ф", """
+            функция начало(): число<32>
+                кон т: строка = "горячий чай"
+                если т.Содержит("чай") и не т.Содержит("кофе") и т.Длина() == 11
+                    сообщить("строка верна")
+                ;
+                кон а = дата(2024, 2, 28)
+                кон б = а.ПрибавитьДни(2)
+                если б == дата("01.03.2024") и б.Месяц() == 3 и б.День() == 1 и б - а == 2
+                    сообщить("даты верны")
+                ;
+                если дата("2023-12-31").ПрибавитьДни(1).Год() == 2024
+                    сообщить("новый год")
+                ;
+                вернуть 0
+            ;
+            """);
+        Assert.Equal((0, "строка верна\nдаты верны\nновый год\n"), work.BuildAndRun("даты.ф"));
+    }
+
     [Theory]
     [InlineData("win64"), InlineData("win64-obj"), InlineData("linux64-obj")]
     public void TheSameProgramBuildsForWindowsAndObjects(string target)
