@@ -29,6 +29,11 @@ internal sealed partial class Assembler
                     bool active = IsConditionActive();
                     conditions.Push(new(active, active && ShortExpression("(" + rest + ")") != 0, false, where));
                     continue;
+                case "если_цель":
+                    // The same, for a list of targets: «если_цель win64, win64-obj».
+                    bool open = IsConditionActive();
+                    conditions.Push(new(open, open && rest.Split(',', StringSplitOptions.TrimEntries).Contains(buildOptions.Target), false, where));
+                    continue;
                 case "иначе_при_сборке":
                     if (conditions.Count == openConditions || conditions.Peek().Otherwise || rest.Length != 0)
                         Reject("«иначе_при_сборке» без открытого «если_при_сборке»");

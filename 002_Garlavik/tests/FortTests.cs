@@ -115,6 +115,29 @@ public sealed class FortTests
         Assert.Equal((0, "строка верна\nдаты верны\nновый год\n"), work.BuildAndRun("даты.ф"));
     }
 
+    [Fact]
+    public void NumbersAndDatesPrintAsText()
+    {
+        work.Write("числа.ф", """
+            функция начало(): число<32>
+                кон к: число<32> = -1234
+                сообщить(к)
+                кон б: число<64> = 9000000000
+                сообщить(б)
+                кон ц: число<д> = 19.99
+                сообщить(ц)
+                кон м: число<д> = -0.5
+                сообщить(м)
+                сообщить(дата("31.12.2023 23:59:58").ВСтроку())
+                вернуть 0
+            ;
+            """);
+        Assert.Equal((0, "-1234\n9000000000\n19.99\n-0.5\n31.12.2023 23:59:58\n"), work.BuildAndRun("числа.ф"));
+        var image = work.Write("числа.exe", "");
+        File.WriteAllBytes(image, work.Build("win64", "числа.ф"));
+        Assert.Contains("VirtualAlloc", Workspace.Run("objdump", "-p", image).Output);
+    }
+
     [Theory]
     [InlineData("win64"), InlineData("win64-obj"), InlineData("linux64-obj")]
     public void TheSameProgramBuildsForWindowsAndObjects(string target)
