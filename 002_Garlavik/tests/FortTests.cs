@@ -209,6 +209,39 @@ public sealed class FortTests
         Assert.Equal((0, "2\n160\nМёд\nСЕМЬ\n2\n"), work.BuildAndRun("соответствия.ф"));
     }
 
+    [Fact]
+    public void GenericNumbersMixIntegersAndDecimals()
+    {
+        work.Write("число.ф", """
+            функция начало(): число<32>
+                пер сумма = 0
+                пер н = 1
+                пока н <= 10
+                    сумма = сумма + н
+                    н = н + 1
+                ;
+                сообщить(сумма)
+                пер цена: число = 19.99
+                сообщить(цена * 3)
+                сообщить(10 / 4)
+                сообщить(7 / 2.0)
+                сообщить(-цена)
+                сообщить(цена.ЦелаяЧасть())
+                пер большое = 4000000000000000000
+                сообщить(большое + 1)
+                кон ч = массив<число>()
+                ч.Добавить(1.5)
+                ч.Добавить(2)
+                если цена > 19 и ч.Содержит(2.0) и не ч.Содержит(3)
+                    кон целое: число<32> = сумма
+                    вернуть целое
+                ;
+                вернуть 0
+            ;
+            """);
+        Assert.Equal((55, "55\n59.97\n2\n3.5\n-19.99\n19\n4000000000000000001\n"), work.BuildAndRun("число.ф"));
+    }
+
     [Theory]
     [InlineData("win64"), InlineData("win64-obj"), InlineData("linux64-obj")]
     public void TheSameProgramBuildsForWindowsAndObjects(string target)
