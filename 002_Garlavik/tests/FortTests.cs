@@ -307,6 +307,41 @@ public sealed class FortTests
         Assert.Equal((0, "2\n1\nмёд\n1\n2\n"), work.BuildAndRun("отбор.ф"));
     }
 
+    [Fact]
+    public void StreamsWriteAppendReadSeekAndReportOpenErrors()
+    {
+        var file = Path.Combine(work.Folder, "поток.txt");
+        work.Write("потоки.ф", $$"""
+            функция начало(): число<32>
+                кон запись = Базовая.Потоки.ОткрытьЗапись("{{file}}")
+                Базовая.Потоки.ЗаписатьБайт(запись, 65)
+                Базовая.Потоки.ЗаписатьБайт(запись, 66)
+                Базовая.Потоки.Сбросить(запись)
+                Базовая.Потоки.Закрыть(запись)
+                кон добавление = Базовая.Потоки.ОткрытьДобавление("{{file}}")
+                Базовая.Потоки.ЗаписатьБайт(добавление, 67)
+                Базовая.Потоки.Закрыть(добавление)
+                кон чтение = Базовая.Потоки.ОткрытьЧтение("{{file}}")
+                сообщить(Базовая.Потоки.ПрочитатьБайт(чтение))
+                Базовая.Потоки.Перейти(чтение, 2)
+                сообщить(Базовая.Потоки.ПрочитатьБайт(чтение))
+                сообщить(Базовая.Потоки.Позиция(чтение))
+                сообщить(Базовая.Потоки.ПрочитатьБайт(чтение))
+                Базовая.Потоки.Закрыть(чтение)
+                кон нет = Базовая.Потоки.ОткрытьЧтение("{{file}}.нет")
+                если не Базовая.Потоки.Действителен(нет)
+                    вернуть Базовая.Потоки.ОшибкаОткрытия(нет)
+                ;
+                вернуть 0
+            ;
+            """);
+        Assert.Equal((1, "65\n67\n3\n-1\n"), work.BuildAndRun("потоки.ф"));
+        Assert.Equal("ABC", File.ReadAllText(file));
+        var image = work.Write("потоки.exe", "");
+        File.WriteAllBytes(image, work.Build("win64", "потоки.ф"));
+        Assert.Contains("CreateFileW", Workspace.Run("objdump", "-p", image).Output);
+    }
+
     [Theory]
     [InlineData("win64"), InlineData("win64-obj"), InlineData("linux64-obj")]
     public void TheSameProgramBuildsForWindowsAndObjects(string target)
