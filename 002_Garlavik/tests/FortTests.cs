@@ -342,6 +342,35 @@ public sealed class FortTests
         Assert.Contains("CreateFileW", Workspace.Run("objdump", "-p", image).Output);
     }
 
+    [Fact]
+    public void TcpBytesTravelBetweenTwoSocketsOnLoopback()
+    {
+        work.Write("сеть.ф", """
+            функция начало(): число<32>
+                кон слушатель = Базовая.Сеть.СлушатьЛокально(0)
+                кон порт: число<32> = Базовая.Сеть.Порт(слушатель)
+                кон клиент = Базовая.Сеть.Подключить(2130706433, порт)
+                кон сервер = Базовая.Сеть.Принять(слушатель)
+                Базовая.Сеть.Таймаут(сервер, 2000)
+                Базовая.Сеть.ОтправитьБайт(клиент, 72)
+                Базовая.Сеть.ОтправитьБайт(клиент, 105)
+                сообщить(Базовая.Сеть.ПринятьБайт(сервер))
+                сообщить(Базовая.Сеть.ПринятьБайт(сервер))
+                Базовая.Сеть.ОтправитьБайт(сервер, 33)
+                сообщить(Базовая.Сеть.ПринятьБайт(клиент))
+                Базовая.Сеть.Закрыть(клиент)
+                сообщить(Базовая.Сеть.ПринятьБайт(сервер))
+                Базовая.Сеть.Закрыть(сервер)
+                Базовая.Сеть.Закрыть(слушатель)
+                вернуть ?(порт > 0, 0, 1)
+            ;
+            """);
+        Assert.Equal((0, "72\n105\n33\n-1\n"), work.BuildAndRun("сеть.ф"));
+        var image = work.Write("сеть.exe", "");
+        File.WriteAllBytes(image, work.Build("win64", "сеть.ф"));
+        Assert.Contains("ws2_32.dll", Workspace.Run("objdump", "-p", image).Output);
+    }
+
     [Theory]
     [InlineData("win64"), InlineData("win64-obj"), InlineData("linux64-obj")]
     public void TheSameProgramBuildsForWindowsAndObjects(string target)
