@@ -507,6 +507,52 @@ public sealed class FortTests
     }
 
     [Fact]
+    public void TlsClientAndServerTalkOnLoopbackAndTheClientChecksTheName()
+    {
+        var (key, certificate) = (Path.Combine(work.Folder, "key.pem"), Path.Combine(work.Folder, "cert.pem"));
+        Assert.Equal(0, Workspace.Run("openssl", "req", "-x509", "-newkey", "ec", "-pkeyopt", "ec_paramgen_curve:P-256",
+            "-nodes", "-keyout", key, "-out", certificate, "-subj", "/CN=localhost",
+            "-addext", "subjectAltName=DNS:localhost", "-days", "1").Code);
+        work.Write("tls.ф", $$"""
+            функция Сервер(с: сокет): число<32>
+                кон тлс = Базовая.Сеть.TLS.Принять(с, "{{certificate}}", "{{key}}")
+                если не Базовая.Сеть.TLS.Действителен(тлс)
+                    вернуть -2
+                ;
+                кон байт = Базовая.Сеть.TLS.ПринятьБайт(тлс)
+                Базовая.Сеть.TLS.ОтправитьТекст(тлс, "!")
+                Базовая.Сеть.TLS.Закрыть(тлс)
+                вернуть байт
+            ;
+            функция Пара(узел: строка): число<32>
+                кон слушатель = Базовая.Сеть.СлушатьЛокально(0)
+                кон клиент = Базовая.Сеть.Подключить(2130706433, Базовая.Сеть.Порт(слушатель))
+                кон работа = Базовая.Многопоточность.ЗапуститьССокетом(действие(Сервер), Базовая.Сеть.Принять(слушатель))
+                кон тлс = Базовая.Сеть.TLS.Подключить(клиент, узел, "{{certificate}}")
+                если Базовая.Сеть.TLS.Действителен(тлс)
+                    Базовая.Сеть.TLS.ОтправитьТекст(тлс, "A")
+                    сообщить(Базовая.Сеть.TLS.ПринятьБайт(тлс))
+                    сообщить(Базовая.Сеть.TLS.ПринятьБайт(тлс))
+                    Базовая.Сеть.TLS.Закрыть(тлс)
+                иначе
+                    сообщить("отказ")
+                ;
+                Базовая.Сеть.Закрыть(клиент)
+                вернуть Базовая.Многопоточность.Ждать(работа, 5000)
+            ;
+            функция начало(): число<32>
+                сообщить(Пара("localhost"))
+                сообщить(Пара("example.com"))
+                вернуть 0
+            ;
+            """);
+        Assert.Equal((0, "33\n-1\n65\nотказ\n-2\n"), work.BuildAndRun("tls.ф"));
+        var image = work.Write("tls.exe", "");
+        File.WriteAllBytes(image, work.Build("win64", "tls.ф"));
+        Assert.Contains("libssl-3-x64.dll", Workspace.Run("objdump", "-p", image).Output);
+    }
+
+    [Fact]
     public void WorkersRunOnTheirOwnThreadsAndAreJoined()
     {
         work.Write("потоки.ф", """
