@@ -175,11 +175,17 @@ public sealed class FortTests
                 для каждого имя из имена.Отсортировать(имя => имя)
                     сообщить(имя)
                 ;
+                кон числа = массив<число>()
+                числа.Добавить(3)
+                числа.Добавить(2.5)
+                для каждого ч из числа.Отсортировать(ч => ч)
+                    сообщить(ч)
+                ;
                 цены.Закрыть()
                 вернуть 0
             ;
             """);
-        Assert.Equal((0, "1900\n19\n320\n7\nапельсин\nчай\nчайник\n"), work.BuildAndRun("списки.ф"));
+        Assert.Equal((0, "1900\n19\n320\n7\nапельсин\nчай\nчайник\n2.5\n3\n"), work.BuildAndRun("списки.ф"));
         var image = work.Write("списки.exe", "");
         File.WriteAllBytes(image, work.Build("win64", "списки.ф"));
         Assert.Equal(0, Workspace.Run("objdump", "-d", image).Code);
