@@ -30,6 +30,8 @@ internal sealed partial class Assembler
 
     private bool Arm64Object => MachO || AndroidObject;
 
+    private bool ObjectTarget => Arm64Object || buildOptions.Target is "linux64-obj" or "win64-obj" or "linux32-obj" or "win32-obj" or "rv32i-obj";
+
     private bool AndroidObject => buildOptions.Target == "android-arm64-obj";
 
     private bool MachO => buildOptions.Target is "macos-arm64-obj" or "ios-arm64-obj" or "iossim-arm64-obj";
@@ -132,17 +134,25 @@ internal sealed partial class Assembler
             Reject("Адрес загрузки ARM64 должен быть кратен четырём");
         if (RiscV && (buildOptions.Origin > 0xffff_ffff || buildOptions.Origin % 4 != 0))
             Reject("Адрес загрузки RV32I должен быть 32-битным и кратным 4");
+        var ownExternals = new HashSet<string>();
         foreach (var source in sources)
         {
             // Имена регистров глобальны в пределах модуля
             aliases.Clear();
             section = defined = 0;
+            var known = symbols.Keys.ToHashSet();
+            int declared = externals.Count;
             ProcessSource(source);
+            ownExternals.UnionWith(externals.Skip(declared).Where(name => symbols.ContainsKey(name) && !known.Contains(name)));
             if (function != null)
                 Reject($"Функция «{function.Name}» должна завершаться директивой «конец_функции»");
             if (loops.Count != 0) Reject("Незакрытый цикл «пока»");
         }
         where = default;
+        // Builds share one label namespace: «внешний» names a label that another file of the build
+        // defines. Outside objects, a name that no file defines is a missing label.
+        externals.RemoveAll(name => symbols.ContainsKey(name) && !ownExternals.Contains(name));
+        if (!ObjectTarget && externals.Count != 0) throw MissingLabel(externals[0]);
         // An empty code section is accepted only for linux64-obj or win64-obj objects that export
         // something.
         if (sections[0].Count == 0
@@ -171,7 +181,7 @@ internal sealed partial class Assembler
     }
 
     [System.Diagnostics.CodeAnalysis.DoesNotReturn]
-    private void Reject(string message) => throw new CompilationException(message, where.Name, where.Line);
+    private void Reject(string message) => throw new CompilationException(message, where.Name ?? "", where.Line);
 
     /// <summary>
     /// Strips a '#' comment that lies outside double quotes. A backslash escapes only inside

@@ -79,7 +79,7 @@ sealed partial class Assembler
         break;
       case "экспорт":
       case "внешний":
-        if ((!Arm64Object && buildOptions.Target is not ("linux64-obj" or "win64-obj" or "linux32-obj" or "win32-obj" or "rv32i-obj")) || !Name().IsMatch(rest)) Reject($"Ожидается «{command} имя» для объектной цели");
+        if ((command == "экспорт" && !ObjectTarget) || !Name().IsMatch(rest)) Reject($"Ожидается «{command} имя» для объектной цели");
         (command == "экспорт" ? exports : externals).Add(rest);
         break;
       case "таблица_адресов":

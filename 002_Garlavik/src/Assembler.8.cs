@@ -222,7 +222,7 @@ sealed partial class Assembler {
 			suggestion = visible;
 		}
 		if (suggestion is not null) message += $". Возможно, имелась в виду «{suggestion}»";
-		return new CompilationException(message, where.Name, where.Line, where.Column);
+		return new CompilationException(message, where.Name ?? "", where.Line, where.Column);
 	}
 
 	static bool OneLetterApart(ReadOnlySpan<Rune> left, ReadOnlySpan<Rune> right) {

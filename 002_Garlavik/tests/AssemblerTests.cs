@@ -164,4 +164,28 @@ public sealed class AssemblerTests
         var error = Assert.Throws<CompilationException>(() => work.Build("linux64", "ошибка.бз"));
         Assert.Equal((4, "Укажите точную форму x86-64 для «ret». Список форм показывает --инструкции ret"), (error.Line, error.DiagnosticMessage));
     }
+
+    [Theory]
+    [InlineData("linux64", "точка нигде\nкод\nначало:\n    возврат\n", "Точка входа «нигде» должна указывать на код")]
+    [InlineData("linux64", "данные\nбайты 1\n", "Секция кода пуста")]
+    [InlineData("linux64-obj", "экспорт f\nкод\nначало:\n    возврат\n", "Не найдена экспортируемая метка «f»")]
+    [InlineData("win64-obj", "внешний f\nкод\nf:\n    возврат\n", "Внешний символ «f» уже определён")]
+    [InlineData("linux64", "внешний f\nкод\nначало:\n    вызов f\n    возврат\n", "Не найдена метка «f»")]
+    public void MistakesFoundAfterTheLastStatementPrintTheirMessage(string target, string text, string message)
+    {
+        work.Write("после.бз", text);
+        var error = Assert.Throws<CompilationException>(() => work.Build(target, "после.бз"));
+        Assert.Equal(message, error.Message);
+    }
+
+    [Fact]
+    public void ExternalNamesALabelThatAnotherFileOfTheBuildDefines()
+    {
+        work.Write("вызов.бз", "точка начало\nвнешний f\nкод\nначало:\n    вызов f\n    возврат\n");
+        work.Write("f.бз", "код\nf:\n    eax <- 7\n    возврат\n");
+        Assert.Equal(7, work.BuildAndRun("вызов.бз", "f.бз").Code);
+        var image = Path.Combine(work.Folder, "объект.o");
+        File.WriteAllBytes(image, work.Build("linux64-obj", "вызов.бз", "f.бз"));
+        Assert.DoesNotContain(" U f", Workspace.Run("nm", image).Output);
+    }
 }

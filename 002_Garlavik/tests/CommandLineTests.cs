@@ -29,6 +29,9 @@ public sealed class CommandLineTests
         var failed = Workspace.Run(Native, "собрать", "linux64", Path.Combine(work.Folder, "x"), source);
         Assert.Equal((1, source + "(2,13): Переменная не объявлена в текущей области: «икс»"), (failed.Code, failed.Error.Trim()));
         Assert.Equal(1, Workspace.Run(Native, "собрать", "linux64", source + ".бз", source).Code);
+        var entry = work.Write("вход.бз", "точка нигде\nкод\nначало:\n    возврат\n");
+        var noEntry = Workspace.Run(Native, "собрать", "linux64", entry + ".out", entry);
+        Assert.Equal((1, "Точка входа «нигде» должна указывать на код"), (noEntry.Code, noEntry.Error.Trim()));
         Assert.Equal(2, Workspace.Run(Native, "собрать").Code);
     }
 
