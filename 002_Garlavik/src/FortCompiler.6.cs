@@ -90,7 +90,7 @@ public static partial class FortCompiler
             // becomes "map_replace", and Remove becomes "map_remove" or "list_remove".
             string operationName = operation switch
             {
-                CollectionOperation.Valid => "valid",
+                CollectionOperation.Valid => "list_valid",
                 CollectionOperation.Count => "list_count",
                 CollectionOperation.Close => map ? "map_close" : "list_close",
                 CollectionOperation.Add => "list_add",
@@ -264,7 +264,7 @@ public static partial class FortCompiler
             // "list_new".
             RegisterHosted(HostedGroup.Collections, "Коллекции", "СоздатьСписок32",
                 target == "win64" ? "list32_new" : "list_new", Int32ListKind, []);
-            RegisterHosted(HostedGroup.Collections, "Коллекции", "Действителен", "valid", Kind.Bool, [Int32ListKind]);
+            RegisterHosted(HostedGroup.Collections, "Коллекции", "Действителен", "list_valid", Kind.Bool, [Int32ListKind]);
             RegisterHosted(HostedGroup.Collections, "Коллекции", "Длина", "list_count", Kind.Int32, [Int32ListKind]);
             RegisterHosted(HostedGroup.Collections, "Коллекции", "Добавить", "list_add", Kind.Bool,
                 [Int32ListKind, Kind.Int32]);
@@ -276,7 +276,7 @@ public static partial class FortCompiler
                 [Int32ListKind, Kind.Int32]);
             RegisterHosted(HostedGroup.Collections, "Коллекции", "Закрыть", "list_close", Kind.Bool, [Int32ListKind]);
             RegisterHosted(HostedGroup.Collections, "Коллекции.Словарь32", "Создать", "map_new", Int32MapKind, []);
-            RegisterHosted(HostedGroup.Collections, "Коллекции.Словарь32", "Действителен", "valid", Kind.Bool,
+            RegisterHosted(HostedGroup.Collections, "Коллекции.Словарь32", "Действителен", "list_valid", Kind.Bool,
                 [Int32MapKind]);
             // Словарь32 reuses the list routines for length and closing.
             RegisterHosted(HostedGroup.Collections, "Коллекции.Словарь32", "Длина", "list_count", Kind.Int32,
@@ -297,7 +297,7 @@ public static partial class FortCompiler
                 [Kind.String]);
             RegisterHosted(HostedGroup.Streams, "Потоки", "ОткрытьДобавление", "stream_open_append", Kind.Stream,
                 [Kind.String]);
-            RegisterHosted(HostedGroup.Streams, "Потоки", "Действителен", "valid", Kind.Bool, [Kind.Stream]);
+            RegisterHosted(HostedGroup.Streams, "Потоки", "Действителен", "stream_valid", Kind.Bool, [Kind.Stream]);
             RegisterHosted(HostedGroup.Streams, "Потоки", "ОшибкаОткрытия", "stream_open_error", Kind.Int32,
                 [Kind.Stream]);
             RegisterHosted(HostedGroup.Streams, "Потоки", "ПрочитатьБайт", "stream_read", Kind.Int32, [Kind.Stream]);
@@ -313,7 +313,7 @@ public static partial class FortCompiler
                 [Kind.Int32, Kind.Int32]);
             RegisterHosted(HostedGroup.Network, "Сеть", "Принять", "net_accept", Kind.Socket, [Kind.Socket]);
             RegisterHosted(HostedGroup.Network, "Сеть", "Порт", "net_port", Kind.Int32, [Kind.Socket]);
-            RegisterHosted(HostedGroup.Network, "Сеть", "Действителен", "valid", Kind.Bool, [Kind.Socket]);
+            RegisterHosted(HostedGroup.Network, "Сеть", "Действителен", "net_valid", Kind.Bool, [Kind.Socket]);
             RegisterHosted(HostedGroup.Network, "Сеть", "ПринятьБайт", "net_read", Kind.Int32, [Kind.Socket]);
             RegisterHosted(HostedGroup.Network, "Сеть", "ОтправитьБайт", "net_write", Kind.Bool,
                 [Kind.Socket, Kind.Int32]);
@@ -398,11 +398,11 @@ public static partial class FortCompiler
             if (hostedGroups.Contains(HostedGroup.Collections)) hostedGroups.Add(HostedGroup.NumberValues);
             AppendRuntime(program, "handles");
             if (extended || tls) AppendRuntime(program, "cstring");
-            if (hostedGroups.Contains(HostedGroup.Collections) ||
+            if (hostedGroups.Contains(HostedGroup.Collections) || hostedGroups.Contains(HostedGroup.Streams) ||
                 hostedGroups.Contains(HostedGroup.Threads) || hostedGroups.Contains(HostedGroup.NumberValues) ||
                 extended || tls)
             {
-                ImportRuntime(program, "kernel32", "VirtualAlloc", "VirtualFree");
+                ImportRuntime(program, "kernel32", "VirtualAlloc", "VirtualFree", "VirtualQuery");
                 AppendRuntime(program, "memory");
             }
 

@@ -928,6 +928,8 @@ public static partial class FortCompiler
         {
             if (!usesNumberText)
             {
+                // split.бз starts its pieces from the empty text too.
+                if (usesSplit) EmitEmptyText(program);
                 return;
             }
 
@@ -955,6 +957,11 @@ public static partial class FortCompiler
             program.AppendLine("rax <- 0");
             program.AppendLine("возврат");
             program.AppendLine("конец_функции");
+            EmitEmptyText(program);
+        }
+
+        private void EmitEmptyText(StringBuilder program)
+        {
             program.AppendLine("функция _форт_rt_empty_text");
             program.AppendLine($"rax <- &{GetStringSymbol(string.Empty)}");
             program.AppendLine("возврат");

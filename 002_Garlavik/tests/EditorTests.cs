@@ -60,5 +60,9 @@ public sealed class EditorTests
         var open = FortReferenceCatalog.Search(russian, "Потоки.ОткрытьЧтение").First();
         Assert.Equal(("Базовая.Потоки.ОткрытьЧтение", "поток"), (open.FullName, open.Result));
         Assert.Equal("таблица_значений", FortReferenceCatalog.OwnerName("таблица<цел>"));
+        // The rows name what user code calls: the library written in ФОРТ and the generic collections.
+        Assert.Equal("дата", russian.Single(card => card.FullName == "Базовая.Даты.Сейчас").Result);
+        Assert.Equal("массив<T>", russian.Single(card => card.FullName == "Базовая.Коллекции.Список.Создать").Result);
+        Assert.DoesNotContain(russian, card => card.FullName is "Базовая.Консоль.сообщить" or "Базовая.Служебная.КалендарьТекст");
     }
 }
