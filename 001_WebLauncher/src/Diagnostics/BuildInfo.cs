@@ -95,7 +95,16 @@ namespace WebLauncher.Diagnostics
             {
             }
 
-            return null;
+            // Mono reads no attribute of an assembly when one of them names a WPF type it lacks;
+            // the file's version resource holds the same text.
+            try
+            {
+                return System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(BuildInfo).Assembly.Location).ProductVersion;
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         /// <summary>

@@ -102,7 +102,12 @@ namespace WebLauncher.Updating
                 Dictionary<string, PatchVersionPair> pairs = PatchVersionBook.Parse(_storage.Read());
                 string key = PatchVersionBook.Key(_serverId, _lang);
                 if (outcome.NeedsUpdate) pairs.Remove(key);
-                else pairs[key] = new PatchVersionPair { Client = outcome.ClientVersion, Server = outcome.ServerVersion };
+                else
+                {
+                    // A clean outcome has just read the manifests, so it also tells what they announce.
+                    pairs[key] = new PatchVersionPair { Client = outcome.ClientVersion, Server = outcome.ServerVersion };
+                    _remote = pairs[key];
+                }
                 _storage.Write(PatchVersionBook.Format(pairs));
             }
             RaiseChanged();

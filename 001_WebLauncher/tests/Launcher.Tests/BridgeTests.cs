@@ -10,7 +10,7 @@ public class BridgeTests
     [Fact]
     public void EachModuleAnswersItsRequest()
     {
-        Assert.True((bool)rig.Call("launcher/state")["ok"]);
+        Assert.Equal("9", (string)rig.Call("launcher/state")["result"]["version"]);
         JObject servers = rig.Call("servers/list");
         Assert.Equal("main", (string)servers.SelectToken("result.servers[0].id") ?? (string)servers.SelectToken("result[0].id"));
         Assert.Equal("local", (string)rig.Call("cdn/list").SelectToken("result.servers[0].id"));
@@ -42,5 +42,20 @@ public class BridgeTests
     {
         rig.Busy = true;
         Assert.Equal("busy", (string)rig.Call("cdn/measure")["error"]["code"]);
+    }
+
+    [Fact]
+    public void ThePackagesAndTheBundledPageTravelInsideTheExecutable()
+    {
+        var embedded = typeof(WebLauncher.Updating.VersionGate).Assembly.GetType("WebLauncher.Embedded.EmbeddedDependencies");
+        var resolve = embedded.GetMethod("Resolve", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        var core = (System.Reflection.Assembly)resolve.Invoke(null, new object[] { null, new System.ResolveEventArgs("Microsoft.Web.WebView2.Core, Version=1.0.3719.77") });
+        Assert.Equal(("Microsoft.Web.WebView2.Core", ""), (core.GetName().Name, core.Location));
+
+        string path = WebLauncher.Shell.EmbeddedContent.RelativePath("https://ui.garlavik/", "https://ui.garlavik/");
+        Assert.True(WebLauncher.Shell.EmbeddedContent.TryRead(WebLauncher.Shell.EmbeddedContent.ContentRoot.Ui, path, out byte[] page, out string type));
+        Assert.Equal("text/html; charset=utf-8", type);
+        Assert.Contains("app.js", System.Text.Encoding.UTF8.GetString(page));
+        Assert.True(WebLauncher.Shell.EmbeddedContent.TryRead(WebLauncher.Shell.EmbeddedContent.ContentRoot.Ui, "app.js", out _, out _));
     }
 }

@@ -68,7 +68,14 @@ public class StateTests
         Assert.Equal(PatchVersionStatus.Current, rig.Gate.Status);
         Assert.Equal("main/ru=3:5", rig.Versions.Value);
 
+        // The server moves on and the player updates before any refresh: the update's own reading counts.
         rig.WriteManifest("server", 6, "patch", new System.Collections.Generic.Dictionary<string, string> { ["ru/c.txt"] = "патч" });
+        while (rig.Events.TryDequeue(out _)) { }
+        rig.Call("update/start", new { type = "full" });
+        rig.WaitFor("update/finished");
+        Assert.Equal((PatchVersionStatus.Current, "main/ru=3:6"), (rig.Gate.Status, rig.Versions.Value));
+
+        rig.WriteManifest("server", 7, "patch", new System.Collections.Generic.Dictionary<string, string> { ["ru/c.txt"] = "патч 7" });
         rig.Gate.Refresh(rig.Router, "client/", "server/");
         Assert.Equal(PatchVersionStatus.Outdated, rig.Gate.Status);
         rig.Router = new CdnRouter(new[] { new CdnMirror { Id = "gone", Base = System.IO.Path.Combine(rig.Root, "gone") } }, null, null);
