@@ -12,6 +12,7 @@ xunit_console() { echo "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/n
 
 run dotnet build 001_WebLauncher/src/GARLAVIK/GlOkno.csproj -nologo -v q
 run dotnet test 003_DotNet/tests/Garlavik.DotNet.Tests.csproj -nologo -v q
+run make -s -C stubs/fort-adapters
 run dotnet test 002_Garlavik/tests/Garlavik.Tests.csproj -nologo -v q
 run dotnet build 001_WebLauncher/tests/GlOkno.Tests/GlOkno.Tests.csproj -nologo -v q
 run display mono "$(xunit_console)" 001_WebLauncher/tests/GlOkno.Tests/bin/Debug/net48/GlOkno.Tests.dll -noshadow
