@@ -162,4 +162,91 @@ public sealed class AdapterTests
             pair.Kill();
         }
     }
+
+    [Fact]
+    public void EmbeddedPythonComputesFromTheProgramsValuesAndNamesItsException()
+    {
+        work.Write("пи.ф", $$"""
+            функция начало(): число<32>
+                если не Базовая.Python.ОткрытьСреду("", "{{work.Folder}}")
+                    вернуть 1
+                ;
+                кон встроенные = Базовая.Python.Импорт("builtins")
+                кон аргументы = Базовая.Python.Список()
+                Базовая.Python.Добавить(аргументы, Базовая.Python.Строка("ff"))
+                кон ключи = Базовая.Python.Соответствие()
+                Базовая.Python.Установить(ключи, Базовая.Python.Строка("base"), Базовая.Python.Целое(16))
+                кон число = Базовая.Python.ВызватьСКлючами(Базовая.Python.Атрибут(встроенные, "int"), аргументы, ключи)
+                сообщить(Базовая.Python.ВЦелое(число, -1))
+                кон слагаемые = Базовая.Python.Список()
+                пер н: число<64> = 1
+                пока н <= 4
+                    Базовая.Python.Добавить(слагаемые, Базовая.Python.Целое(н * н))
+                    н += 1
+                ;
+                кон обёртка = Базовая.Python.Список()
+                Базовая.Python.Добавить(обёртка, слагаемые)
+                сообщить(Базовая.Python.ВЦелое(Базовая.Python.Вызвать(Базовая.Python.Атрибут(встроенные, "sum"), обёртка), -1))
+                кон байты = Базовая.Python.Байты(слагаемые)
+                сообщить(Базовая.Python.ДлинаБайтов(байты))
+                сообщить(Базовая.Python.Байт(байты, 3))
+                кон обратно = Базовая.Python.Метод(байты, "hex", Базовая.Python.Список())
+                сообщить(Базовая.Python.Длина(обратно))
+                сообщить(Базовая.Python.ВЦелое(Базовая.Python.Элемент(слагаемые, 2), -1))
+                сообщить(Базовая.Python.ВЦелое(Базовая.Python.Получить(ключи, Базовая.Python.Строка("base")), -1))
+                Базовая.Python.Закрыть(байты)
+                если Базовая.Python.Действителен(Базовая.Python.Импорт("нет_такого_модуля"))
+                    вернуть 2
+                ;
+                сообщить(Базовая.Python.ТекстОшибки())
+                сообщить(Базовая.Python.ДлинаОшибки())
+                вернуть 0
+            ;
+            """);
+        // int("ff", base=16); the sum of the squares 1..4; their bytes, a byte and the hex text's length; an element and a
+        // dict item read back; then the text of the exception a missing module raises, and its byte count.
+        Assert.Equal((0, "255\n30\n4\n16\n8\n9\n16\nModuleNotFoundError: No module named 'нет_такого_модуля'\n71\n"), work.BuildAndRun("пи.ф"));
+    }
+
+    [Fact]
+    public void AnOnnxModelAddsToTheProgramsTensorAndAMissingModelNamesItsError()
+    {
+        var (model, error) = (Path.Combine(work.Folder, "add.onnx"), Path.Combine(work.Folder, "ошибка.txt"));
+        // Y = X + [10, 20, 30] over int64, made with Debian's python3-onnx.
+        Assert.Equal(0, Workspace.Run("/usr/bin/python3", "-c", $"""
+            import onnx; from onnx import helper, TensorProto as T
+            g = helper.make_graph([helper.make_node("Add", ["X", "B"], ["Y"])], "add", [helper.make_tensor_value_info("X", T.INT64, [3])],
+                [helper.make_tensor_value_info("Y", T.INT64, [3])], [helper.make_tensor("B", T.INT64, [3], [10, 20, 30])])
+            m = helper.make_model(g, opset_imports=[helper.make_opsetid("", 13)]); m.ir_version = 8; onnx.save(m, r"{model}")
+            """).Code);
+        work.Write("м.ф", $$"""
+            функция начало(): число<32>
+                кон вход = Базовая.ИИ.Тензоры.Создать(7, "3", 1)
+                Базовая.ИИ.Тензоры.ЗаписатьЦелое(вход, 2, 5)
+                кон сеть = Базовая.ИИ.ONNX.Открыть("{{model}}", 1)
+                кон выход = Базовая.ИИ.ONNX.Выполнить(сеть, "X", вход, "Y")
+                сообщить(Базовая.ИИ.Тензоры.ПрочитатьЦелое(выход, 0, -1))
+                сообщить(Базовая.ИИ.Тензоры.ПрочитатьЦелое(выход, 2, -1))
+                сообщить(Базовая.ИИ.Тензоры.ПрочитатьЦелое(выход, 3, -1))
+                сообщить(Базовая.ИИ.Тензоры.Ранг(выход))
+                сообщить(Базовая.ИИ.Тензоры.Размер(выход, 0))
+                сообщить(Базовая.ИИ.Тензоры.ТипЭлемента(выход))
+                Базовая.ИИ.Тензоры.Закрыть(выход)
+                Базовая.ИИ.ONNX.Закрыть(сеть)
+                если Базовая.ИИ.ONNX.Действительна(Базовая.ИИ.ONNX.Открыть("{{model}}.нет", 0))
+                    вернуть 1
+                ;
+                кон файл = Базовая.Потоки.ОткрытьЗапись("{{error}}")
+                пер и: число<32> = 0
+                пока и < Базовая.ИИ.ONNX.ДлинаОшибки()
+                    Базовая.Потоки.ЗаписатьБайт(файл, Базовая.ИИ.ONNX.БайтОшибки(и))
+                    и += 1
+                ;
+                Базовая.Потоки.Закрыть(файл)
+                вернуть 0
+            ;
+            """);
+        Assert.Equal((0, "11\n35\n-1\n1\n3\n7\n"), work.BuildAndRun("м.ф"));
+        Assert.Contains(model + ".нет", File.ReadAllText(error, Encoding.UTF8));
+    }
 }
