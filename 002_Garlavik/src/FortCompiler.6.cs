@@ -90,7 +90,8 @@ public static partial class FortCompiler
             // becomes "map_replace", and Remove becomes "map_remove" or "list_remove".
             string operationName = operation switch
             {
-                CollectionOperation.Valid => "list_valid",
+                // A closed list or map keeps its address without access (list_close retires it).
+                CollectionOperation.Valid => "readable",
                 CollectionOperation.Count => "list_count",
                 CollectionOperation.Close => map ? "map_close" : "list_close",
                 CollectionOperation.Add => "list_add",
@@ -264,7 +265,7 @@ public static partial class FortCompiler
             // "list_new".
             RegisterHosted(HostedGroup.Collections, "Коллекции", "СоздатьСписок32",
                 target == "win64" ? "list32_new" : "list_new", Int32ListKind, []);
-            RegisterHosted(HostedGroup.Collections, "Коллекции", "Действителен", "list_valid", Kind.Bool, [Int32ListKind]);
+            RegisterHosted(HostedGroup.Collections, "Коллекции", "Действителен", "readable", Kind.Bool, [Int32ListKind]);
             RegisterHosted(HostedGroup.Collections, "Коллекции", "Длина", "list_count", Kind.Int32, [Int32ListKind]);
             RegisterHosted(HostedGroup.Collections, "Коллекции", "Добавить", "list_add", Kind.Bool,
                 [Int32ListKind, Kind.Int32]);
@@ -276,7 +277,7 @@ public static partial class FortCompiler
                 [Int32ListKind, Kind.Int32]);
             RegisterHosted(HostedGroup.Collections, "Коллекции", "Закрыть", "list_close", Kind.Bool, [Int32ListKind]);
             RegisterHosted(HostedGroup.Collections, "Коллекции.Словарь32", "Создать", "map_new", Int32MapKind, []);
-            RegisterHosted(HostedGroup.Collections, "Коллекции.Словарь32", "Действителен", "list_valid", Kind.Bool,
+            RegisterHosted(HostedGroup.Collections, "Коллекции.Словарь32", "Действителен", "readable", Kind.Bool,
                 [Int32MapKind]);
             // Словарь32 reuses the list routines for length and closing.
             RegisterHosted(HostedGroup.Collections, "Коллекции.Словарь32", "Длина", "list_count", Kind.Int32,

@@ -331,9 +331,16 @@ FORT_EXPORT int32_t fort_db_cell_type(query *q, int32_t column)
     return c ? c->type : 0;
 }
 
+/* Whether the current row has a value (not null) in that column. */
+static int filled(query *q, int32_t column)
+{
+    int type = fort_db_cell_type(q, column);
+    return type != 0 && type != SQLITE_NULL;
+}
+
 FORT_EXPORT int64_t fort_db_integer(query *q, int32_t column, int64_t otherwise)
 {
-    if (fort_db_cell_type(q, column) == 0 || fort_db_cell_type(q, column) == SQLITE_NULL) return otherwise;
+    if (!filled(q, column)) return otherwise;
     if (q->lite) return sqlite3_column_int64(q->lite, column);
     cell *c = odbc_cell(q, column);
     return c->type == SQLITE_FLOAT ? (int64_t)strtod((char *)c->bytes, NULL) : strtoll((char *)c->bytes, NULL, 10);
@@ -341,7 +348,7 @@ FORT_EXPORT int64_t fort_db_integer(query *q, int32_t column, int64_t otherwise)
 
 FORT_EXPORT int64_t fort_db_real(query *q, int32_t column, int64_t otherwise)
 {
-    if (fort_db_cell_type(q, column) == 0 || fort_db_cell_type(q, column) == SQLITE_NULL) return otherwise;
+    if (!filled(q, column)) return otherwise;
     double value = q->lite ? sqlite3_column_double(q->lite, column) : strtod((char *)odbc_cell(q, column)->bytes, NULL);
     int64_t bits;
     memcpy(&bits, &value, sizeof bits);
@@ -352,10 +359,9 @@ FORT_EXPORT int64_t fort_db_real(query *q, int32_t column, int64_t otherwise)
 static const unsigned char *cell_bytes(query *q, int32_t column, int32_t *length)
 {
     *length = 0;
-    int type = fort_db_cell_type(q, column);
-    if (type == 0 || type == SQLITE_NULL) return NULL;
+    if (!filled(q, column)) return NULL;
     if (q->lite) {
-        const unsigned char *bytes = type == SQLITE_BLOB ? sqlite3_column_blob(q->lite, column) : sqlite3_column_text(q->lite, column);
+        const unsigned char *bytes = sqlite3_column_type(q->lite, column) == SQLITE_BLOB ? sqlite3_column_blob(q->lite, column) : sqlite3_column_text(q->lite, column);
         *length = sqlite3_column_bytes(q->lite, column);
         return bytes;
     }

@@ -84,7 +84,10 @@ FORT_EXPORT int32_t fort_usb_transfer(usb_device *device, int32_t endpoint, void
 {
     int moved = 0;
     transferred = 0;
-    if (!device) return usb_failed(LIBUSB_ERROR_INVALID_PARAM), LIBUSB_ERROR_INVALID_PARAM;
+    if (!device) {
+        usb_failed(LIBUSB_ERROR_INVALID_PARAM);
+        return LIBUSB_ERROR_INVALID_PARAM;
+    }
     int status = interrupt
         ? libusb_interrupt_transfer(device->handle, (unsigned char)endpoint, bytes, length, &moved, (unsigned)timeout)
         : libusb_bulk_transfer(device->handle, (unsigned char)endpoint, bytes, length, &moved, (unsigned)timeout);
