@@ -15,6 +15,10 @@ using WebLauncher.Presence;
 using WebLauncher.Updating;
 using WebLauncher.UtillsClasses;
 
+// Downloads record their mirror in the process's one user.config (LauncherSettings); two test classes
+// downloading at once would write it together, as the launcher, one process, never does.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// A launcher as LauncherWindow joins it, without the window: a local mirror with a feed and
 /// manifests made for the test, an install folder, and the bridge's modules.
