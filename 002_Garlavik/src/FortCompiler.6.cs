@@ -446,10 +446,10 @@ public static partial class FortCompiler
             {
                 ImportRuntime(program, "kernel32", "CreateThread", "WaitForSingleObject", "GetExitCodeThread",
                     "CloseHandle");
-                // On Linux with extended networking or TLS, threads come from libc pthreads.
-                // Otherwise the plain "threads" runtime is used. Its kernel32 imports are skipped
-                // on Linux by ImportRuntime.
-                if (platform == Platform.Linux && (extended || tls))
+                // On Linux with extended networking, TLS or a native adapter, threads come from libc
+                // pthreads, so a worker is a libc thread. Otherwise the plain "threads" runtime is
+                // used. Its kernel32 imports are skipped on Linux by ImportRuntime.
+                if (platform == Platform.Linux && (extended || tls || usedAdapters.Count > 0))
                 {
                     ImportElf(program, "libc.so.6", "pthread_create", "pthread_join");
                     AppendRuntime(program, "threads-libc");

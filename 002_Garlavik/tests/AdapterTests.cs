@@ -164,6 +164,40 @@ public sealed class AdapterTests
     }
 
     [Fact]
+    public void AWorkerCallsAnAdapterAndItsAnswerComesBackThroughTheWait()
+    {
+        work.Write("работник.ф", """
+            функция Работа(добавка: число<32>): число<32>
+                вернуть Базовая.ОС.ЛогическихПроцессоров() + добавка
+            ;
+            функция начало(): число<32>
+                кон р = Базовая.Многопоточность.Запустить(действие(Работа), 1000)
+                сообщить(Базовая.Многопоточность.Ждать(р, 5000) - Базовая.ОС.ЛогическихПроцессоров())
+                вернуть 0
+            ;
+            """);
+        Assert.Equal((0, "1000\n"), work.BuildAndRun("работник.ф"));
+    }
+
+    [Fact]
+    public void AWriteIntoTheChannelOfAnEndedChildFailsAndTheProgramGoesOn()
+    {
+        work.Write("канал.ф", """
+            функция начало(): число<32>
+                кон трубка = Базовая.Потоки.СоздатьКанал()
+                кон п = Базовая.Процессы.Создать("true")
+                Базовая.Потоки.КаналПроцесса(п, 0, трубка)
+                Базовая.Процессы.Запустить(п)
+                Базовая.Процессы.Ждать(п, -1)
+                сообщить(?(Базовая.Потоки.ВКанал(трубка, 65), "записано", "ложь"))
+                сообщить(Базовая.ОС.КодОшибки())
+                вернуть 0
+            ;
+            """);
+        Assert.Equal((0, "ложь\n32\n"), work.BuildAndRun("канал.ф"));
+    }
+
+    [Fact]
     public void EmbeddedPythonComputesFromTheProgramsValuesAndNamesItsException()
     {
         work.Write("пи.ф", $$"""

@@ -29,7 +29,8 @@ internal sealed class Workspace
 
     public static (int Code, string Output, string Error) Run(string program, params string[] arguments)
     {
-        var start = new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
+        // dotnet ignores SIGPIPE and a child inherits that: env gives the program the default, as a shell does.
+        var start = new ProcessStartInfo("env", ["--default-signal=PIPE", program, .. arguments]) { RedirectStandardOutput = true, RedirectStandardError = true };
         // Programs that call native adapters find the stand-ins that test.sh builds in stubs/.
         start.Environment["LD_LIBRARY_PATH"] = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/fort-adapters/lib"));
         using var process = Process.Start(start)!;

@@ -6,7 +6,8 @@
  *   Ждать answers 1 once the process has ended, 0 when the wait in milliseconds ran out (negative: no
  *   limit), -1 on an error; КодЗавершения answers the exit code (128 + the signal for a killed process),
  *   or its second argument while the process runs.
- * - Channels are pipes: ИзКанала answers a byte or -1 at the end.
+ * - Channels are pipes: ИзКанала answers a byte or -1 at the end; ВКанал into a channel whose child has ended
+ *   fails with EPIPE (32) instead of a SIGPIPE.
  * - Порты: speed in bits per second, 5 to 8 data bits, parity 0 none, 1 odd, 2 even, 1 or 2 stop bits,
  *   and a read timeout in milliseconds (ПрочитатьБайт answers -1 when it runs out). Список lists the
  *   machine's serial devices: the ttys that the kernel gives a device (/sys/class/tty/<name>/device).
@@ -193,7 +194,18 @@ FORT_EXPORT int fort_channel_write(channel *c, int32_t value)
 {
     unsigned char byte = (unsigned char)value;
     if (!c || c->fds[1] < 0) return 0;
-    return write(c->fds[1], &byte, 1) == 1 ? 1 : failed();
+    /* A channel whose child has ended has no reader: SIGPIPE is held back for this write and taken off, so the
+     * write fails with EPIPE and the program goes on. */
+    sigset_t pipe, kept;
+    sigemptyset(&pipe);
+    sigaddset(&pipe, SIGPIPE);
+    pthread_sigmask(SIG_BLOCK, &pipe, &kept);
+    ssize_t written = write(c->fds[1], &byte, 1);
+    int error = errno;
+    if (written < 0 && error == EPIPE) sigtimedwait(&pipe, NULL, &(struct timespec){ 0, 0 });
+    pthread_sigmask(SIG_SETMASK, &kept, NULL);
+    errno = error;
+    return written == 1 ? 1 : failed();
 }
 
 FORT_EXPORT int fort_channel_eof(channel *c)
