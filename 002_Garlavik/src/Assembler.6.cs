@@ -141,7 +141,7 @@ internal sealed partial class Assembler
 					if (externals.Contains(fix.Name)) Reject("Для внешнего адреса Android нужен импорт через GOT");
 					throw MissingLabel(fix.Name);
 				}
-				AddRelocation(offset, label.Section == 0 ? 1 : 2, fix.Kind == FixupKind.ArmPage ? 275 : 277, label.Offset);
+				AddRelocation(offset, symbolSection[sectionIndexes[label.Section]], fix.Kind == FixupKind.ArmPage ? 275 : 277, label.Offset);
 				return;
 			}
 			var code = CollectionsMarshal.AsSpan(sections[0]);
@@ -195,7 +195,7 @@ internal sealed partial class Assembler
 			where = fix.Where;
 			var found = symbols.TryGetValue(fix.Name, out var label);
 			var offset = fix.At.Offset;
-			if (AndroidObject) { RelocateArm64(fix, found, label); continue; }
+			if (AndroidObject && fix.Kind != FixupKind.DataAddress) { RelocateArm64(fix, found, label); continue; }
 			if (fix.Kind == FixupKind.DataAddress)
 			{
 				long dataAddend = fix.Addend;
@@ -205,7 +205,8 @@ internal sealed partial class Assembler
 					target = symbolSection[sectionIndexes[label.Section]];
 					dataAddend += label.Offset;
 				}
-				WriteRelocation(dataRelocations[fix.At.Section], offset, target, 1, dataAddend);
+				// R_AARCH64_ABS64 (257) or R_X86_64_64 (1).
+				WriteRelocation(dataRelocations[fix.At.Section], offset, target, AndroidObject ? 257 : 1, dataAddend);
 				continue;
 			}
 			if (fix.Kind == FixupKind.CodeAddress)

@@ -498,7 +498,8 @@ public static partial class FortCompiler {
       // Linux x86-64 path: raw `write` syscall (eax 1, encoded as bytes 0F 05) on fd 1, or fd 2
       // for errors. The byte count is the 32-bit value at offset 0 and the data starts after
       // StringHeaderSize. A result of -4 (EINTR) retries and a partial write loops on the rest.
-      // Zero or negative fails. Returns 0 on success, 1 on failure.
+      // Nothing left to write succeeds; a zero or negative result fails. Returns 0 on success, 1
+      // on failure.
       program.AppendLine($$"""
                 функция {{symbol}}
                 rsp -= 8
@@ -506,6 +507,7 @@ public static partial class FortCompiler {
                 rsi <- rdi
                 rsi += {{StringHeaderSize}}
                 edi <- {{(errors ? 2 : 1)}}
+                прыжок .остаток
                 .запись:
                 eax <- 1
                 байты 0x0f, 0x05
@@ -513,6 +515,7 @@ public static partial class FortCompiler {
                 если_знак rax <= 0 .сбой
                 rsi += rax
                 rdx -= rax
+                .остаток:
                 если rdx != 0 .запись
                 eax <- 0
                 прыжок .готово

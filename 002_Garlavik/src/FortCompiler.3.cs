@@ -731,7 +731,7 @@ public static partial class FortCompiler
                 // A failed write closes the partly built container, so no partial result is
                 // returned.
                 Emit($"{writeFailed}:");
-                CallCollectionRuntime("list_close", [matches]);
+                CallCollectionRuntime(key ? "map_close" : "list_close", [matches]);
                 Emit($"прыжок {none}");
             }
 

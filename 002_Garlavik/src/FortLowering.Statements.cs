@@ -378,7 +378,9 @@ public static partial class FortCompiler
                 Fail(selectorLocation, "Для «выбор» требуется целое число, булево, строка или символ");
             }
 
-            // Int32 selectors are widened, so every integer literal is compared as 64-bit.
+            // Int32 selectors are widened, so every integer literal is compared as 64-bit; the
+            // literals are still checked against the declared type.
+            var declared = selector;
             if (selector == Kind.Int32)
             {
                 Widen(false);
@@ -408,7 +410,7 @@ public static partial class FortCompiler
                 do
                 {
                     var literalLocation = Current;
-                    var literal = SelectionLiteral(selector);
+                    var literal = SelectionLiteral(selector, declared);
                     if (!seen.Add(literal))
                     {
                         Fail(literalLocation, "Значение уже указано в «когда»");
@@ -491,7 +493,7 @@ public static partial class FortCompiler
         /// Reads one «когда» literal, emits code that loads it, and checks it against the selector
         /// type. The returned value is used only for duplicate detection.
         /// </summary>
-        private object SelectionLiteral(Kind type)
+        private object SelectionLiteral(Kind type, Kind declared)
         {
             var location = Current;
             var negative = Take("-");
@@ -506,7 +508,7 @@ public static partial class FortCompiler
                 // The sign is applied to the magnitude before the Int32 check. So -2147483648 is
                 // accepted and 2147483648 is rejected.
                 value = negative ? unchecked(-(long)magnitude) : (long)magnitude;
-                if (type == Kind.Int32 && ((long)value < int.MinValue || (long)value > int.MaxValue))
+                if (declared == Kind.Int32 && ((long)value < int.MinValue || (long)value > int.MaxValue))
                 {
                     Fail(location, "Значение вне диапазона число<32>");
                 }
@@ -743,7 +745,6 @@ public static partial class FortCompiler
 
         string? skipEnd = null;
         var path = new List<(string label, Token location)>();
-        bool pathStarted = false;
 
         while (Current.Text is "." or "[")
         {
@@ -763,9 +764,6 @@ public static partial class FortCompiler
             this.cursor++;
             if (memberAccess && this.tokens[this.cursor + 1].Text == "(")
             {
-                // A method call after an optional step has already been skipped marks the path as
-                // started. This changes what the skip target emits.
-                pathStarted |= skipEnd is not null;
                 value = CallInstanceMethod(Unwrap(value));
                 fieldAvailable = null;
                 continue;
@@ -813,16 +811,8 @@ public static partial class FortCompiler
         if (skipEnd is not null)
         {
             Emit(skipEnd + ":");
-            // If a method call followed a skipped step, the raw bytes are emitted instead of a 0
-            // result.
-            if (pathStarted)
-            {
-                Emit("байты 0x0f, 0x0b");
-            }
-            else
-            {
-                Emit("rax <- 0");
-            }
+            // A skipped step yields 0, also when a method call followed it.
+            Emit("rax <- 0");
         }
 
         foreach (var (missing, location) in path)

@@ -217,7 +217,8 @@ public static class FortReferenceCatalog {
                     signature += (typeOnly ? " : " : " → ") + column[4];
                 // Owner "Базовая" keeps its own path. Any other owner is expected to start with
                 // "Базовая.", so "Базовая.Текст.Кодировки" becomes "Базовая/Текст/Кодировки".
-                library.Add(new(name, full, null, signature, "", Parameters(column[3]), column[4],
+                library.Add(new(name, full, null, signature, "", Parameters(column[3]),
+                    column[4].Length > 0 && column[4] != "без результата" ? column[4] : null,
                     null, "", owner == "Базовая" ? owner : "Базовая/" + owner["Базовая.".Length..].Replace('.', '/'),
                     null, null));
             }

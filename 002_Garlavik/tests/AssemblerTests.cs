@@ -84,7 +84,7 @@ public sealed class AssemblerTests
             "rv32i" or "rv32i-obj" => Portable.Replace("    возврат\nпомощь:", "    инструкция addi x5, x0, 3\n    инструкция sw x5, 4(x2)\n    возврат\nпомощь:"),
             _ when target.Contains("arm64") => Portable.Replace("р0", "w0").Replace("р1", "w1"),
             "x86" or "linux32-obj" or "win32-obj" => Portable.Replace("р0", "eax").Replace("р1", "ecx"),
-            "x16" => "точка начало\nкод\nначало:\n    инструкция mov ax, 5\n    инструкция Retnw\n",
+            "x16" => "точка начало\nкод\nначало:\n    инструкция mov ax, 5\n    вызов помощь\n    инструкция Retnw\nпомощь:\n    инструкция Retnw\n",
             _ => Portable,
         };
         // Object targets also call an external function, which needs a relocation.
@@ -102,6 +102,8 @@ public sealed class AssemblerTests
         };
         Assert.True(check.Code == 0 && check.Error.Length == 0, check.Error);
         if (target is "linux64-obj" or "rv32i-obj" or "linux32-obj") Assert.Contains("outside", check.Output);
+        // A real-mode call takes a 16-bit displacement to its label.
+        if (target == "x16") Assert.Equal("B80500E80100C3C3", Convert.ToHexString(File.ReadAllBytes(image)));
     }
 
     [Fact]
