@@ -16,12 +16,13 @@ namespace GARLAVIK
         }
 
         private void Form1_Load(object sender, EventArgs e) {
-            SQLiteConnection con = new SQLiteConnection(povNiz);
             ds = new DataSet();
-            SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT leto, naslov, reziser FROM Filmi", con);
-            // Fill opens the closed connection and closes it again afterwards, so no explicit Open
-            // is needed.
-            da.Fill(ds);
+            using (SQLiteConnection con = new SQLiteConnection(povNiz))
+            using (SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT leto, naslov, reziser FROM Filmi", con)) {
+                // Fill opens the closed connection and closes it again afterwards, so no explicit Open
+                // is needed.
+                da.Fill(ds);
+            }
             // Tables[0] is the table Fill created; the grid shows its three columns.
             prikazPodatkov.DataSource = ds.Tables[0];
             // Columns are sized to all cells once the binding has made every row's cells; Mono's

@@ -22,9 +22,19 @@ namespace WebLauncher.Shell
         /// <param name="configuredFolder">The WebView2Folder value: absolute, or relative to <paramref name="baseDirectory"/>.</param>
         public static string ResolveBrowserFolder(string baseDirectory, string configuredFolder)
         {
-            // The configured folder wins whenever it holds the browser executable. It is returned
-            // exactly as given.
-            if (Contains(configuredFolder)) return configuredFolder;
+            // The configured folder wins whenever it holds the browser executable. A relative one is
+            // taken from the launcher's directory, not the working one, and returned resolved.
+            string configured = configuredFolder;
+            try
+            {
+                if (!string.IsNullOrEmpty(configured) && !string.IsNullOrEmpty(baseDirectory))
+                    configured = Path.Combine(baseDirectory, configured);
+            }
+            catch (ArgumentException)
+            {
+                // A folder with invalid characters stays as given, and Contains answers false.
+            }
+            if (Contains(configured)) return configured;
 
             // Warns only when a folder was configured but lacks the executable. A blank setting
             // quietly falls through.

@@ -41,8 +41,11 @@ namespace WebLauncher.Updating
                 }
 
                 string staging = Path.Combine(installRoot, "launcher\\update\\staging");
-                // The staging folder is created before the pipeline downloads into it.
+                // The staging folder is created before the pipeline downloads into it. The marker of
+                // an earlier fetch goes first, so a fetch that stops midway leaves no mixed staging
+                // marked ready.
                 Directory.CreateDirectory(staging);
+                File.Delete(Path.Combine(installRoot, "launcher\\update\\ready"));
 
                 // ClientBaseUrl empty: nothing is downloaded into the client folder by this
                 // pipeline. ServerBaseUrl points at the launcher/ remote folder.

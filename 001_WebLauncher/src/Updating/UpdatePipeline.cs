@@ -566,7 +566,7 @@ namespace WebLauncher.Updating
         /// </summary>
         private string GetArchivePath(FileModel file)
         {
-            return PathUnderSavePath(Path.Combine(file.SavePath, file.Name + ".zip"));
+            return PathUnderSavePath(Path.Combine(file.SavePath ?? string.Empty, file.Name + ".zip"));
         }
 
         /// <summary>
@@ -657,8 +657,8 @@ namespace WebLauncher.Updating
                     token.ThrowIfCancellationRequested();
 
                     _progress.SetStage(UpdateStage.Unpacking, file.Name);
-                    string fileFolderPath = PathUnderSavePath(file.SavePath);
-                    string filePath = PathUnderSavePath(Path.Combine(file.SavePath, file.Name));
+                    string fileFolderPath = PathUnderSavePath(file.SavePath ?? string.Empty);
+                    string filePath = PathUnderSavePath(Path.Combine(file.SavePath ?? string.Empty, file.Name));
                     string extractedHash = Unpacking(fileFolderPath, filePath, token);
 
                     _progress.SetStage(UpdateStage.Verifying, file.Name);

@@ -45,6 +45,15 @@ public class BridgeTests
     }
 
     [Fact]
+    public void ARelativeWebView2FolderIsTakenFromTheLauncherDirectory()
+    {
+        string runtime = System.IO.Path.Combine(rig.Root, "runtime");
+        System.IO.Directory.CreateDirectory(runtime);
+        System.IO.File.WriteAllText(System.IO.Path.Combine(runtime, "msedgewebview2.exe"), "");
+        Assert.Equal(runtime, WebLauncher.Shell.WebView2Runtime.ResolveBrowserFolder(rig.Root, "runtime"));
+    }
+
+    [Fact]
     public void ThePackagesAndTheBundledPageTravelInsideTheExecutable()
     {
         var embedded = typeof(WebLauncher.Updating.VersionGate).Assembly.GetType("WebLauncher.Embedded.EmbeddedDependencies");

@@ -27,6 +27,20 @@ public class SelfUpdateTests
     }
 
     [Fact]
+    public void AFetchThatFailsLeavesTheEarlierStagingUnmarked()
+    {
+        var rig = new Rig();
+        rig.WriteManifest("launcher", 10, "launcher", new Dictionary<string, string> { ["GARLAVIK.exe"] = "новый" });
+        rig.Join();
+        rig.Call("selfupdate/start");
+        rig.WaitFor("selfupdate/ready");
+        rig.WriteManifest("launcher", 10, "launcher", new Dictionary<string, string> { ["GARLAVIK.exe"] = "новее" }, badHashFor: "GARLAVIK.exe");
+        Assert.True((bool)rig.Call("selfupdate/start")["result"]["started"]);
+        rig.WaitFor("selfupdate/failed");
+        Assert.Null(LauncherUpdateMarker.Read(Path.Combine(rig.Install, "launcher", "update", "ready")));
+    }
+
+    [Fact]
     public void ALauncherThatIsCurrentIsNotFetched()
     {
         var rig = new Rig();

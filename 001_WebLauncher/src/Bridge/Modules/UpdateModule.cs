@@ -321,9 +321,12 @@ namespace WebLauncher.Bridge.Modules
         /// </summary>
         private object Cancel()
         {
-            CancellationTokenSource source;
-            lock (_gate) source = _cts;
-            if (source != null) source.Cancel();
+            // Under the gate, so the run's end cannot dispose the source between the read and the
+            // cancel.
+            lock (_gate)
+            {
+                if (_cts != null) _cts.Cancel();
+            }
             return new { ok = true };
         }
 
