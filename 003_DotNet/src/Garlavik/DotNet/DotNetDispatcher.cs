@@ -256,7 +256,7 @@ internal sealed class DotNetDispatcher : IDisposable {
 			// array is touched.
 			if (value < array.GetLowerBound(0) || value > array.GetUpperBound(0)) throw new IndexOutOfRangeException("Индекс массива .NET находится вне диапазона.");
 			if (read) return Encode(array.GetValue(value), keepArray: fort);
-			if (!ConvertArgument(supplied[1], type.GetElementType()!, out var stored, out _))
+			if (!ConvertArgument(supplied[1], array.GetType().GetElementType()!, out var stored, out _))
 				throw new ArgumentException("Несовместимый тип элемента массива .NET.");
 			array.SetValue(stored, value);
 			return new { kind = "void" };

@@ -521,6 +521,13 @@ internal static class DotNetMetadata
         TypeReference reference =
             metadata.GetTypeReference((TypeReferenceHandle)type.BaseType);
         string fullName = metadata.GetString(reference.Name);
+        // A nested base is named through its enclosing types, "Outer+Inner", and the outermost
+        // one gives the namespace and the scope.
+        while (reference.ResolutionScope.Kind == HandleKind.TypeReference)
+        {
+            reference = metadata.GetTypeReference((TypeReferenceHandle)reference.ResolutionScope);
+            fullName = metadata.GetString(reference.Name) + "+" + fullName;
+        }
         if (!reference.Namespace.IsNil)
         {
             string? space = metadata.GetString(reference.Namespace);
