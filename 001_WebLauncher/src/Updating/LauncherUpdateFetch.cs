@@ -41,11 +41,12 @@ namespace WebLauncher.Updating
                 }
 
                 string staging = Path.Combine(installRoot, "launcher\\update\\staging");
+                string markerPath = Path.Combine(installRoot, "launcher\\update\\ready");
                 // The staging folder is created before the pipeline downloads into it. The marker of
                 // an earlier fetch goes first, so a fetch that stops midway leaves no mixed staging
                 // marked ready.
                 Directory.CreateDirectory(staging);
-                File.Delete(Path.Combine(installRoot, "launcher\\update\\ready"));
+                File.Delete(markerPath);
 
                 // ClientBaseUrl empty: nothing is downloaded into the client folder by this
                 // pipeline. ServerBaseUrl points at the launcher/ remote folder.
@@ -61,7 +62,6 @@ namespace WebLauncher.Updating
                     return false;
                 }
 
-                string markerPath = Path.Combine(installRoot, "launcher\\update\\ready");
                 // The marker is written only after the pipeline completed, with zero attempts.
                 // Without it, the next start ignores the staging.
                 if (!LauncherUpdateMarker.Write(markerPath, version, 0))
