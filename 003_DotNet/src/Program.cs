@@ -19,7 +19,7 @@ internal class Program
           return 0;
         case "карточки" when options.Length == 3 && standardModules == null:
           DotNetMetadata.Card[] cards = DotNetMetadata.Search(options[0], options[1], options[2]);
-          CardMatcher matcher = new() { query = options[2] };
+          CardMatcher matcher = new() { Query = options[2] };
           DotNetMetadata.Card[] exact = [.. cards.Where(matcher.Matches)];
           Console.WriteLine(JsonSerializer.Serialize(exact.Length > 0 ? exact : cards, new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
           return 0;
@@ -43,27 +43,26 @@ internal class Program
   // Отделяет от опций список после «--базовая» и оставляет в опциях остальное.
   internal static string[] ParseBaseOption(ref string[] options)
   {
-    string[] args = options;
     // Returns null and leaves options unchanged unless "--базовая" comes first and is followed by
     // its list.
-    if (args == null || args.Length < 2 || args[0] != "--базовая")
+    if (options == null || options.Length < 2 || options[0] != "--базовая")
       return null;
-    string list = args[1];
-    options = args[2..];
+    string list = options[1];
+    options = options[2..];
     return list.Split(',', StringSplitOptions.RemoveEmptyEntries);
   }
 
   private sealed class CardMatcher
   {
-    public string query;
+    public string Query;
 
     internal bool Matches(DotNetMetadata.Card card)
     {
       // A query matches the exact full name, a dotted suffix such as "List" for "X.List", or
       // "assembly::full name".
-      return card.FullName.Equals(query, StringComparison.OrdinalIgnoreCase)
-        || card.FullName.EndsWith("." + query, StringComparison.OrdinalIgnoreCase)
-        || (card.Assembly + "::" + card.FullName).Equals(query, StringComparison.OrdinalIgnoreCase);
+      return card.FullName.Equals(Query, StringComparison.OrdinalIgnoreCase)
+        || card.FullName.EndsWith("." + Query, StringComparison.OrdinalIgnoreCase)
+        || (card.Assembly + "::" + card.FullName).Equals(Query, StringComparison.OrdinalIgnoreCase);
     }
   }
 }

@@ -1,6 +1,3 @@
-using Garlavik.DotNet;
-using System.Linq;
-
 namespace Garlavik.DotNet
 {
   internal static class DotNetDeployment

@@ -69,7 +69,7 @@ internal static class NuGetProject
         Directory.CreateDirectory(lockRoot);
         using FileStream mutex = new(Path.Combine(lockRoot, "." + rid + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         string profile = Path.Combine(lockRoot, rid);
-        string lock_ = Path.Combine(profile, LockName);
+        string lockFile = Path.Combine(profile, LockName);
         // The profile is replaced as a whole, so it may hold only the lock file and a publish
         // directory carrying the marker.
         CheckProfile(profile);
@@ -85,14 +85,14 @@ internal static class NuGetProject
         {
             string project = Path.Combine(next, "Компонент.csproj");
             string stagedLock = Path.Combine(stagedOutput, LockName);
-            using JsonDocument? previous = File.Exists(lock_) && !update ? JsonDocument.Parse(File.ReadAllBytes(lock_), default(JsonDocumentOptions)) : null;
+            using JsonDocument? previous = File.Exists(lockFile) && !update ? JsonDocument.Parse(File.ReadAllBytes(lockFile)) : null;
             bool standardOnly = previous is not null && OnlyStandardReferencesChanged(previous.RootElement, references, automatic);
             // Locked mode is skipped only when a lock exists and the sole difference is standard
             // modules added or removed.
             bool locked = previous is not null && !standardOnly;
             // Restore reads and writes the staged copy, so the committed lock changes only on a
             // successful swap.
-            if (previous is not null) File.Copy(lock_, stagedLock);
+            if (previous is not null) File.Copy(lockFile, stagedLock);
             string configuration = Path.Combine(next, "NuGet.Config");
             WriteProject(project, stagedLock, references);
             WriteAdapters(next, references);
@@ -109,7 +109,7 @@ internal static class NuGetProject
             }
             if (!File.Exists(stagedLock)) throw new IOException("NuGet не сформировал packages.lock.json.");
             // Locked mode must leave the lock byte-for-byte unchanged.
-            if (locked && !File.ReadAllBytes(stagedLock).AsSpan().SequenceEqual(File.ReadAllBytes(lock_))) throw new IOException("NuGet изменил зафиксированный граф зависимостей.");
+            if (locked && !File.ReadAllBytes(stagedLock).AsSpan().SequenceEqual(File.ReadAllBytes(lockFile))) throw new IOException("NuGet изменил зафиксированный граф зависимостей.");
             // Standard-only changes may re-resolve the graph, but packages kept from before must
             // resolve to the same content.
             if (standardOnly) CheckRetainedIdentities(previous!.RootElement, stagedLock, target);
@@ -217,7 +217,7 @@ internal static class NuGetProject
 
     private static void CheckRetainedIdentities(JsonElement previous, string stagedLock, string target)
     {
-        using JsonDocument staged = JsonDocument.Parse(File.ReadAllBytes(stagedLock), default(JsonDocumentOptions));
+        using JsonDocument staged = JsonDocument.Parse(File.ReadAllBytes(stagedLock));
         // Packages from every group, whether tfm or tfm/rid, are indexed by name.
         ILookup<string, JsonProperty> packages = staged.RootElement.GetProperty("dependencies").EnumerateObject()
             .SelectMany(group => group.Value.EnumerateObject())
