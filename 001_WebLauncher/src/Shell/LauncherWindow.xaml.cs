@@ -313,8 +313,8 @@ namespace WebLauncher.Shell
             // RefreshVersion does network work.
             settingsModule.PreferencesChanged = () =>
             {
-                DownloadRateLimiter limiter2 = _limiter;
-                if (limiter2 != null) limiter2.LimitMbps = ReadSpeedLimit();
+                DownloadRateLimiter currentLimiter = _limiter;
+                if (currentLimiter != null) currentLimiter.LimitMbps = ReadSpeedLimit();
                 if (ReadBackgroundCheck()) System.Threading.Tasks.Task.Factory.StartNew(RefreshVersion);
             };
             settingsModule.FolderChanged = () =>

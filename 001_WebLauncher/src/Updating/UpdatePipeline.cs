@@ -46,9 +46,9 @@ namespace WebLauncher.Updating
         private readonly UpdateTarget _target;
         private readonly CdnRouter _router;
 
-        private TaskCompletionSource<int> _tcsDownloadUnpucking = new TaskCompletionSource<int>();
+        private TaskCompletionSource<int> _downloadAndUnpackingDone = new TaskCompletionSource<int>();
         private ConcurrentQueue<FileModel> _downloadQueue = new ConcurrentQueue<FileModel>();
-        private ConcurrentQueue<FileModel> _unpuckingQueue = new ConcurrentQueue<FileModel>();
+        private ConcurrentQueue<FileModel> _unpackingQueue = new ConcurrentQueue<FileModel>();
         private ConcurrentDictionary<FileModel, int> _attempts = new ConcurrentDictionary<FileModel, int>();
         private int _downloadWorkersActive;
         private int _unpackWorkersActive;
@@ -381,11 +381,11 @@ namespace WebLauncher.Updating
             _progress.BytesDone = 0;
             Interlocked.Exchange(ref _bytesFinished, 0);
 
-            _tcsDownloadUnpucking = new TaskCompletionSource<int>();
-            Task<int> tsk = _tcsDownloadUnpucking.Task;
+            _downloadAndUnpackingDone = new TaskCompletionSource<int>();
+            Task<int> finished = _downloadAndUnpackingDone.Task;
 
             _downloadQueue = new ConcurrentQueue<FileModel>(filesForUpdate);
-            _unpuckingQueue = new ConcurrentQueue<FileModel>();
+            _unpackingQueue = new ConcurrentQueue<FileModel>();
             _attempts = new ConcurrentDictionary<FileModel, int>();
             _downloadWorkersActive = 0;
             _unpackWorkersActive = 0;
@@ -404,14 +404,14 @@ namespace WebLauncher.Updating
             Interlocked.Exchange(ref _tickBusy, 0);
             _downloadClock.Restart();
 
-            System.Timers.Timer tmr = CreateDownloadTimer();
-            tmr.Start();
+            System.Timers.Timer timer = CreateDownloadTimer();
+            timer.Start();
 
             StartDownloadWorkers(token);
 
             try
             {
-                tsk.Wait(token);
+                finished.Wait(token);
             }
             finally
             {
@@ -420,11 +420,11 @@ namespace WebLauncher.Updating
                 WaitForWorkersToStop();
 
                 _downloadClock.Stop();
-                tmr.Stop();
+                timer.Stop();
                 // Clear the rate here rather than trusting the tick to do it: the timer is
                 // about to be disposed and might not get one more turn to clear it.
                 _progress.Speed = string.Empty;
-                tmr.Dispose();
+                timer.Dispose();
             }
 
             token.ThrowIfCancellationRequested();
@@ -467,7 +467,7 @@ namespace WebLauncher.Updating
         /// </summary>
         private void StartUnpackingWorkers(CancellationToken token)
         {
-            while (!_unpuckingQueue.IsEmpty && TryClaimWorker(ref _unpackWorkersActive, MaxUnpackWorkers))
+            while (!_unpackingQueue.IsEmpty && TryClaimWorker(ref _unpackWorkersActive, MaxUnpackWorkers))
             {
                 _progress.IsUnpacking = true;
                 Task.Factory.StartNew(() => UnpackingFiles(token));
@@ -515,12 +515,12 @@ namespace WebLauncher.Updating
                     _progress.SetStage(UpdateStage.Downloaded, file.Name);
 
                     token.ThrowIfCancellationRequested();
-                    _unpuckingQueue.Enqueue(file);
+                    _unpackingQueue.Enqueue(file);
                     StartUnpackingWorkers(token);
                 }
                 catch (OperationCanceledException)
                 {
-                    _tcsDownloadUnpucking.TrySetResult(0);
+                    _downloadAndUnpackingDone.TrySetResult(0);
                     ReleasePrimary(file, primary);
                     break;
                 }
@@ -589,9 +589,9 @@ namespace WebLauncher.Updating
         /// </summary>
         private System.Timers.Timer CreateDownloadTimer()
         {
-            var tmr = new System.Timers.Timer();//Timer for the data transfer rate
-            tmr.Interval = 1000;
-            tmr.Elapsed += delegate
+            var timer = new System.Timers.Timer();//Timer for the data transfer rate
+            timer.Interval = 1000;
+            timer.Elapsed += delegate
             {
                 // Reentrant ticks would race on the interlocked counters and notably
                 // understate the rate the status line shows.
@@ -599,7 +599,7 @@ namespace WebLauncher.Updating
                 try { OnDownloadTick(); }
                 finally { Interlocked.Exchange(ref _tickBusy, 0); }
             };
-            return tmr;
+            return timer;
         }
 
         /// <summary>
@@ -650,7 +650,7 @@ namespace WebLauncher.Updating
         private void UnpackingFiles(CancellationToken token)
         {
             FileModel file;
-            while (_unpuckingQueue.TryDequeue(out file))
+            while (_unpackingQueue.TryDequeue(out file))
             {
                 try
                 {
@@ -691,7 +691,7 @@ namespace WebLauncher.Updating
                 }
                 catch (OperationCanceledException)
                 {
-                    _tcsDownloadUnpucking.TrySetResult(0);
+                    _downloadAndUnpackingDone.TrySetResult(0);
                     break;
                 }
                 catch (Exception ex)
@@ -709,7 +709,7 @@ namespace WebLauncher.Updating
 
             // More archives may have been queued while this worker was leaving; otherwise the
             // last worker out checks whether the whole run is over.
-            if (!token.IsCancellationRequested && !_unpuckingQueue.IsEmpty)
+            if (!token.IsCancellationRequested && !_unpackingQueue.IsEmpty)
             {
                 StartUnpackingWorkers(token);
                 return;
@@ -889,16 +889,16 @@ namespace WebLauncher.Updating
 
             using (ZipArchive archive = ZipFile.OpenRead(filePath + ".zip"))
             {
-                foreach (ZipArchiveEntry entryArc in archive.Entries)
+                foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     token.ThrowIfCancellationRequested();
 
                     //Entries that would land outside the destination folder are refused.
-                    string destinationPath = Path.GetFullPath(Path.Combine(destinationFolder, entryArc.FullName.Replace('/', Path.DirectorySeparatorChar)));
+                    string destinationPath = Path.GetFullPath(Path.Combine(destinationFolder, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     if (!destinationPath.StartsWith(destinationPrefix, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidOperationException("Zip entry escapes the destination folder: " + entryArc.FullName);
+                        throw new InvalidOperationException("Zip entry escapes the destination folder: " + entry.FullName);
 
-                    if (entryArc.FullName.EndsWith("/", StringComparison.Ordinal) || entryArc.FullName.EndsWith("\\", StringComparison.Ordinal))
+                    if (entry.FullName.EndsWith("/", StringComparison.Ordinal) || entry.FullName.EndsWith("\\", StringComparison.Ordinal))
                     {
                         Directory.CreateDirectory(destinationPath);
                     }
@@ -909,9 +909,9 @@ namespace WebLauncher.Updating
                         // The manifest's own file is hashed as its bytes are written instead of
                         // being read back afterwards.
                         if (string.Equals(destinationPath, targetFilePath, StringComparison.OrdinalIgnoreCase))
-                            extractedHash = ExtractAndHash(entryArc, destinationPath, token);
+                            extractedHash = ExtractAndHash(entry, destinationPath, token);
                         else
-                            entryArc.ExtractToFile(destinationPath, true);
+                            entry.ExtractToFile(destinationPath, true);
                     }
                 }
             }
@@ -953,9 +953,9 @@ namespace WebLauncher.Updating
             if (Volatile.Read(ref _downloadWorkersActive) == 0
                 && Volatile.Read(ref _unpackWorkersActive) == 0
                 && _downloadQueue.IsEmpty
-                && _unpuckingQueue.IsEmpty)
+                && _unpackingQueue.IsEmpty)
             {
-                _tcsDownloadUnpucking.TrySetResult(1);
+                _downloadAndUnpackingDone.TrySetResult(1);
             }
         }
     }
