@@ -121,7 +121,7 @@ internal sealed partial class Assembler
     /// <summary>Возвращает индекс символа .text, добавляя его при отсутствии.</summary>
     private int GetOrAddTextSection(ref CoffBuildState a)
     {
-        return a.named.TryGetValue(".text", out int index) ? index : AddSymbol2(".text", 1, 0, 0, 3, ref a);
+        return a.named.TryGetValue(".text", out int index) ? index : AddCoffSymbol(".text", 1, 0, 0, 3, ref a);
     }
 
     /// <summary>Находит символ для исправления или добавляет локальный символ объявленной метки.</summary>
@@ -131,7 +131,7 @@ internal sealed partial class Assembler
         if (a.named.TryGetValue(name, out int index)) return index;
         if (!found) throw MissingLabel(fix.Name);
         // COFF section numbers are 1-based, hence the + 1.
-        return AddSymbol2(name, label.Section + 1, label.Offset, 0, 3, ref a);
+        return AddCoffSymbol(name, label.Section + 1, label.Offset, 0, 3, ref a);
     }
 
     /// <summary>Пишет заголовок и содержимое секции инициализированных данных только для чтения.</summary>
@@ -145,14 +145,14 @@ internal sealed partial class Assembler
     }
 
     /// <summary>Пишет COFF-релокацию: смещение, индекс символа и тип.</summary>
-    private void WriteRelocation2(int at, int offset, int symbol, int type, ref CoffBuildState a)
+    private void WriteCoffRelocation(int at, int offset, int symbol, int type, ref CoffBuildState a)
     {
         Put32(a.result, at, offset);
         Put32(a.result, at + 4, symbol);
         Put16(a.result, at + 8, type);
     }
 
-    private int AddSymbol2(string name, int section, int value, int type, byte storageClass, ref CoffBuildState a)
+    private int AddCoffSymbol(string name, int section, int value, int type, byte storageClass, ref CoffBuildState a)
     {
         // Each symbol record is 18 bytes, so the index is taken before the record is appended.
         int index = a.symbolTable.Count / 18;

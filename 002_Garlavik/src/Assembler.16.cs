@@ -5,16 +5,16 @@ sealed partial class Assembler
     /// <summary>A named value, with the location where it was defined</summary>
     private sealed partial record ValueName
     {
-        private Location defined2 = Defined;
+        private Location defined = Defined;
 
         /// <summary>
-        /// Stored in defined2. The init accessor allows it only at creation or in a
+        /// Stored in defined. The init accessor allows it only at creation or in a
         /// with-expression.
         /// </summary>
         public Location Defined
         {
-            get => defined2;
-            init => defined2 = value;
+            get => defined;
+            init => defined = value;
         }
     }
 

@@ -32,8 +32,8 @@ internal sealed partial class Assembler
 		// A syscall under SystemV skips the calling-convention check.
 		if (site.fallback != CallingConvention.SystemV || site.step.Instruction.Code != Code.Syscall)
 		{
-			foreach (var group in targets.GroupBy(CachedDelegates.Instance.GetAbi))
-				CheckCall(state, group.Key, where, indirect && group.Any(CachedDelegates.Instance.IsVariant));
+			foreach (var group in targets.GroupBy(target => target.Item2))
+				CheckCall(state, group.Key, where, indirect && group.Any(target => target.Item1 is not null));
 		}
 
 		// A set, so identical outcomes from different targets yield one state instead of
@@ -62,7 +62,7 @@ internal sealed partial class Assembler
 		foreach (var (abi, value, indexNumber) in returned)
 		{
 			var returnState = new ReturnState();
-			returnState.Abi2 = abi;
+			returnState.Abi = abi;
 			// With a single outcome the input state is reused; otherwise each outcome gets its own
 			// copy.
 			State result = returned.Count == 1 ? state : state.Copy();
@@ -70,14 +70,14 @@ internal sealed partial class Assembler
 				site.SetIndexNumber(result, number);
 			// Comparison results do not survive a call.
 			result.Compare = null;
-			foreach (Iced.Intel.Register register in CallClobbers(returnState.Abi2))
+			foreach (Iced.Intel.Register register in CallClobbers(returnState.Abi))
 				Write(result, register, register == Iced.Intel.Register.RAX ? value.Apply(default) : default, new Change(where, "вызов может изменить регистр по ABI"), false);
 			if (result.Stack is long stack)
 			{
 				returnState.stack = stack;
 				// Clears from 128 bytes below the stack pointer: 128 bytes under SystemV, 160
 				// under Windows, which also reaches 32 bytes at and above it.
-				Erase(result, returnState.stack - 128, returnState.Abi2 == CallingConvention.Windows ? 160 : 128);
+				Erase(result, returnState.stack - 128, returnState.Abi == CallingConvention.Windows ? 160 : 128);
 				foreach (long slot in result.Slots.Keys.Where(returnState.IsAboveStack).ToArray())
 				{
 					StackCell cell = result.Slots[slot];

@@ -64,23 +64,12 @@ internal sealed partial class Assembler
             state.Registers[Canonical(indexRegister)] = state.Get(indexRegister) with { Number = number };
     }
 
-    /// <summary>The state after a call returns under Abi2, with the stack pointer of the call.</summary>
+    /// <summary>The state after a call returns under Abi, with the stack pointer of the call.</summary>
     private sealed class ReturnState
     {
-        public CallingConvention Abi2;
+        public CallingConvention Abi;
         public long stack;
 
         public bool IsAboveStack(long slot) => slot >= stack;
-    }
-
-    /// <summary>The selectors TransferCall groups call targets by.</summary>
-    private sealed class CachedDelegates
-    {
-        public static readonly CachedDelegates Instance = new();
-
-        public CallingConvention GetAbi((Function?, CallingConvention) target) => target.Item2;
-
-        /// <summary>A target that the table resolved to a known function.</summary>
-        public bool IsVariant((Function?, CallingConvention) target) => target.Item1 is not null;
     }
 }

@@ -297,18 +297,18 @@ internal sealed partial class Assembler
         // With no exports, the entry point is published as the external function symbol "garlavik" in
         // section 1 (.text).
         if (exports.Count == 0)
-            AddSymbol2("garlavik", 1, entry, 32, 2, ref state);
+            AddCoffSymbol("garlavik", 1, entry, 32, 2, ref state);
         foreach (string name in exports)
         {
             if (!symbols.TryGetValue(name, out var address))
                 Reject($"Не найдена экспортируемая метка «{name}»");
-            AddSymbol2(name, address.Section + 1, address.Offset, address.Section == 0 ? 32 : 0, 2, ref state);
+            AddCoffSymbol(name, address.Section + 1, address.Offset, address.Section == 0 ? 32 : 0, 2, ref state);
         }
         foreach (string name in externals)
         {
             if (symbols.ContainsKey(name))
                 Reject($"Внешний символ «{name}» уже определён");
-            AddSymbol2(name, 0, 0, 0, 2, ref state);
+            AddCoffSymbol(name, 0, 0, 0, 2, ref state);
         }
 
         var textRelocations = new List<(int Offset, int Symbol, int Type)>();
@@ -382,7 +382,7 @@ internal sealed partial class Assembler
         if (frames.Count > 21845)
             Reject("Слишком много записей раскрутки в объекте COFF");
         int textSymbol = frames.Count == 0 ? -1 : GetOrAddTextSection(ref state);
-        int xdataSymbol = frames.Count == 0 ? -1 : AddSymbol2(".xdata", sectionCount, 0, 0, 3, ref state);
+        int xdataSymbol = frames.Count == 0 ? -1 : AddCoffSymbol(".xdata", sectionCount, 0, 0, 3, ref state);
         // The file header is 20 bytes and each section header is 40. Raw data follows: .text,
         // .data, .debug$S, then .text relocations.
         int textOffset = 20 + sectionCount * 40;
@@ -484,8 +484,8 @@ internal sealed partial class Assembler
             codeView.Bytes.CopyTo(state.result.AsSpan(debugOffset));
             // The two records are SECREL (11) and SECTION (10), covering the code offset and the
             // section index of the line block.
-            WriteRelocation2(debugRelocationOffset, codeView.RelocationOffset, codeViewSymbol, 11, ref state);
-            WriteRelocation2(debugRelocationOffset + 10, codeView.RelocationOffset + 4, codeViewSymbol, 10, ref state);
+            WriteCoffRelocation(debugRelocationOffset, codeView.RelocationOffset, codeViewSymbol, 11, ref state);
+            WriteCoffRelocation(debugRelocationOffset + 10, codeView.RelocationOffset + 4, codeViewSymbol, 10, ref state);
         }
         if (frames.Count != 0)
         {
@@ -495,7 +495,7 @@ internal sealed partial class Assembler
             Put32(state.result, header + 24, pdataRelocationOffset);
             Put16(state.result, header + 32, frames.Count * 3);
             for (int i = 0; i < frames.Count * 3; i++)
-                WriteRelocation2(pdataRelocationOffset + i * 10, i * 4, i % 3 == 2 ? xdataSymbol : textSymbol, 3, ref state);
+                WriteCoffRelocation(pdataRelocationOffset + i * 10, i * 4, i % 3 == 2 ? xdataSymbol : textSymbol, 3, ref state);
             if (handlerRelocations.Count != 0)
             {
                 int xdataHeader = header + 40;
@@ -504,7 +504,7 @@ internal sealed partial class Assembler
                 for (int i = 0; i < handlerRelocations.Count; i++)
                 {
                     var (offset, symbol) = handlerRelocations[i];
-                    WriteRelocation2(xdataRelocationOffset + i * 10, offset, symbol, 3, ref state);
+                    WriteCoffRelocation(xdataRelocationOffset + i * 10, offset, symbol, 3, ref state);
                 }
             }
         }
@@ -521,7 +521,7 @@ internal sealed partial class Assembler
         }
         foreach (var (offset, symbol, type) in textRelocations)
         {
-            WriteRelocation2(position, offset, symbol, type, ref state);
+            WriteCoffRelocation(position, offset, symbol, type, ref state);
             position += 10;
         }
         foreach (var (index, list) in dataRelocations)
@@ -541,7 +541,7 @@ internal sealed partial class Assembler
             }
             foreach (var (offset, symbol, type) in list)
             {
-                WriteRelocation2(at, offset, symbol, type, ref state);
+                WriteCoffRelocation(at, offset, symbol, type, ref state);
                 at += 10;
             }
         }

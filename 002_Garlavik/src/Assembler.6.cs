@@ -56,13 +56,13 @@ internal sealed partial class Assembler
 		var codeFile = PageSize + codeSize + trampoline.Length;
 		var textSize = Align(codeFile, PageSize);
 		var dataOffset = textSize + Align(data.Length, 8);
-		var relocations = dataOffset + neededImports.Length * 8;
-		var dynamic = relocations + (neededImports.Length + 1) * 24;
-		var names4 = Align(dynamic + names.Count, 8);
-		var hash = Align(names4 + (neededImports.Length + 4) * 4, 8);
-		var dynamicSymbols = hash + neededImports.Length * 24;
+		var symbolTable = dataOffset + neededImports.Length * 8;
+		var stringTable = symbolTable + (neededImports.Length + 1) * 24;
+		var hashTable = Align(stringTable + names.Count, 8);
+		var relocationTable = Align(hashTable + (neededImports.Length + 4) * 4, 8);
+		var dynamicSection = relocationTable + neededImports.Length * 24;
 		var dynamicSize = (libraries.Length + 9) * 16;
-		result = new byte[dynamicSymbols + dynamicSize];
+		result = new byte[dynamicSection + dynamicSize];
 		"\u007fELF\u0002\u0001\u0001"u8.CopyTo(result);
 		Put16(result, 16, 2); Put16(result, 18, 0x3e); Put32(result, 20, 1); Put64(result, 24, ToVirtualAddress(PageSize + codeSize));
 		Put64(result, 32, 64); Put16(result, 52, 64); Put16(result, 54, 56); Put16(result, 56, 6);
@@ -70,7 +70,7 @@ internal sealed partial class Assembler
 		Header(1, 3, 4, 512, 28, 1);
 		Header(2, 1, 5, 0, codeFile, PageSize);
 		Header(3, 1, 6, textSize, result.Length - textSize, PageSize);
-		Header(4, 2, 6, dynamicSymbols, dynamicSize, 8);
+		Header(4, 2, 6, dynamicSection, dynamicSize, 8);
 		Put32(result, 344, 0x6474e551); Put32(result, 348, 6); Put64(result, 392, 16);
 		Encoding.ASCII.GetBytes("/lib64/ld-linux-x86-64.so.2").AsSpan().CopyTo(result.AsSpan(512));
 		var relocationOffsets = new Dictionary<string, int>(StringComparer.Ordinal);
@@ -78,18 +78,18 @@ internal sealed partial class Assembler
 		{
 			var offset = dataOffset + index * 8;
 			relocationOffsets.Add(neededImports[index].Alias, offset);
-			var symbol = relocations + (index + 1) * 24;
+			var symbol = symbolTable + (index + 1) * 24;
 			Put32(result, symbol, functionOffsets[index]);
 			result[symbol + 4] = (byte)((1 << 4) | 2);
-			var dynamicSymbol = hash + index * 24;
-			Put64(result, dynamicSymbol, ToVirtualAddress(offset));
-			Put64(result, dynamicSymbol + 8, ((long)(index + 1) << 32) | 6);
+			var relocation = relocationTable + index * 24;
+			Put64(result, relocation, ToVirtualAddress(offset));
+			Put64(result, relocation + 8, ((long)(index + 1) << 32) | 6);
 		}
-		names.CopyTo(result, dynamic);
-		Put32(result, names4, 1); Put32(result, names4 + 4, neededImports.Length + 1);
-		tag = dynamicSymbols;
+		names.CopyTo(result, stringTable);
+		Put32(result, hashTable, 1); Put32(result, hashTable + 4, neededImports.Length + 1);
+		tag = dynamicSection;
 		foreach (var library in libraryOffsets) Tag(1, library);
-		Tag(4, ToVirtualAddress(names4)); Tag(5, ToVirtualAddress(dynamic)); Tag(6, ToVirtualAddress(relocations)); Tag(7, ToVirtualAddress(hash)); Tag(8, neededImports.Length * 24); Tag(9, 24);
+		Tag(4, ToVirtualAddress(hashTable)); Tag(5, ToVirtualAddress(stringTable)); Tag(6, ToVirtualAddress(symbolTable)); Tag(7, ToVirtualAddress(relocationTable)); Tag(8, neededImports.Length * 24); Tag(9, 24);
 		Tag(10, names.Count); Tag(11, 24); Tag(0, 0);
 		Put32(trampoline, 23, entry - codeSize - 27); Put32(trampoline, 29, dataOffset - (PageSize + codeSize + 33));
 		Relocate(textSize - PageSize, 0x401000UL, relocationOffsets);

@@ -110,11 +110,11 @@ sealed partial class Assembler {
 		int codeOffset = Align(code.Length, 512);
 		int dataOffset = Align(data.Length, 512);
 		int importRva = PageSize + importStart;
-		int codeStart = headers, dataStart2 = headers + codeOffset;
-		int importStart2 = dataStart2 + dataOffset;
+		int codeStart = headers, dataFileStart = headers + codeOffset;
+		int importFileStart = dataFileStart + dataOffset;
 		int importOffset = Align(imports.Bytes.Length, 512);
 		int relocationRva = importRva + Align(imports.Bytes.Length, PageSize);
-		int relocationStart = importStart2 + importOffset;
+		int relocationStart = importFileStart + importOffset;
 		int relocationOffset = Align(relocations.Length, 512);
 		int unwindRva = relocationRva + Align(relocations.Length, PageSize);
 		var unwindData = BuildUnwind(frames, PageSize, unwindRva + (frames.Count * 3 * sizeof(uint)));
@@ -170,10 +170,10 @@ sealed partial class Assembler {
 		WriteSectionTableEntry(".text"u8, code.Length, PageSize, codeOffset, codeStart, 0x6000_0020);
 		code.CopyTo(image.AsSpan(codeStart));
 		if (!data.IsEmpty) {
-			WriteSectionTableEntry(".data"u8, data.Length, PageSize + dataStart, dataOffset, dataStart2, 0xC000_0040);
-			data.CopyTo(image.AsSpan(dataStart2));
+			WriteSectionTableEntry(".data"u8, data.Length, PageSize + dataStart, dataOffset, dataFileStart, 0xC000_0040);
+			data.CopyTo(image.AsSpan(dataFileStart));
 		}
-		WriteSectionTableEntry(".idata"u8, imports.Bytes.Length, importRva, importOffset, importStart2, 0xC000_0040);
+		WriteSectionTableEntry(".idata"u8, imports.Bytes.Length, importRva, importOffset, importFileStart, 0xC000_0040);
 		WriteSectionTableEntry(".reloc"u8, relocations.Length, relocationRva, relocationOffset, relocationStart, 0x4200_0040);
 		relocations.CopyTo(image.AsSpan(relocationStart));
 		if (unwind) {
@@ -181,7 +181,7 @@ sealed partial class Assembler {
 			unwindData.Table.CopyTo(image.AsSpan(unwindStart));
 			unwindData.Info.CopyTo(image.AsSpan(unwindStart + unwindData.Table.Length));
 		}
-		imports.Bytes.CopyTo(image.AsSpan(importStart2));
+		imports.Bytes.CopyTo(image.AsSpan(importFileStart));
 		return image;
 	}
 

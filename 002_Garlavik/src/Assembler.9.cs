@@ -183,7 +183,7 @@ sealed partial class Assembler {
     [GeneratedRegex("""^"(\.[A-Za-z0-9_.$-]+)"(?:\s*,\s*([\p{L}_]+)\s*,\s*(\S+))?$""", RegexOptions.CultureInvariant)] private static partial Regex NamedSectionPattern();
     [GeneratedRegex(@"^([^\s+-]+)(?:\s*([+-])\s*(\S+))?$", RegexOptions.CultureInvariant)] private static partial Regex DataPointerPattern();
     // Именованные секции данных объектов ELF и COFF.
-    bool IsNoBits(int index) => namedSections.TryGetValue(index, out var desginated) && desginated.Type == ElfSectionType.NoBits;
+    bool IsNoBits(int index) => namedSections.TryGetValue(index, out var section) && section.Type == ElfSectionType.NoBits;
     void OpenNamedSection(string declaration) {
         var windows = buildOptions.Target == "win64-obj";
         if (!windows && buildOptions.Target != "linux64-obj") Reject($"Именованные секции доступны в объектах linux64-obj и win64-obj");

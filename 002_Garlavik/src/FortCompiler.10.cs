@@ -253,9 +253,9 @@ public static partial class FortCompiler {
       // The lambda parameter lives in a scope that exists only while the body is compiled.
       scopes.Push(new Dictionary<string, Local>(StringComparer.Ordinal));
       Local item = lambda ? Declare(argument, element) : Allocate(element);
-      var (iterator, element2) = PrepareIteration(item, sourceType == Kind.ValueTable ? 1 : 0);
+      var (iterator, items) = PrepareIteration(item, sourceType == Kind.ValueTable ? 1 : 0);
       Emit(keep + ":");
-      CallCollectionRuntime("list_next", source, iterator, element2);
+      CallCollectionRuntime("list_next", source, iterator, items);
       Emit("если " + Acc(Kind.Bool) + " == 0 " + done);
       Kind produced;
       if (function is null) {

@@ -152,7 +152,6 @@ public static partial class FortCompiler
             Kind left, Kind right, Token operation, Local previous)
         {
             var presentFailed = Label();
-            bool presentFailed1;
             var equal = Label();
             var done = Label();
             var leftOptional = IsOptional(left);
@@ -246,23 +245,7 @@ public static partial class FortCompiler
                 }
                 else
                 {
-                    presentFailed1 = right == Kind.Decimal;
-                    if (presentFailed1)
-                    {
-                        bool leftExact;
-                        if (left is Kind.Int32 or Kind.Int64)
-                        {
-                            leftExact = true;
-                        }
-                        else
-                        {
-                            leftExact = false;
-                        }
-
-                        presentFailed1 = leftExact;
-                    }
-
-                    if (presentFailed1)
+                    if (right == Kind.Decimal && left is Kind.Int32 or Kind.Int64)
                     {
                         if (left == Kind.Int32)
                         {

@@ -81,16 +81,16 @@ namespace Garlavik {
 						EndStatement();
 						continue;
 					}
-					_ = cursor++;
-					var path_value = ReadString(token);
-					if (System.IO.Path.IsPathRooted(path_value) || !System.IO.Path.GetExtension(path_value)
+					cursor++;
+					var included = ReadString(token);
+					if (System.IO.Path.IsPathRooted(included) || !System.IO.Path.GetExtension(included)
 						.Equals(".ф", System.StringComparison.OrdinalIgnoreCase))
 						Fail(token, "Ожидается относительный путь к файлу .ф");
 					EndStatement();
 					// The nested read replaces tokens and cursor, so both are restored to continue
 					// this file.
 					var caller = cursor;
-					_ = ReadUnit(ReadDependency(source, path_value, token), false, token);
+					_ = ReadUnit(ReadDependency(source, included, token), false, token);
 					tokens = unit.Tokens;
 					cursor = caller;
 				}
