@@ -1,7 +1,7 @@
 /* Stand-ins for the ФОРТ native adapter libraries (libfort_db, libfort_system, libfort_usb,
  * libfort_py, libfort_onnx): small working replacements written from the compiler's calls.
  *
- * The calling contract, as EmitNativeAdapterCall (002_Garlavik/src/FortCompiler.8.cs) lowers a call
+ * The calling contract, as EmitNativeAdapterCall (002_Garlavik/src/FortCompiler.NativeAdapters.cs) lowers a call
  * to a member registered with RegisterAdapter:
  * - The call is a plain C call (System V AMD64 on linux64, Microsoft x64 on win64) of the function
  *   named in the registration, imported from libfort_<key>.so (fort_<key>.dll on win64). The image
@@ -20,7 +20,7 @@
  *   are opaque pointers; 0 is the failure that the lowering's own checks (Готово, Действителен) see.
  *   адрес is a raw pointer.
  * - The date of Базовая.Данные.ЗадатьДату reaches fort_db_bind_date already formatted as text
- *   (FortCompiler.4.cs formats it through ТекстКода, form 1).
+ *   (FortCompiler.Values.cs formats it through ТекстКода, form 1).
  * - Error accessors without a handle (…_error_code, …_error_size, …_error_byte) report the
  *   library's last error, kept per thread by fort_fail below.
  */

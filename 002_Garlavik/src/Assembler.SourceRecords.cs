@@ -11,18 +11,13 @@ using Iced.Intel;
 namespace Garlavik
 {
     /// <summary>
-    /// Everything you need to assemble directly from .NET, without going through a command line.
+    /// The records that reading sources, macros, build-time directives and unwind tables keep.
     /// </summary>
     internal sealed partial class Assembler
     {
         /// <summary>
-        /// We keep a few details about each of the program's sections.
-        /// Name is the section title M68K needs to determine where it must not reuse registers.
-        /// (NOTE Inline and Interrupt reserve registers a-d and t respectively.)
-        /// Type is either ELF's SHT_PROGBITS or SHT_NOBITS (respectively 1 or 8).
-        /// Flags are just the basic ALLOC, EXECINSTR, and WRITE.
-        /// Most newer assemblers also allow COMPRESSED to be used with all sections.
-        /// Garlavik lets you 'compress' just one specific section and use the rest uncompressed.
+        /// A section the program names: its name, its ELF type (SHT_PROGBITS, SHT_NOBITS or
+        /// SHT_INIT_ARRAY: 1, 8 or 14) and its flags (ALLOC, EXECINSTR and WRITE).
         /// </summary>
         private sealed partial record NamedSection
         {
@@ -30,7 +25,7 @@ namespace Garlavik
 
         /// <summary>
         /// Collects low-level details about a statement of code.
-        /// Origin explains .include, .macro, and .push/.pop and isn't interesting elsewhere.
+        /// Origin is the place a macro's line was written, which expansions record.
         /// Where and the Expansion stack are basically all most code has to deal with.
         /// </summary>
         private sealed record Statement(Location Where, string Text, Location Origin, IReadOnlyList<ExpansionFrame> Expansion);
@@ -43,13 +38,13 @@ namespace Garlavik
 
         /// <summary>
         /// Macros have names and text bodies which contains any number of parameters.
-        /// Parameters are expanded with modern assembler's \ operator (not Z80).
+        /// A parameter is written in the body as {имя} or %%имя.
         /// </summary>
         private sealed record Macro(MacroParameter[] Parameters, List<Statement> Body);
 
         /// <summary>
-        /// Each .if, .ifdef, and .ifndef pushes a new instance of this record.
-        /// Otherwise can flip start whether it matches (else) or opposes (elif).
+        /// Each если_при_сборке and если_цель pushes a new instance of this record;
+        /// иначе_при_сборке sets Otherwise, which turns the part that runs around.
         /// </summary>
         private readonly record struct Conditional(bool ParentActive, bool Matches, bool Otherwise, Location Opening)
         {
@@ -65,7 +60,7 @@ namespace Garlavik
 
             /// <summary>
             /// Whether the code in this part of a source file should start
-            /// the moment we see a matching .otherwise (that is front .else) 
+            /// once its иначе_при_сборке has been seen.
             /// </summary>
             public bool Otherwise { get; init; } = Otherwise;
 
@@ -104,14 +99,14 @@ namespace Garlavik
 
         /// <summary>
         /// Describes the size and positions of fields in structures
-        /// defined via .stt and .ltt or .utt.
+        /// defined by структура and поле.
         /// </summary>
         private sealed record FieldLayout(int Offset, int Size);
 
         /// <summary>
         /// Tells us how much memory a structure occupies with Size.
         /// Every structure makes its Alignment adjust for largest member.
-        /// We keep Fields around just so .ltt can .include them and .utt can .share.
+        /// Fields keeps the offset and size of each field, which конец_структуры defines as constants.
         /// </summary>
         private sealed record StructureLayout(int Size, int Alignment)
         {
@@ -122,8 +117,8 @@ namespace Garlavik
         }
 
         /// <summary>
-        /// Sometimes we need to remember where a .try/.except block's assigned words go.
-        /// These we'll hold on to until we know what we need to write out for one function.
+        /// The unwind record of one function declared with раскрутка: its code range, its unwind
+        /// info and its handler, kept until the exception table is written.
         /// </summary>
         private sealed record UnwindFrame(
             int Start,

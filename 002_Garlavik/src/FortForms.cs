@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-using Konscious.Security.Cryptography;
-
 namespace Garlavik;
 /// <summary>
 /// Numbering starts at 1, so zero is no defined kind.
