@@ -279,7 +279,7 @@ internal sealed partial class Assembler {
 			Emit([opcode]);
 			var size = opcode == 0xe9 ? 3 : 4;
 			var width = RealMode ? 2 : 4;
-			Fix(RealMode ? FixupKind.NearControl16 : FixupKind.NearControl32, label!);
+			Fix(RealMode ? FixupKind.Jump16 : FixupKind.Jump, label!);
 			// Records how many bytes the long form adds over the short one: 3 for JMP and 4 for
 			// Jcc, or 1 and 2 with 16-bit displacements.
 			wideBranches.Add((ordinal, fixups[^1], size - (RealMode ? 2 : 0)));
@@ -310,7 +310,7 @@ internal sealed partial class Assembler {
 	}
 
 	private bool HasNarrowBranchOutOfRange() {
-		foreach (var fix in fixups) if (fix.Kind is FixupKind.Jump8 or FixupKind.NearControl16) {
+		foreach (var fix in fixups) if (fix.Kind is FixupKind.Jump8 or FixupKind.Jump16) {
 			if (!symbols.TryGetValue(fix.Name, out var target) || target.Section != 0 || target.Offset >= sections[0].Count) return true;
 			var distance = target.Offset - fix.At.Offset;
 			var outside = fix.Kind == FixupKind.Jump8 ? distance - 1 is < -128 or > 127 : distance - 2 is < -32768 or > 32767;
@@ -379,8 +379,8 @@ internal sealed partial class Assembler {
 		WriteSubsection(0xf4, files.ToArray());
 		// Offset of the line payload, past the 8-byte kind and length header. Its code offset and
 		// section fields are written as zero.
-		var stringsReferenced = (int)result.Position + 8;
+		var linesOffset = (int)result.Position + 8;
 		WriteSubsection(0xf2, lineData.ToArray());
-		return new(result.ToArray(), stringsReferenced);
+		return new(result.ToArray(), linesOffset);
 	}
 }

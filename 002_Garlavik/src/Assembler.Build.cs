@@ -356,7 +356,7 @@ internal sealed partial class Assembler
                 else
                 {
                     // A short jump's 8-bit field cannot carry a relocation.
-                    if (fixup.Kind is FixupKind.ShortJump or FixupKind.ShortConditionalJump)
+                    if (fixup.Kind is FixupKind.Jump8)
                         Reject("Для внешней метки используйте переход с 32-битным смещением");
                     if (found && IsJump(fixup.Kind))
                         Reject($"Переход «{fixup.Name}» должен вести в код");
@@ -425,7 +425,7 @@ internal sealed partial class Assembler
         {
             var namedSection = namedSections[index];
             int size = sections[index].Count;
-            if (namedSection.Type == 14 && size % 8 != 0)
+            if (namedSection.Type == ElfSectionType.InitArray && size % 8 != 0)
                 Reject("Секция инициализации требует целое число 8-байтных записей");
             byte[] name = Encoding.ASCII.GetBytes(namedSection.Name);
             if (name.Length > 8)

@@ -95,8 +95,6 @@ internal sealed partial class Assembler
 	{
 		Windows,
 		SystemV,
-		WindowsX64 = Windows,
-		Win64 = Windows,
 	}
 
 	private enum FixupKind
@@ -118,24 +116,12 @@ internal sealed partial class Assembler
 		ArmAddress,
 		ArmPage,
 		ArmPageOffset,
-		Absolute = Relative,
-		AbsoluteLarge = X86Address,
-		AbsoluteSmall = X16Address,
-		NearControl32 = Jump,
-		NearControl16 = Jump16,
-		X16Relative = Jump16,
-		ShortJump = Jump8,
-		ShortConditionalJump = Jump8,
-		Branch8 = Jump8,
-		ArmLow = ArmPageOffset,
 	}
 
 	private enum Lifetime
 	{
 		Bind,
 		End,
-		Release = End,
-		Refresh = Bind,
 	}
 
 	private enum RiscVForm

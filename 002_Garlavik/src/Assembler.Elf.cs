@@ -92,7 +92,7 @@ internal sealed partial class Assembler
 		Tag(4, ToVirtualAddress(hashTable)); Tag(5, ToVirtualAddress(stringTable)); Tag(6, ToVirtualAddress(symbolTable)); Tag(7, ToVirtualAddress(relocationTable)); Tag(8, neededImports.Length * 24); Tag(9, 24);
 		Tag(10, names.Count); Tag(11, 24); Tag(0, 0);
 		Put32(trampoline, 23, entry - codeSize - 27); Put32(trampoline, 29, dataOffset - (PageSize + codeSize + 33));
-		Relocate(textSize - PageSize, 0x401000UL, relocationOffsets);
+		Relocate(textSize - PageSize, ElfImageBase + PageSize, relocationOffsets);
 		WithStub(trampoline).CopyTo(result.AsSpan(PageSize));
 		data.CopyTo(result.AsSpan(textSize));
 		return result;
@@ -134,7 +134,7 @@ internal sealed partial class Assembler
 		void RelocateArm64(Fixup fix, bool found, Address label)
 		{
 			var offset = fix.At.Offset;
-			if (fix.Kind is FixupKind.ArmPage or FixupKind.ArmLow)
+			if (fix.Kind is FixupKind.ArmPage or FixupKind.ArmPageOffset)
 			{
 				if (!found)
 				{
@@ -222,7 +222,7 @@ internal sealed partial class Assembler
 				PatchX64(CollectionsMarshal.AsSpan(sections[0]), fix, label.Offset - offset);
 				continue;
 			}
-			if (fix.Kind is FixupKind.Branch8 or FixupKind.Jump8) Reject("Для внешней метки используйте переход с 32-битным смещением");
+			if (fix.Kind is FixupKind.Jump8) Reject("Для внешней метки используйте переход с 32-битным смещением");
 			var addend = -4 - fix.TrailingBytes;
 			var type = 2;
 			int symbol;
@@ -267,9 +267,9 @@ internal sealed partial class Assembler
 		{
 			var section = namedSections[index];
 			var content = sections[index];
-			if (section.Type == 14 && content.Count % 8 != 0) Reject("Секция инициализации требует целое число 8-байтных записей");
+			if (section.Type == ElfSectionType.InitArray && content.Count % 8 != 0) Reject("Секция инициализации требует целое число 8-байтных записей");
 			entries.Add(new ElfSection(section.Name, content.ToArray(), section.Type, section.Flags, 0, 0, alignment[index],
-				section.Type == 14 ? 8 : 0, IsNoBits(index) ? section.ZeroSize : null));
+				section.Type == ElfSectionType.InitArray ? 8 : 0, IsNoBits(index) ? section.ZeroSize : null));
 			AddDataRelocations(index, section.Name);
 		}
 		List<byte> shstrings = [0];
@@ -292,7 +292,7 @@ internal sealed partial class Assembler
 			Put32(span, 0, shOffsets[index]); Put32(span, 4, elfSection.Type); Put64(span, 8, elfSection.Flags); Put64(span, 24, offset);
 			Put64(span, 32, elfSection.Size ?? elfSection.Body.Length); Put32(span, 40, elfSection.Link); Put32(span, 44, elfSection.Info);
 			Put64(span, 48, elfSection.Alignment); Put64(span, 56, elfSection.EntrySize);
-			if (elfSection.Type != 8) { stream.Position = offset; stream.Write(elfSection.Body); }
+			if (elfSection.Type != ElfSectionType.NoBits) { stream.Position = offset; stream.Write(elfSection.Body); }
 		}
 		var sectionOffset = Align((int)stream.Position, 8);
 		stream.Position = sectionOffset; stream.Write(headers);

@@ -276,7 +276,7 @@ internal sealed partial class Assembler
         }
 
         Emit([0xE8]);
-        Fix(RealMode ? FixupKind.X16Relative : FixupKind.Relative, label);
+        Fix(RealMode ? FixupKind.Jump16 : FixupKind.Relative, label);
         // A real-mode call takes a rel16 displacement, otherwise rel32.
         Integer(0UL, RealMode ? 2 : 4);
     }
@@ -619,7 +619,7 @@ internal sealed partial class Assembler
                 // syscall with 0xE7 in EAX.
                 stub = [0xE8, 0, 0, 0, 0, 0x89, 0xC7, 0xB8, 0xE7, 0, 0, 0, 0x0F, 0x05];
                 dataRva = Align(codeFileSize + stub.Length, PageSize);
-                codeBase = 0x401000;
+                codeBase = ElfImageBase + PageSize;
                 Put32(stub, 1, entryOffset - (codeFileSize + 5));
                 Relocate(dataRva, codeBase);
                 return Elf(WithStub(stub), data, codeFileSize, dataRva);

@@ -35,10 +35,10 @@ sealed partial class Assembler {
 			WriteLoad(64 + 56, 6, dataPage, data.Length);
 			data.CopyTo(image.AsSpan(dataPage));
 		}
-		int note = 64 + ((count - 1) * 56);
-		BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(note), 0x6474_E551);
-		BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(note + 4), 6);
-		BinaryPrimitives.WriteUInt64LittleEndian(image.AsSpan(note + 48), 16);
+		int stack = 64 + ((count - 1) * 56);
+		BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(stack), 0x6474_E551);
+		BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(stack + 4), 6);
+		BinaryPrimitives.WriteUInt64LittleEndian(image.AsSpan(stack + 48), 16);
 		code.CopyTo(image.AsSpan(PageSize));
 		return image;
 	}
@@ -46,21 +46,21 @@ sealed partial class Assembler {
 	static ImportTable BuildImports(ImportRequest[] requests, int rva) {
 		var groups = requests.GroupBy(request => request.Library, StringComparer.OrdinalIgnoreCase).ToArray();
 		int descriptorsSize = (groups.Length + 1) * 20;
-		int iatStart = Align(descriptorsSize, 8);
+		int iltStart = Align(descriptorsSize, 8);
 		int iatSize = (groups.Length + requests.Length) * 8;
-		int iltStart = iatStart + iatSize;
-		int addressTable = iltStart;
-		var bytes = new List<byte>(iltStart + iatSize);
-		bytes.AddRange(new byte[iltStart + iatSize]);
+		int iatStart = iltStart + iatSize;
+		int addressTable = iatStart;
+		var bytes = new List<byte>(iatStart + iatSize);
+		bytes.AddRange(new byte[iatStart + iatSize]);
 		var thunks = new Dictionary<string, int>(StringComparer.Ordinal);
 		for (int groupIndex = 0; groupIndex < groups.Length; groupIndex++) { var group = groups[groupIndex];
 			int nameOffset = bytes.Count;
 			bytes.AddRange(Encoding.ASCII.GetBytes(group.Key));
 			bytes.Add(0);
 			var image = CollectionsMarshal.AsSpan(bytes);
-			BinaryPrimitives.WriteInt32LittleEndian(image[(groupIndex * 20)..], rva + iatStart);
+			BinaryPrimitives.WriteInt32LittleEndian(image[(groupIndex * 20)..], rva + iltStart);
 			BinaryPrimitives.WriteInt32LittleEndian(image[(groupIndex * 20 + 12)..], rva + nameOffset);
-			BinaryPrimitives.WriteInt32LittleEndian(image[(groupIndex * 20 + 16)..], rva + iltStart);
+			BinaryPrimitives.WriteInt32LittleEndian(image[(groupIndex * 20 + 16)..], rva + iatStart);
 			foreach (var request in group) {
 				if ((bytes.Count & 1) != 0) bytes.Add(0);
 				int entry = bytes.Count;
@@ -68,14 +68,14 @@ sealed partial class Assembler {
 				bytes.AddRange(Encoding.ASCII.GetBytes(request.Function));
 				bytes.Add(0);
 				image = CollectionsMarshal.AsSpan(bytes);
-				BinaryPrimitives.WriteUInt64LittleEndian(image[iatStart..], checked((ulong)(rva + entry)));
 				BinaryPrimitives.WriteUInt64LittleEndian(image[iltStart..], checked((ulong)(rva + entry)));
-				thunks.Add(request.Alias, rva + iltStart);
-				iatStart += 8;
+				BinaryPrimitives.WriteUInt64LittleEndian(image[iatStart..], checked((ulong)(rva + entry)));
+				thunks.Add(request.Alias, rva + iatStart);
 				iltStart += 8;
+				iatStart += 8;
 			}
-			iatStart += 8;
 			iltStart += 8;
+			iatStart += 8;
 		}
 		return new(bytes.ToArray(), thunks, descriptorsSize, addressTable, iatSize);
 	}
@@ -107,21 +107,21 @@ sealed partial class Assembler {
 		const int subsystemGraphical = 2;
 		bool unwind = frames.Count != 0;
 		int headers = unwind ? 1024 : 512;
-		int codeOffset = Align(code.Length, 512);
-		int dataOffset = Align(data.Length, 512);
+		int codeRawSize = Align(code.Length, 512);
+		int dataRawSize = Align(data.Length, 512);
 		int importRva = PageSize + importStart;
-		int codeStart = headers, dataFileStart = headers + codeOffset;
-		int importFileStart = dataFileStart + dataOffset;
-		int importOffset = Align(imports.Bytes.Length, 512);
+		int codeStart = headers, dataFileStart = headers + codeRawSize;
+		int importFileStart = dataFileStart + dataRawSize;
+		int importRawSize = Align(imports.Bytes.Length, 512);
 		int relocationRva = importRva + Align(imports.Bytes.Length, PageSize);
-		int relocationStart = importFileStart + importOffset;
-		int relocationOffset = Align(relocations.Length, 512);
+		int relocationStart = importFileStart + importRawSize;
+		int relocationRawSize = Align(relocations.Length, 512);
 		int unwindRva = relocationRva + Align(relocations.Length, PageSize);
 		var unwindData = BuildUnwind(frames, PageSize, unwindRva + (frames.Count * 3 * sizeof(uint)));
 		int unwindBytes = unwindData.Table.Length + unwindData.Info.Length;
-		int unwindOffset = Align(unwindBytes, 512);
-		int unwindStart = relocationStart + relocationOffset;
-		int fileSize = unwindStart + unwindOffset;
+		int unwindRawSize = Align(unwindBytes, 512);
+		int unwindStart = relocationStart + relocationRawSize;
+		int fileSize = unwindStart + unwindRawSize;
 		byte[] image = new byte[fileSize];
 		"MZ"u8.CopyTo(image);
 		BinaryPrimitives.WriteInt32LittleEndian(image.AsSpan(60), 64);
@@ -132,8 +132,8 @@ sealed partial class Assembler {
 		BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(86), 0x22);
 		var optional = image.AsSpan(88);
 		BinaryPrimitives.WriteUInt16LittleEndian(optional, 0x20B);
-		BinaryPrimitives.WriteUInt32LittleEndian(optional[4..], (uint)codeOffset);
-		BinaryPrimitives.WriteUInt32LittleEndian(optional[8..], (uint)(dataOffset + importOffset + relocationOffset + unwindOffset));
+		BinaryPrimitives.WriteUInt32LittleEndian(optional[4..], (uint)codeRawSize);
+		BinaryPrimitives.WriteUInt32LittleEndian(optional[8..], (uint)(dataRawSize + importRawSize + relocationRawSize + unwindRawSize));
 		BinaryPrimitives.WriteUInt32LittleEndian(optional[16..], (uint)(PageSize + entry)); BinaryPrimitives.WriteUInt32LittleEndian(optional[20..], PageSize);
 		BinaryPrimitives.WriteUInt64LittleEndian(optional[24..], PeImageBase);
 		BinaryPrimitives.WriteUInt32LittleEndian(optional[32..], PageSize); BinaryPrimitives.WriteUInt32LittleEndian(optional[36..], 512);
@@ -167,17 +167,17 @@ sealed partial class Assembler {
 			BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(section + 36), flags);
 			section += 40;
 		}
-		WriteSectionTableEntry(".text"u8, code.Length, PageSize, codeOffset, codeStart, 0x6000_0020);
+		WriteSectionTableEntry(".text"u8, code.Length, PageSize, codeRawSize, codeStart, 0x6000_0020);
 		code.CopyTo(image.AsSpan(codeStart));
 		if (!data.IsEmpty) {
-			WriteSectionTableEntry(".data"u8, data.Length, PageSize + dataStart, dataOffset, dataFileStart, 0xC000_0040);
+			WriteSectionTableEntry(".data"u8, data.Length, PageSize + dataStart, dataRawSize, dataFileStart, 0xC000_0040);
 			data.CopyTo(image.AsSpan(dataFileStart));
 		}
-		WriteSectionTableEntry(".idata"u8, imports.Bytes.Length, importRva, importOffset, importFileStart, 0xC000_0040);
-		WriteSectionTableEntry(".reloc"u8, relocations.Length, relocationRva, relocationOffset, relocationStart, 0x4200_0040);
+		WriteSectionTableEntry(".idata"u8, imports.Bytes.Length, importRva, importRawSize, importFileStart, 0xC000_0040);
+		WriteSectionTableEntry(".reloc"u8, relocations.Length, relocationRva, relocationRawSize, relocationStart, 0x4200_0040);
 		relocations.CopyTo(image.AsSpan(relocationStart));
 		if (unwind) {
-			WriteSectionTableEntry(".pdata"u8, unwindBytes, unwindRva, unwindOffset, unwindStart, 0x4000_0040);
+			WriteSectionTableEntry(".pdata"u8, unwindBytes, unwindRva, unwindRawSize, unwindStart, 0x4000_0040);
 			unwindData.Table.CopyTo(image.AsSpan(unwindStart));
 			unwindData.Info.CopyTo(image.AsSpan(unwindStart + unwindData.Table.Length));
 		}
@@ -288,7 +288,7 @@ sealed partial class Assembler {
 		case "обновить":
 		case "завершить":
 			if (function?.Values.ContainsKey(rest) != true) Reject($"Именованное значение «{rest}» не объявлено в текущей функции");
-			function.Events.Add(new(Position.Offset, where, command == "завершить" ? Lifetime.Release : Lifetime.Refresh, function.Values[rest]));
+			function.Events.Add(new(Position.Offset, where, command == "завершить" ? Lifetime.End : Lifetime.Bind, function.Values[rest]));
 			return true;
 		default: return false;
 		}

@@ -22,8 +22,8 @@ sealed partial class Assembler {
         ImageLayout layout = default;
         // A data section is written only when it has bytes or a label defined in it, so a label on
         // an empty data section still gets one.
-        var two = sections[1].Count != 0 || symbols.Values.Any(item => item.Section == 1);
-        var segmentSize = Segment64Size + (two ? 2 : 1) * SectionCommandSize;
+        var hasData = sections[1].Count != 0 || symbols.Values.Any(item => item.Section == 1);
+        var segmentSize = Segment64Size + (hasData ? 2 : 1) * SectionCommandSize;
         var loadCommandsSize = segmentSize + SymtabCommandSize + DynamicSymtabCommandSize + BuildVersionCommandSize;
         var textAlignment = Math.Max(4, alignment[0]);
         var dataAlignment = Math.Max(4, alignment[1]);
@@ -33,7 +33,7 @@ sealed partial class Assembler {
         layout.textStart = Align(MachHeaderSize + loadCommandsSize, Math.Max(textAlignment, dataAlignment));
         // Code is padded only when data follows it, so that data's address textLength is a
         // multiple of dataAlignment.
-        var textLength = two ? Align(sections[0].Count, dataAlignment) : sections[0].Count;
+        var textLength = hasData ? Align(sections[0].Count, dataAlignment) : sections[0].Count;
         layout.relocationStart = Align(layout.textStart + textLength + sections[1].Count, 8);
         var internalSymbols = new Dictionary<string, MachSymbol>(StringComparer.Ordinal);
         var exportSymbols = new Dictionary<string, MachSymbol>(StringComparer.Ordinal);
@@ -89,14 +89,14 @@ sealed partial class Assembler {
         // The order must stay local, exported, external: the dynamic symbol table command below
         // describes these as three consecutive ranges, and symbolIndexes gives each relocation its
         // symbol number.
-        var locals = internalSymbols.Values.Concat(exportSymbols.Values).Concat(externalSymbols.Values).ToArray();
-        var symbolIndexes = locals.Select((symbol, index) => (symbol, index)).ToDictionary(item => item.symbol, item => item.index);
+        var orderedSymbols = internalSymbols.Values.Concat(exportSymbols.Values).Concat(externalSymbols.Values).ToArray();
+        var symbolIndexes = orderedSymbols.Select((symbol, index) => (symbol, index)).ToDictionary(item => item.symbol, item => item.index);
         var symbolStart = layout.relocationStart + layout.relocations.Count * RelocationSize;
-        var stringStart = symbolStart + locals.Length * SymbolSize;
-        var stringOffsets = new int[locals.Length];
-        for (var x = 0; x < locals.Length; x++) {
+        var stringStart = symbolStart + orderedSymbols.Length * SymbolSize;
+        var stringOffsets = new int[orderedSymbols.Length];
+        for (var x = 0; x < orderedSymbols.Length; x++) {
             stringOffsets[x] = strings.Count;
-            strings.AddRange(Encoding.UTF8.GetBytes(locals[x].Name));
+            strings.AddRange(Encoding.UTF8.GetBytes(orderedSymbols[x].Name));
             strings.Add(0);
         }
         layout.image = new byte[stringStart + Align(strings.Count, 4)];
@@ -113,18 +113,18 @@ sealed partial class Assembler {
         Put64(layout.image, command + 48, textLength + sections[1].Count);
         Put32(layout.image, command + 56, 7);
         Put32(layout.image, command + 60, 7);
-        Put32(layout.image, command + 64, two ? 2 : 1);
+        Put32(layout.image, command + 64, hasData ? 2 : 1);
         // Только инструкции и некоторые инструкции.
         WriteSegmentEntry(command + Segment64Size, "__text"u8, "__TEXT"u8, 0, sections[0].Count,
                           textAlignment, 0x80000400u, ref layout);
-        if (two)
+        if (hasData)
             WriteSegmentEntry(command + Segment64Size + SectionCommandSize, "__data"u8, "__DATA"u8, textLength,
                               sections[1].Count, dataAlignment, 0u, ref layout);
         command += segmentSize;
         Put32(layout.image, command + 0, SymtabCommand);
         Put32(layout.image, command + 4, SymtabCommandSize);
         Put32(layout.image, command + 8, symbolStart);
-        Put32(layout.image, command + 12, locals.Length);
+        Put32(layout.image, command + 12, orderedSymbols.Length);
         Put32(layout.image, command + 16, stringStart);
         Put32(layout.image, command + 20, Align(strings.Count, 4));
         command += SymtabCommandSize;
@@ -161,20 +161,20 @@ sealed partial class Assembler {
                 type << 28);
             relocationStart += RelocationSize;
         }
-        for (var x = 0; x < locals.Length; x++) {
-            var symbol = locals[x];
-            var nextSymbol = symbolStart + x * SymbolSize;
-            Put32(layout.image, nextSymbol, stringOffsets[x]);
+        for (var x = 0; x < orderedSymbols.Length; x++) {
+            var symbol = orderedSymbols[x];
+            var symbolEntry = symbolStart + x * SymbolSize;
+            Put32(layout.image, symbolEntry, stringOffsets[x]);
             // Defined symbols are marked as section symbols, undefined ones keep type 0. The
             // global bit is added on top of either.
-            layout.image[nextSymbol + 4] = (byte)((symbol.Address is null ? 0 : SectionSymbol) |
+            layout.image[symbolEntry + 4] = (byte)((symbol.Address is null ? 0 : SectionSymbol) |
                                                   (symbol.Global ? ExternalSymbol : 0));
             if (symbol.Address is Address address) {
                 // Section numbers count from 1. Undefined symbols leave section and value at 0.
-                layout.image[nextSymbol + 5] = (byte)(address.Section + 1);
+                layout.image[symbolEntry + 5] = (byte)(address.Section + 1);
                 // A data symbol's value is shifted by the padded code length, because data sits at
                 // address textLength.
-                Put64(layout.image, nextSymbol + 8, address.Offset + (address.Section == 0 ? 0 : textLength));
+                Put64(layout.image, symbolEntry + 8, address.Offset + (address.Section == 0 ? 0 : textLength));
             }
         }
         strings.CopyTo(layout.image, stringStart);

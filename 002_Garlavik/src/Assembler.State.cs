@@ -148,7 +148,7 @@ internal sealed partial class Assembler
             // and offsets are stored relative to it. With Stack at 1000 under Win64, the slot at
             // 1032, the first one above the 32-byte shadow space, gets offset 40.
             var calleeRsp = stack - 8;
-            var firstArgument = stack + (abi == CallingConvention.Win64 ? 32 : 0);
+            var firstArgument = stack + (abi == CallingConvention.Windows ? 32 : 0);
 
             var entries = state.Slots
                 .Where(slot => slot.Key >= firstArgument).OrderBy(slot => slot.Key)

@@ -310,7 +310,7 @@ internal sealed partial class Assembler
             // A label field must be 2 bytes in real mode and 4 otherwise.
             if (offsets.DisplacementSize != (RealMode ? 2 : 4))
                 Reject("Размер поля адреса должен соответствовать цели");
-            AddExactFixup(RealMode ? FixupKind.AbsoluteSmall : X86 ? FixupKind.AbsoluteLarge : FixupKind.Absolute, address, offsets.DisplacementOffset, offsets.DisplacementSize);
+            AddExactFixup(RealMode ? FixupKind.X16Address : X86 ? FixupKind.X86Address : FixupKind.Relative, address, offsets.DisplacementOffset, offsets.DisplacementSize);
         }
         Emit(writer.Buffer.AsSpan(0, writer.Count));
     }

@@ -218,7 +218,7 @@ internal sealed partial class Assembler
                 Cause(state.Changes.GetValueOrDefault(Iced.Intel.Register.RSP)));
         // Shadow space means RSP at least 32 bytes below entry and no tracked stack slot under
         // stack + 32, so the callee may overwrite those bytes.
-        if (abi == CallingConvention.WindowsX64 &&
+        if (abi == CallingConvention.Windows &&
             (stack > -32 || state.Slots.Any(pair => pair.Key < stack + 32)))
             Fail("Нарушение ABI Windows x64: вызову нужны 32 свободных " +
                 "байта shadow space" +
