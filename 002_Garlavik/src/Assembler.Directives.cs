@@ -424,7 +424,7 @@ sealed partial class Assembler
     ListingSpan[] code = listing.Where(item => item.At.Section == 0 && item.Length > 0 && !item.Where.Generated).ToArray();
     string[] files = code.Select(item => item.Where.Name).Distinct(StringComparer.Ordinal).ToArray();
     // File numbers start at 1, matching the DWARF 4 file table.
-    Dictionary<string, int> file = files.Select((name, index) => (name, index + 1)).ToDictionary(item => item.name, item => item.Item2, StringComparer.Ordinal);
+    Dictionary<string, int> fileNumbers = files.Select((name, index) => (name, index + 1)).ToDictionary(item => item.name, item => item.Item2, StringComparer.Ordinal);
     // Abbreviation 1: DW_TAG_compile_unit without children: name, comp_dir,
     // stmt_list, low_pc, high_pc.
     byte[] abbreviations = [1, 0x11, 0, 3, 8, 0x1B, 8, 0x10, 0x17, 0x11, 1, 0x12, 6, 0, 0, 0];
@@ -443,10 +443,10 @@ sealed partial class Assembler
       WriteString(info, Environment.CurrentDirectory.Replace('\\', '/'));
       // Field order follows abbreviation 1. After name and comp_dir comes the 4-byte stmt_list
       // offset, relocated into .debug_line.
-      int producerPatch = (int)infoStream.Position;
+      int stmtListPatch = (int)infoStream.Position;
       info.Write(0);
       // low_pc is an 8-byte address relocated against the code.
-      int linePatch = (int)infoStream.Position;
+      int lowPcPatch = (int)infoStream.Position;
       info.Write(0L);
       // high_pc in data4 form is a length from low_pc, so it holds the code size.
       info.Write(sections[0].Count);
@@ -470,11 +470,11 @@ sealed partial class Assembler
         line.Write(new byte[] { 0, 0, 0 });
       }
       line.Write((byte)0);
-      int headerPatch = (int)lineStream.Position;
+      int headerEnd = (int)lineStream.Position;
       // Extended opcode of length 9, sub-opcode 2 (set_address), then the relocated 8-byte
       // address.
       line.Write(new byte[] { 0, 9, 2 });
-      int linePosition = (int)lineStream.Position;
+      int setAddressPatch = (int)lineStream.Position;
       line.Write(0L);
       int pc = 0, currentLine = 1, currentColumn = 0, currentFile = 1;
       void AdvancePc(int position)
@@ -487,7 +487,7 @@ sealed partial class Assembler
       }
       foreach (ListingSpan item in code)
       {
-        int targetFile = file[item.Where.Name];
+        int targetFile = fileNumbers[item.Where.Name];
         if (targetFile != currentFile)
         {
           line.Write((byte)4);
@@ -517,12 +517,12 @@ sealed partial class Assembler
       Put32(debugLine, 0, debugLine.Length - 4);
       // header_length counts from just after its own field, at offset 10, to the end of the file
       // table.
-      Put32(debugLine, 6, headerPatch - 10);
+      Put32(debugLine, 6, headerEnd - 10);
       // Offset 6 is the abbreviation offset in the unit header. The 4-byte fields use type 10 and
       // the 8-byte address fields use type 1.
       return new(abbreviations, debugInfo, debugLine,
-        Relocations((6, 3, 10), (producerPatch, 4, 10), (linePatch, 1, 1)),
-        Relocations((linePosition, 1, 1)));
+        Relocations((6, 3, 10), (stmtListPatch, 4, 10), (lowPcPatch, 1, 1)),
+        Relocations((setAddressPatch, 1, 1)));
     }
   }
   static void WriteString(BinaryWriter writer, string value)

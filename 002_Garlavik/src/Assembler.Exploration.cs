@@ -191,7 +191,7 @@ internal sealed partial class Assembler
     /// <summary>
     /// Offset 0x1000 maps to 0x401000.
     /// </summary>
-    internal static long ToVirtualAddress(int offset) => 0x400000L + offset;
+    internal static long ToVirtualAddress(int offset) => ElfImageBase + (long)offset;
 
     internal static void AppendRelocation(List<byte> destination, int at, int symbol, int type, long addend)
     {

@@ -197,7 +197,7 @@ public static partial class FortCompiler {
           if (type == Kind.Int32) Widen(false);
           if (type == Kind.Decimal) {
             Emit(Scratch(Kind.Int64) + " <- " + Acc(Kind.Int64));
-            Emit(Acc(Kind.Int64) + " <- 10000");
+            Emit(Acc(Kind.Int64) + " <- " + DecimalScale);
             // Decimal is divided by 10000 to drop the fractional part, e.g. a stored 123456
             // becomes 12.
             Divide("/", false);

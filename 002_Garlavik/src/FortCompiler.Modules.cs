@@ -77,9 +77,9 @@ public static partial class FortCompiler
                 // The bound is long.MaxValue / 10000 = 922337203685477, so the multiply below
                 // cannot overflow. Integer literals become decimals scaled by 10000, so 3 is
                 // stored as 30000.
-                const long maximum = long.MaxValue / 10000;
+                const long maximum = long.MaxValue / DecimalScale;
                 if (whole is < -maximum or > maximum) Fail(valueToken, "Дробный литерал вне диапазона");
-                value = unchecked((ulong)(whole * 10000));
+                value = unchecked((ulong)(whole * DecimalScale));
             }
             else if (kind != Kind.Number || !IsNumber(inferred)) Require(inferred, kind, valueToken);
             // Numbers are stored shifted left by 2, so only values in [-2^61, 2^61) survive the
