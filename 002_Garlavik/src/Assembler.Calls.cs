@@ -1,7 +1,4 @@
-using System.Buffers.Binary;
-using System.Numerics;
 using Iced.Intel;
-using static Iced.Intel.AssemblerRegisters;
 
 namespace Garlavik;
 

@@ -1,15 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
-using System.Buffers.Binary;
-using System.Linq;
 using System.Numerics;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Text.Json;
-using System.Text.RegularExpressions;
 using Iced.Intel;
 
 namespace Garlavik;

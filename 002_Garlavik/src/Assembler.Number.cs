@@ -1,8 +1,6 @@
 namespace Garlavik;
 
 using System.Linq;
-using static Iced.Intel.AssemblerRegisters;
-using Iced.Intel;
 
 internal sealed partial class Assembler
 {

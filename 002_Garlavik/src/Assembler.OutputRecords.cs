@@ -1,12 +1,3 @@
-using System.Numerics;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
-using Konscious.Security.Cryptography;
-using Iced.Intel;
-using comp = Iced.Intel.Encoder;
-
 namespace Garlavik;
 
 internal sealed partial class Assembler {

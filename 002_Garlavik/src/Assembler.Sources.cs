@@ -1,10 +1,4 @@
-using System.Collections;
-using System.Reflection.Emit;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using Iced.Intel;
-using Konscious.Security.Cryptography;
-using static Iced.Intel.AssemblerRegisters;
 
 namespace Garlavik;
 

@@ -1,9 +1,4 @@
-using System.Buffers.Binary;
-using System.Collections;
 using System.Diagnostics.CodeAnalysis;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Iced.Intel;
 
 namespace Garlavik;

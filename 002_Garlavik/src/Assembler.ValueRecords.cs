@@ -1,7 +1,3 @@
-using Iced.Intel;
-using static Iced.Intel.Code;
-using static Iced.Intel.Register;
-
 namespace Garlavik;
 
 internal sealed partial class Assembler

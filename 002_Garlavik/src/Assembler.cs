@@ -1,6 +1,4 @@
 using System.Numerics;
-using System.Reflection.PortableExecutable;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Iced.Intel;
 

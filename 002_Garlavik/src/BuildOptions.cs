@@ -1,5 +1,3 @@
-using Iced.Intel;
-
 namespace Garlavik;
 
 /// <summary>

@@ -2,9 +2,6 @@ namespace Garlavik;
 
 using System.Globalization;
 using System.Text;
-using Iced.Intel;
-using System.Runtime.InteropServices;
-using static Iced.Intel.AssemblerRegisters;
 
 public static partial class FortCompiler
 {

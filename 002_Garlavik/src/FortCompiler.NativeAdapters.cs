@@ -1,8 +1,4 @@
-using System.Numerics;
-using System.Reflection.PortableExecutable;
 using System.Text;
-using System.Text.Json;
-using Iced.Intel;
 
 namespace Garlavik;
 

@@ -1,7 +1,3 @@
-using System.Runtime.CompilerServices;
-using Iced.Intel;
-using static Iced.Intel.AssemblerRegisters;
-
 namespace Garlavik;
 
 public static partial class FortCompiler {

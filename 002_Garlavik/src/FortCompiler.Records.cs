@@ -1,11 +1,3 @@
-using System.Collections.Immutable;
-using System.Numerics;
-using System.Security.Cryptography;
-using System.Text.Json.Serialization;
-using System.Text.RegularExpressions;
-using Iced.Intel;
-using static Iced.Intel.AssemblerRegisters;
-
 namespace Garlavik;
 
 public static partial class FortCompiler

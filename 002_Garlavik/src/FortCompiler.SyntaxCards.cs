@@ -1,10 +1,3 @@
-using System.Buffers.Binary;
-using System.Runtime;
-using System.Security.Cryptography;
-using Garlavik;
-using Iced.Intel;
-using static Iced.Intel.AssemblerRegisters;
-
 namespace Garlavik
 {
 public static partial class FortCompiler

@@ -1,6 +1,3 @@
-using System;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Garlavik;

@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-
 namespace Garlavik;
 
 public sealed record FortSymbolInfo(string Name, string Signature, string ResultType,

@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Collections.Frozen;
-using System.Numerics;
-
 namespace Garlavik;
 
 /// <summary>
