@@ -1,5 +1,4 @@
 using System;
-using WebLauncher.Updating;
 
 namespace WebLauncher.Bridge
 {

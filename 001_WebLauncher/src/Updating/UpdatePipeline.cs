@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Timers;
 using WebLauncher.DataContractModels;
 using WebLauncher.Diagnostics;
 using WebLauncher.HashCalc;

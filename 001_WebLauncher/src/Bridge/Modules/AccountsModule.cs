@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows;
 using Newtonsoft.Json.Linq;
 using WebLauncher.UtillsClasses;
 using WebLauncher.ViewModels;

@@ -1,6 +1,5 @@
 using System;
 using WebLauncher.Diagnostics;
-using WebLauncher.Models;
 using WebLauncher.Presence;
 using Newtonsoft.Json.Linq;
 
