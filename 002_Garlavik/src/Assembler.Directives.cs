@@ -348,14 +348,14 @@ sealed partial class Assembler
     // Plain assignment may target an unset register, but compound operators read the destination
     // first and so require it to be set.
     Register target = op == "<-" ? RequiredRegister(destination, true) : ReadRegister(destination, true);
-    (string w, string address) = SplitCommand(source);
+    (string width, string address) = SplitCommand(source);
     if (op == "<-" && source.StartsWith('&'))
     {
       string functionName = source[1..].Trim();
       if (!IsLabel(functionName)) Reject("Ожидается метка после &");
       LoadAddress(target, functionName);
     }
-    else if (op == "<-" && address.StartsWith('[')) Memory(true, MemoryOperand().Match(address), w, target);
+    else if (op == "<-" && address.StartsWith('[')) Memory(true, MemoryOperand().Match(address), width, target);
     else if (TryRegister(source, out _))
     {
       Register value = ReadRegister(source);

@@ -213,8 +213,8 @@ sealed partial class Assembler {
                                     ".debug$S" or ".debug$T"
                         ));
         if (reserved) Reject($"Это имя предназначено для секции, создаваемой компилятором");
-        var t = match.Groups[2].Value;
-        var type = t switch {
+        var typeName = match.Groups[2].Value;
+        var type = typeName switch {
             "данные" or "константы" => ElfSectionType.ProgBits,
             "нулевые_данные" => ElfSectionType.NoBits,
             "инициализация" => ElfSectionType.InitArray,
@@ -239,7 +239,7 @@ sealed partial class Assembler {
         alignment.Add((int)align);
         namedSectionIds.Add(name, section);
         // SHF_ALLOC для констант, SHF_WRITE | SHF_ALLOC для остальных.
-        namedSections.Add(section, new(name, type, t == "константы" ? 2 : 3));
+        namedSections.Add(section, new(name, type, typeName == "константы" ? 2 : 3));
     }
     void DataPointers(string arguments) {
         // Каждый указатель записывается в исходном порядке.

@@ -132,16 +132,16 @@ public static partial class FortCompiler
                 }
 
                 var rhsStart = this.cursor;
-                var a = Expression();
+                var inferred = Expression();
                 // Creation is recognized only for «кон» whose right side is exactly the three
                 // tokens «структура ( )».
-                bool creation = !variable && a == Kind.Structure
+                bool creation = !variable && inferred == Kind.Structure
                     && this.cursor == rhsStart + 3
                     && this.tokens[rhsStart].Text == "структура"
                     && this.tokens[rhsStart + 1].Text == "("
                     && this.tokens[rhsStart + 2].Text == ")";
 
-                if (a == Kind.Void)
+                if (inferred == Kind.Void)
                 {
                     Fail(name, "Функция не возвращает значение");
                 }
@@ -149,10 +149,10 @@ public static partial class FortCompiler
                 EndStatement();
                 // An explicit type wins over the inferred one. The inferred value must still
                 // coerce to it.
-                var t = declared ?? a;
-                Coerce(a, t, name);
-                var local = Declare(name, t, variable);
-                Store(local, Acc(t));
+                var type = declared ?? inferred;
+                Coerce(inferred, type, name);
+                var local = Declare(name, type, variable);
+                Store(local, Acc(type));
                 // The fresh structure is announced only when «если» follows directly. The next
                 // LowerStatement call picks it up.
                 if (creation && Current.Text == "если")
