@@ -32,7 +32,7 @@ internal sealed partial class Assembler {
 			if (bounds.Max - bounds.Min >= (ulong)state.Slots.Count) return null;
 		} else {
 			if (buildOptions.Target == "x64") return null;
-			var table = addressTables.Find(candidate => candidate.Item1 <= first && last + 8 <= (long)candidate.Item1 + (long)candidate.Item2 * 8);
+			var table = addressTables.Find(candidate => candidate.Item1 <= first && last + 8 <= candidate.Item1 + (long)candidate.Item2 * 8);
 			if (table.Item2 == 0) return null;
 			tableBase = table.Item1;
 		}

@@ -40,7 +40,7 @@ internal sealed partial class Assembler
 		{
 			State callState = state;
 			Number? indexNumber = null;
-			if (function is not null && indexNumbers is not null && indexNumbers.TryGetValue((long)function.Start, out Number number))
+			if (function is not null && indexNumbers is not null && indexNumbers.TryGetValue(function.Start, out Number number))
 			{
 				callState = state.Copy();
 				site.SetIndexNumber(callState, number);

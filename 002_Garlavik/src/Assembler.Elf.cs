@@ -76,7 +76,7 @@ internal sealed partial class Assembler
 			relocationOffsets.Add(neededImports[index].Alias, offset);
 			var symbol = symbolTable + (index + 1) * 24;
 			Put32(result, symbol, functionOffsets[index]);
-			result[symbol + 4] = (byte)((1 << 4) | 2);
+			result[symbol + 4] = (1 << 4) | 2;
 			var relocation = relocationTable + index * 24;
 			Put64(result, relocation, ToVirtualAddress(offset));
 			Put64(result, relocation + 8, ((long)(index + 1) << 32) | 6);

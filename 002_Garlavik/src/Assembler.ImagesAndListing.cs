@@ -352,7 +352,7 @@ sealed partial class Assembler {
 		int start = spans[first].At.Offset, end = spans[last].At.Offset + spans[last].Length;
 		var span = CollectionsMarshal.AsSpan(sections[0]);
 		var reader = new ByteArrayCodeReader(span[start..end].ToArray());
-		var decoder = Iced.Intel.Decoder.Create(X86Bits, (CodeReader)reader, (ulong)start);
+		var decoder = Iced.Intel.Decoder.Create(X86Bits, reader, (ulong)start);
 		var result = new List<Decoded>();
 		int at = first;
 		while (reader.CanReadByte) {
