@@ -11,12 +11,12 @@ internal sealed partial class Assembler
 {
     /// <summary>Исполняет одну инструкцию для состояния: применяет события жизни значений
     /// с индексом от eventFloor и выше, передаёт управление и ставит преемников в очередь.</summary>
-    private void ExploreInstruction(int offset, int eventFloor, State state, ref FunctionAnalysis a)
+    private void ExploreInstruction(int offset, int eventFloor, State state, ref FunctionAnalysis analysis)
     {
         // Only events whose index is at least eventFloor run. A branch to a label passes that
         // label's event index, so events listed at this offset before the label are skipped.
         // Fall-through and call returns pass 0 and apply every event.
-        foreach (var (lifetime, _) in a.events[offset].Where(item => item.Item2 >= eventFloor))
+        foreach (var (lifetime, _) in analysis.events[offset].Where(item => item.Item2 >= eventFloor))
         {
             var register = Physical(lifetime.Value.Register);
             if (lifetime.Kind == Lifetime.Bind) Bind(state, lifetime.Value);
@@ -27,30 +27,30 @@ internal sealed partial class Assembler
             }
         }
 
-        if (offset == a.item.End) Unknown("управление доходит до конца функции без возврата", a.item.Closing);
-        if (a.data.TryGetValue(offset, out var datum)) Unknown("управление попадает в данные секции кода", datum.Where);
-        if (!a.machine.TryGetValue(offset, out var decoded)) Unknown("переход ведёт за пределы инструкции текущей функции", a.item.Opening);
+        if (offset == analysis.item.End) Unknown("управление доходит до конца функции без возврата", analysis.item.Closing);
+        if (analysis.data.TryGetValue(offset, out var datum)) Unknown("управление попадает в данные секции кода", datum.Where);
+        if (!analysis.machine.TryGetValue(offset, out var decoded)) Unknown("переход ведёт за пределы инструкции текущей функции", analysis.item.Opening);
 
         where = decoded.Source.Where;
         var instruction = decoded.Instruction;
         if (instruction.IsInvalid) Unknown("неполную или некорректную машинную инструкцию x86-64 нельзя декодировать", where);
-        var info = a.factory.GetInfo(instruction);
-        ReadNames(state, a.item, decoded, info);
+        var info = analysis.factory.GetInfo(instruction);
+        ReadNames(state, analysis.item, decoded, info);
         switch (instruction.FlowControl)
         {
             case FlowControl.Call or FlowControl.IndirectCall:
                 // A call can yield several resume states; each continues at the following
                 // instruction with no label events skipped. TargetAbi, when set, overrides the
                 // function's own ABI.
-                foreach (var resume in TransferCall(state, decoded, TargetAbi ?? a.CallingAbi, a.calls, a.widths, a.arguments is not null))
-                    a.work.Enqueue((decoded.End, 0, resume, false));
+                foreach (var resume in TransferCall(state, decoded, TargetAbi ?? analysis.CallingAbi, analysis.calls, analysis.widths, analysis.arguments is not null))
+                    analysis.work.Enqueue((decoded.End, 0, resume, false));
                 return;
             case FlowControl.Return:
                 // Only the plain near ret without an immediate is modelled; any other return form
                 // stops the analysis.
                 if (instruction.Code != Code.Retnq) Unknown("форма возврата требует отдельной модели стека", where);
-                CheckReturn(state, a.preserved);
-                a.returned.Add(CallValue.Read(state.Get(Iced.Intel.Register.RAX)));
+                CheckReturn(state, analysis.preserved);
+                analysis.returned.Add(CallValue.Read(state.Get(Iced.Intel.Register.RAX)));
                 return;
             case FlowControl.UnconditionalBranch or FlowControl.ConditionalBranch:
             {
@@ -60,7 +60,7 @@ internal sealed partial class Assembler
                 bool? decision = instruction.FlowControl == FlowControl.UnconditionalBranch ? true : CompareBranch(state.Compare, condition);
                 // The branch's own effects are applied before copying, so both successors start
                 // from the same post-instruction state.
-                Transfer(state, decoded, info, a.widths);
+                Transfer(state, decoded, info, analysis.widths);
                 if (decision is not false)
                 {
                     var branch = state.Copy();
@@ -68,13 +68,13 @@ internal sealed partial class Assembler
                     // is not queued.
                     if (RefineComparison(branch, condition, true))
                     {
-                        var destination = BranchTarget(a.item, decoded);
-                        if (!a.machine.ContainsKey(destination) && !a.data.ContainsKey(destination))
+                        var destination = BranchTarget(analysis.item, decoded);
+                        if (!analysis.machine.ContainsKey(destination) && !analysis.data.ContainsKey(destination))
                             Unknown("переход ведёт внутрь машинной инструкции", where);
-                        var labelEvent = decoded.Fixup is null ? 0 : a.item.LabelEvents.GetValueOrDefault(decoded.Fixup.Name);
+                        var labelEvent = decoded.Fixup is null ? 0 : analysis.item.LabelEvents.GetValueOrDefault(decoded.Fixup.Name);
                         // The last flag marks a backward edge: the target is at or before this
                         // instruction.
-                        a.work.Enqueue((destination, labelEvent, branch, destination <= offset));
+                        analysis.work.Enqueue((destination, labelEvent, branch, destination <= offset));
                     }
                     if (decision == true) return;
                 }
@@ -91,9 +91,9 @@ internal sealed partial class Assembler
             case FlowControl.Next:
                 // When arguments are tracked, a non-RIP-relative operand that the linker fills in
                 // has no value known here.
-                if (a.arguments is not null && decoded.Fixup is { } fix && NeedsLinker(fix) && !instruction.IsIPRelativeMemoryOperand)
+                if (analysis.arguments is not null && decoded.Fixup is { } fix && NeedsLinker(fix) && !instruction.IsIPRelativeMemoryOperand)
                     Unknown("операнд инструкции будет вычислен при компоновке", where);
-                Transfer(state, decoded, info, a.widths);
+                Transfer(state, decoded, info, analysis.widths);
                 break;
             default:
                 Unknown("непрямое или системное изменение потока управления", where);
@@ -104,79 +104,79 @@ internal sealed partial class Assembler
         // The name is bound only after the last instruction a source statement produced, so the
         // value becomes known once the whole statement has run.
         if (decoded.End == decoded.Source.At.Offset + decoded.Source.Length
-            && expression.Success && a.item.Values.TryGetValue(expression.Groups[1].Value.Trim(), out var nextValue))
+            && expression.Success && analysis.item.Values.TryGetValue(expression.Groups[1].Value.Trim(), out var nextValue))
             Bind(state, nextValue);
-        a.work.Enqueue((decoded.End, 0, state, false));
+        analysis.work.Enqueue((decoded.End, 0, state, false));
     }
 
     /// <summary>Возвращает индекс символа .text, добавляя его при отсутствии.</summary>
-    private int GetOrAddTextSection(ref CoffBuildState a)
+    private int GetOrAddTextSection(ref CoffBuildState coff)
     {
-        return a.named.TryGetValue(".text", out int index) ? index : AddCoffSymbol(".text", 1, 0, 0, 3, ref a);
+        return coff.named.TryGetValue(".text", out int index) ? index : AddCoffSymbol(".text", 1, 0, 0, 3, ref coff);
     }
 
     /// <summary>Находит символ для исправления или добавляет локальный символ объявленной метки.</summary>
-    private int ResolveFixupSymbol(Fixup fix, bool found, Address label, ref CoffBuildState a)
+    private int ResolveFixupSymbol(Fixup fix, bool found, Address label, ref CoffBuildState coff)
     {
         string name = found && exports.Count == 0 && fix.Name == "garlavik" ? ".Ldata" : fix.Name;
-        if (a.named.TryGetValue(name, out int index)) return index;
+        if (coff.named.TryGetValue(name, out int index)) return index;
         if (!found) throw MissingLabel(fix.Name);
         // COFF section numbers are 1-based, hence the + 1.
-        return AddCoffSymbol(name, label.Section + 1, label.Offset, 0, 3, ref a);
+        return AddCoffSymbol(name, label.Section + 1, label.Offset, 0, 3, ref coff);
     }
 
     /// <summary>Пишет заголовок и содержимое секции инициализированных данных только для чтения.</summary>
-    private void WriteDataSection(int at, ReadOnlySpan<byte> name, int raw, byte[] bytes, ref CoffBuildState a)
+    private void WriteDataSection(int at, ReadOnlySpan<byte> name, int raw, byte[] bytes, ref CoffBuildState coff)
     {
-        name.CopyTo(a.result.AsSpan(at));
-        Put32(a.result, at + 16, bytes.Length);
-        Put32(a.result, at + 20, raw);
-        Put32(a.result, at + 36, 0x40300040);
-        bytes.CopyTo(a.result.AsSpan(raw));
+        name.CopyTo(coff.result.AsSpan(at));
+        Put32(coff.result, at + 16, bytes.Length);
+        Put32(coff.result, at + 20, raw);
+        Put32(coff.result, at + 36, 0x40300040);
+        bytes.CopyTo(coff.result.AsSpan(raw));
     }
 
     /// <summary>Пишет COFF-релокацию: смещение, индекс символа и тип.</summary>
-    private void WriteCoffRelocation(int at, int offset, int symbol, int type, ref CoffBuildState a)
+    private void WriteCoffRelocation(int at, int offset, int symbol, int type, ref CoffBuildState coff)
     {
-        Put32(a.result, at, offset);
-        Put32(a.result, at + 4, symbol);
-        Put16(a.result, at + 8, type);
+        Put32(coff.result, at, offset);
+        Put32(coff.result, at + 4, symbol);
+        Put16(coff.result, at + 8, type);
     }
 
-    private int AddCoffSymbol(string name, int section, int value, int type, byte storageClass, ref CoffBuildState a)
+    private int AddCoffSymbol(string name, int section, int value, int type, byte storageClass, ref CoffBuildState coff)
     {
         // Each symbol record is 18 bytes, so the index is taken before the record is appended.
-        int index = a.symbolTable.Count / 18;
-        if (!a.named.TryAdd(name, index)) Reject("Повторный символ «" + name + "»");
-        int at = a.symbolTable.Count;
-        a.symbolTable.AddRange(new byte[18]);
-        var symbol = CollectionsMarshal.AsSpan(a.symbolTable).Slice(at);
+        int index = coff.symbolTable.Count / 18;
+        if (!coff.named.TryAdd(name, index)) Reject("Повторный символ «" + name + "»");
+        int at = coff.symbolTable.Count;
+        coff.symbolTable.AddRange(new byte[18]);
+        var symbol = CollectionsMarshal.AsSpan(coff.symbolTable).Slice(at);
         byte[] bytes = Encoding.UTF8.GetBytes(name);
         // Names of up to 8 bytes sit inline. Longer ones go to the string table, and the record
         // holds their offset at bytes 4–7 with bytes 0–3 left zero.
         if (bytes.Length <= 8) bytes.CopyTo(symbol);
-        else { Put32(symbol, 4, a.stringTable.Count); a.stringTable.AddRange(bytes); a.stringTable.Add(0); }
+        else { Put32(symbol, 4, coff.stringTable.Count); coff.stringTable.AddRange(bytes); coff.stringTable.Add(0); }
         Put32(symbol, 8, value); Put16(symbol, 12, section); Put16(symbol, 14, type); symbol[16] = storageClass;
         return index;
     }
 
     /// <summary>Пишет заголовок COFF-секции с выравниванием в флагах и её содержимое.</summary>
-    private void WriteSectionHeader(int header, ReadOnlySpan<byte> name, int index, int rawOffset, uint flags, ref CoffBuildState a)
+    private void WriteSectionHeader(int header, ReadOnlySpan<byte> name, int index, int rawOffset, uint flags, ref CoffBuildState coff)
     {
         var data = CollectionsMarshal.AsSpan(sections[index]);
-        name.CopyTo(a.result.AsSpan(header));
+        name.CopyTo(coff.result.AsSpan(header));
         // A section without file data reports its zero-filled size; the raw-data pointer stays
         // zero when there are no bytes.
-        Put32(a.result, header + 16, IsNoBits(index) ? namedSections[index].ZeroSize : data.Length);
-        if (!data.IsEmpty) Put32(a.result, header + 20, rawOffset);
+        Put32(coff.result, header + 16, IsNoBits(index) ? namedSections[index].ZeroSize : data.Length);
+        if (!data.IsEmpty) Put32(coff.result, header + 20, rawOffset);
         // The first two sections are aligned to at least 16 bytes.
         int alignedTo = index < 2 ? Math.Max(16, alignment[index]) : alignment[index];
         // Addition binds tighter than the shift, so the field is (log2 + 1) << 20; alignment 16
         // gives (4 + 1) << 20 = 0x00500000.
         flags |= (uint)(BitOperations.Log2((uint)alignedTo) + 1 << 20);
-        if (a.overflow && index == 0) flags |= 0x01000000u;
-        Put32(a.result, header + 36, (int)flags);
-        data.CopyTo(a.result.AsSpan(rawOffset));
+        if (coff.overflow && index == 0) flags |= 0x01000000u;
+        Put32(coff.result, header + 36, (int)flags);
+        data.CopyTo(coff.result.AsSpan(rawOffset));
     }
 
     /// <summary>
@@ -197,19 +197,19 @@ internal sealed partial class Assembler
     }
 
     /// <summary>Записывает описание секции Mach-O: имена, адрес, размер, смещение, выравнивание и релокации __text.</summary>
-    private static void WriteSegmentEntry(int at, ReadOnlySpan<byte> name, ReadOnlySpan<byte> segment, int offset, int length, int align, uint flags, ref ImageLayout a)
+    private static void WriteSegmentEntry(int at, ReadOnlySpan<byte> name, ReadOnlySpan<byte> segment, int offset, int length, int align, uint flags, ref ImageLayout layout)
     {
-        name.CopyTo(a.image.AsSpan(at));
-        segment.CopyTo(a.image.AsSpan(at + 16));
-        Put64(a.image, at + 32, offset); Put64(a.image, at + 40, length);
+        name.CopyTo(layout.image.AsSpan(at));
+        segment.CopyTo(layout.image.AsSpan(at + 16));
+        Put64(layout.image, at + 32, offset); Put64(layout.image, at + 40, length);
         // The alignment is stored as its base-2 logarithm, so align must be a power of two.
-        Put32(a.image, at + 48, a.textStart + offset); Put32(a.image, at + 52, BitOperations.Log2((uint)align));
+        Put32(layout.image, at + 48, layout.textStart + offset); Put32(layout.image, at + 52, BitOperations.Log2((uint)align));
         // Relocations are attached only to the __text entry that starts at offset 0.
-        if (offset == 0 && name.SequenceEqual("__text"u8) && a.relocations.Count != 0)
+        if (offset == 0 && name.SequenceEqual("__text"u8) && layout.relocations.Count != 0)
         {
-            Put32(a.image, at + 56, a.relocationStart); Put32(a.image, at + 60, a.relocations.Count);
+            Put32(layout.image, at + 56, layout.relocationStart); Put32(layout.image, at + 60, layout.relocations.Count);
         }
-        Put32(a.image, at + 64, unchecked((int)flags));
+        Put32(layout.image, at + 64, unchecked((int)flags));
     }
 
     /// <summary>Истинно, если нет открытого условия или верхнее условие активно.</summary>

@@ -378,7 +378,7 @@ public static partial class FortCompiler
 
             hostedGroups.Add(HostedGroup.Collections);
             string finished = Label();
-            string dated = Label();
+            string yearFirst = Label();
             string withTime = Label();
             string ready = Label();
             string done = Label();
@@ -393,7 +393,7 @@ public static partial class FortCompiler
             Load(values[4], "rax");
             // Form 0 gives "dd.MM.yyyy HH:mm:ss". Other forms start with "yyyy-MM-dd": form 1
             // stops there at length 10, and the rest add "T" and the time for length 19.
-            Emit($"если rax != 0 {dated}");
+            Emit($"если rax != 0 {yearFirst}");
             WriteField(2, 0, 2);
             WriteCharacter(2, '.');
             WriteField(1, 3, 2);
@@ -401,7 +401,7 @@ public static partial class FortCompiler
             WriteField(0, 6, 4);
             WriteCharacter(10, ' ');
             Emit($"прыжок {withTime}");
-            Emit($"{dated}:");
+            Emit($"{yearFirst}:");
             WriteField(0, 0, 4);
             WriteCharacter(4, '-');
             WriteField(1, 5, 2);
