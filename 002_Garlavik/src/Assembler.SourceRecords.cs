@@ -98,7 +98,7 @@ namespace Garlavik
         /// <summary>
         /// Tells us how much memory a structure occupies with Size.
         /// Every structure makes its Alignment adjust for largest member.
-        /// Fields keeps the offset and size of each field, which конец_структуры defines as constants.
+        /// Fields keeps each field's offset and size; конец_структуры defines the offsets as constants.
         /// </summary>
         private sealed record StructureLayout(int Size, int Alignment)
         {
